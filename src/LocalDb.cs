@@ -190,7 +190,7 @@ public static class LocalDb
            .ToArray();
 
     /// <summary>Asks the database for its version to see whether it answers.</summary>
-    public static async Task<(bool ok, string message)> TestAsync(DbSource s)
+    public static async Task<(bool Ok, string Text)> TestAsync(DbSource s)
     {
         // "version" exists in both catalogs and takes no values, so this works for either kind.
         var (ok, answer, error) = await RunAsync(s, "version", new JsonObject());
@@ -200,7 +200,7 @@ public static class LocalDb
         return (true, "Connected. " + (row is { Count: > 0 } ? (string?)row[0]![0] : ""));
     }
 
-    public static Task<(bool ok, string message)> TestAsync(DbSettings s) => TestAsync(s.Primary);
+    public static Task<(bool Ok, string Text)> TestAsync(DbSettings s) => TestAsync(s.Primary);
 
     public static Task<(bool ok, JsonObject? answer, string? error)> RunAsync(
         DbSettings s, string queryName, JsonObject values) => RunAsync(s.Primary, queryName, values);

@@ -374,8 +374,7 @@ public static class MethodBench
             // Benchmark progress from 0 to 1 maps onto 0.02 to 0.57. For example, 0.5 reports
             // 0.295.
             var part = new Progress<(double, string)>(p => progress.Report((0.02 + p.Item1 * 0.55, "Testing the way through the website...")));
-            var runs = await Benchmark.RunAsync(() => Task.FromResult(true), ask, "website", part, ct,
-                adds: 1, updates: 1, deletes: 1, retries: 4, lockRetries: 4, settleSeconds: 2);
+            var runs = await Benchmark.RunAsync(() => Task.FromResult(true), ask, "website", part, ct);
             // The first two results are dropped. After that, index 0 is read as single questions
             // and index 1 as concurrent ones.
             web = runs.Skip(2).ToList();

@@ -886,7 +886,7 @@ internal static class Program
         else if (Directory.Exists(target))
         {
             // A folder, shared read-only by default; --write lets the holder of the link manage it.
-            try { folderServer = new FolderShareServer(target, write: write); }
+            try { folderServer = new FolderShareServer(target, writable: write); }
             catch (Exception ex) { return Fail(2, ex.Message); }
             port = folderServer.Port;
             path ??= "/";

@@ -303,7 +303,7 @@ public sealed class BridgeApi
     public Task<ApiResult> GateGet(string code)
         => Post(new JsonObject { ["action"] = "gate_get", ["code"] = code });
 
-    public Task<ApiResult> GateSet(string code, string? passcode, bool? requests)
+    public Task<ApiResult> GateSet(string code, string? passcode, bool? requests = null)
     {
         var b = new JsonObject { ["action"] = "gate_set", ["code"] = code };
         // A null argument is left out of the body rather than sent as JSON null.
