@@ -17,6 +17,8 @@ public sealed class Account
     public string Plan = "free";
     public int NamesIncluded;
     public List<string> Names = new();
+    /// <summary>Completed (and replaced) whenever something is queued for the account's program.</summary>
+    public TaskCompletionSource Woken = new(TaskCreationOptions.RunContinuationsAsynchronously);
 }
 
 /// <summary>One call: the account it is made for (null before sign-in), its body and the request.</summary>
@@ -141,6 +143,20 @@ public sealed partial class Site
     }
 
     partial void LinksOf(Account a, JsonArray list);
+
+    /// <summary>What other areas add to the answer of "poll" (the links area answers it).</summary>
+    partial void PollExtras(Account a, JsonObject answer);
+
+    /// <summary>What other areas add to the answer of "data_next" (the data area answers it).</summary>
+    partial void DataNextExtras(Account a, JsonObject answer);
+
+    /// <summary>Wakes a held request of the account's program: something was queued for it.</summary>
+    public void Wake(Account a)
+    {
+        TaskCompletionSource old;
+        lock (Gate) { old = a.Woken; a.Woken = new(TaskCreationOptions.RunContinuationsAsynchronously); }
+        old.TrySetResult();
+    }
 
     private void MapAccounts()
     {
