@@ -64,6 +64,7 @@ public sealed partial class Site
         MapData(app);
         MapRtc(app);
         MapDirect(app);
+        MapPull(app);
         app.MapPost("/api/bridge.php", Handle);
         app.MapPost("/test/plan", async (HttpContext h) =>
         {
@@ -85,6 +86,7 @@ public sealed partial class Site
     partial void MapData(WebApplication app);
     partial void MapRtc(WebApplication app);
     partial void MapDirect(WebApplication app);
+    partial void MapPull(WebApplication app);
 
     private async Task<IResult> Handle(HttpContext h)
     {
