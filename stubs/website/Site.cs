@@ -65,7 +65,8 @@ public sealed partial class Site
         MapRtc(app);
         MapDirect(app);
         MapPull(app);
-        app.MapPost("/api/bridge.php", Handle);
+        // A Delegate, so the answer is written: bound as a RequestDelegate, Handle's result is dropped.
+        app.MapPost("/api/bridge.php", (Delegate)Handle);
         app.MapPost("/test/plan", async (HttpContext h) =>
         {
             var o = (await JsonNode.ParseAsync(h.Request.Body))!.AsObject();
