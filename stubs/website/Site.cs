@@ -65,7 +65,6 @@ public sealed partial class Site
         MapRtc(app);
         MapDirect(app);
         MapPull(app);
-        // A Delegate, so the answer is written: bound as a RequestDelegate, Handle's result is dropped.
         app.MapPost("/api/bridge.php", (Delegate)Handle);
         app.MapPost("/test/plan", async (HttpContext h) =>
         {
