@@ -242,30 +242,46 @@ public class RtcPaths
             }
         }
     }
+}
 
-    /// <summary>The owner's local site the link points at.</summary>
-    private sealed class LocalSite : IAsyncDisposable
+/// <summary>The owner's local site the link points at.</summary>
+internal sealed class LocalSite : IAsyncDisposable
+{
+    private WebApplication _app = null!;
+    public int Port;
+    /// <summary>Completed when /upload starts, and when a request of /stream or /upload is cut off.</summary>
+    public readonly TaskCompletionSource UploadStarted = New(), UploadCut = New(), StreamCut = New();
+
+    private static TaskCompletionSource New() => new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public static async Task<LocalSite> StartAsync()
     {
-        private WebApplication _app = null!;
-        public int Port;
-
-        public static async Task<LocalSite> StartAsync()
+        var b = WebApplication.CreateSlimBuilder();
+        b.WebHost.UseUrls("http://127.0.0.1:0");
+        var s = new LocalSite { _app = b.Build() };
+        s._app.MapGet("/hello", () => "hello from the site");
+        s._app.MapPost("/echo", async (HttpRequest r) =>
         {
-            var b = WebApplication.CreateSlimBuilder();
-            b.WebHost.UseUrls("http://127.0.0.1:0");
-            var s = new LocalSite { _app = b.Build() };
-            s._app.MapGet("/hello", () => "hello from the site");
-            s._app.MapPost("/echo", async (HttpRequest r) =>
-            {
-                var m = new MemoryStream();
-                await r.Body.CopyToAsync(m);
-                return m.Length + ":" + Convert.ToHexString(SHA256.HashData(m.ToArray()));
-            });
-            await s._app.StartAsync();
-            s.Port = new Uri(s._app.Urls.First()).Port;
-            return s;
-        }
-
-        public ValueTask DisposeAsync() => _app.DisposeAsync();
+            var m = new MemoryStream();
+            await r.Body.CopyToAsync(m);
+            return m.Length + ":" + Convert.ToHexString(SHA256.HashData(m.ToArray()));
+        });
+        s._app.MapGet("/big", () => Results.Bytes(new byte[1536 * 1024], "application/octet-stream"));
+        s._app.MapGet("/stream", async (HttpResponse r, CancellationToken ct) =>
+        {
+            try { while (true) { await r.Body.WriteAsync(new byte[4096], ct); await r.Body.FlushAsync(ct); } }
+            catch (Exception) { s.StreamCut.TrySetResult(); }
+        });
+        s._app.MapPost("/upload", async (HttpRequest r) =>
+        {
+            s.UploadStarted.TrySetResult();
+            try { await r.Body.CopyToAsync(Stream.Null); return "read"; }
+            catch (Exception) { s.UploadCut.TrySetResult(); throw; }
+        });
+        await s._app.StartAsync();
+        s.Port = new Uri(s._app.Urls.First()).Port;
+        return s;
     }
+
+    public ValueTask DisposeAsync() => _app.DisposeAsync();
 }
