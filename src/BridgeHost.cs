@@ -333,12 +333,8 @@ public sealed class BridgeHost : IDisposable
         if (_upnp != null)
         {
             try { await _upnp.CloseAsync(_upnpPort, "TCP"); } catch { }
-            // The UDP mapping and firewall rule are handled only when _iceUdpOpen is set. It is
-            // reset last, after both checks have used it.
-            if (_iceUdpOpen)
-            {
-                try { await _upnp.CloseAsync(_upnpPort, "UDP"); } catch { }
-            }
+            // The UDP mapping is asked for whatever the firewall says, so it is always taken back.
+            try { await _upnp.CloseAsync(_upnpPort, "UDP"); } catch { }
             _upnp = null;
         }
         if (_iceUdpOpen)
@@ -1005,6 +1001,7 @@ public sealed class BridgeHost : IDisposable
         // Stop the local server before removing the router rule for it.
         try { _direct?.DisposeAsync().AsTask().Wait(3000); } catch { }
         try { _upnp?.CloseAsync(_upnpPort, "TCP").Wait(4000); } catch { }
+        try { _upnp?.CloseAsync(_upnpPort, "UDP").Wait(4000); } catch { }
 
         lock (_visitors)
             foreach (var v in _visitors.ToList()) v.Close();

@@ -30,7 +30,10 @@ public sealed class Upnp
             "MX: 2\r\n" +
             "ST: urn:schemas-upnp-org:device:InternetGatewayDevice:1\r\n\r\n");
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0)) { EnableBroadcast = true };
-        await udp.SendAsync(msg, msg.Length, new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900));
+        // BELTEZA_UPNP ("127.0.0.1:1901") sends the search to that address alone, such as a router
+        // stand-in on this machine; without it the search goes to the multicast group as usual.
+        var to = Environment.GetEnvironmentVariable("BELTEZA_UPNP") is { Length: > 0 } at ? IPEndPoint.Parse(at) : new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+        await udp.SendAsync(msg, msg.Length, to);
 
         var deadline = DateTime.UtcNow.AddMilliseconds(waitMs);
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(4) };

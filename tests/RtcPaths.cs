@@ -41,7 +41,7 @@ public class RtcPaths
     {
         await using var site = await LocalSite.StartAsync();
         await using var web = new WebsiteHost();
-        using var host = await StartHostAsync(web, Temp.Folder());
+        using var run = await HostRun.StartAsync(web, Temp.Folder());
         using var visitor = new Visitor("tunnel");
         await visitor.ConnectAsync(web.Address + "/rtc/offer",
             new JsonObject { ["email"] = WebsiteHost.Email, ["port"] = site.Port }, null);
@@ -55,7 +55,7 @@ public class RtcPaths
         var post = await edge.RequestAsync(3, "POST", "/echo", upload);
         Assert.Equal(200, post.Status);
         Assert.Equal(upload.Length + ":" + Convert.ToHexString(SHA256.HashData(upload)), Encoding.UTF8.GetString(post.Body));
-        Assert.Equal(1, host.Connected);
+        Assert.Equal(1, run.Host.Connected);
     }
 
     [Fact]
@@ -64,7 +64,7 @@ public class RtcPaths
         await using var web = new WebsiteHost();
         var (s, folder) = SqliteSettings();
         s.Save(folder);
-        using var host = await StartHostAsync(web, folder);
+        using var run = await HostRun.StartAsync(web, folder);
         var key = await KeyAsync(web);
         using var visitor = new Visitor("db");
         await visitor.ConnectAsync(web.Address + "/rtc/data/offer", new JsonObject(), key);
@@ -88,7 +88,7 @@ public class RtcPaths
     private static void Send(NativeChannel ch, JsonObject o) => Assert.True(ch.Send(Encoding.UTF8.GetBytes(o.ToJsonString())));
 
     /// <summary>A database of its own: one SQLite file with a table of long rows, on the standard connection.</summary>
-    private static (DbSettings, string) SqliteSettings()
+    internal static (DbSettings, string) SqliteSettings()
     {
         var folder = Temp.Folder();
         var file = Path.Combine(folder, "shop.db");
@@ -108,18 +108,8 @@ public class RtcPaths
         }, folder);
     }
 
-    /// <summary>The program's host as the app and `db serve` run it, signed in to this website.</summary>
-    private static async Task<BridgeHost> StartHostAsync(WebsiteHost web, string data)
-    {
-        Environment.SetEnvironmentVariable("BELTEZA_SERVER", web.Address);
-        Environment.SetEnvironmentVariable("BELTEZA_DATA", data);
-        var host = new BridgeHost(BridgeApi.FromToken(await web.TokenAsync()));
-        host.Start();
-        return host;
-    }
-
     /// <summary>A key of the owner's for "first_rows" only, made as the owner makes one.</summary>
-    private static async Task<string> KeyAsync(WebsiteHost web)
+    internal static async Task<string> KeyAsync(WebsiteHost web)
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", await web.TokenAsync());
@@ -241,6 +231,46 @@ public class RtcPaths
                 }
             }
         }
+    }
+}
+
+/// <summary>
+/// The program's host as the app and `db serve` run it, signed in to the website, with this
+/// process's settings, router and certificate folder set for it and put back afterwards.
+/// </summary>
+internal sealed class HostRun : IDisposable
+{
+    private static readonly string[] Names = ["BELTEZA_SERVER", "BELTEZA_DATA", "BELTEZA_UPNP", "XDG_DATA_HOME"];
+    private readonly Dictionary<string, string?> _was = Names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+    public BridgeHost Host = null!;
+
+    public static async Task<HostRun> StartAsync(WebsiteHost web, string data, bool router = false)
+    {
+        var run = new HostRun();
+        Environment.SetEnvironmentVariable("BELTEZA_SERVER", web.Address);
+        Environment.SetEnvironmentVariable("BELTEZA_DATA", data);
+        Environment.SetEnvironmentVariable("BELTEZA_UPNP", router ? "127.0.0.1:" + web.Site.RouterPort : "127.0.0.1:9");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        run.Host = new BridgeHost(BridgeApi.FromToken(await web.TokenAsync()));
+        run.Host.Start();
+        return run;
+    }
+
+    /// <summary>Waits for a condition of the running host.</summary>
+    public async Task UntilAsync(Func<BridgeHost, bool> done, string what, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done(Host))
+        {
+            Assert.True(DateTime.UtcNow < end, what + ": " + Host.ConnState + " / " + Host.ConnText);
+            await Task.Delay(100);
+        }
+    }
+
+    public void Dispose()
+    {
+        Host.Dispose();
+        foreach (var (n, v) in _was) Environment.SetEnvironmentVariable(n, v);
     }
 }
 

@@ -1,0 +1,91 @@
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+
+namespace BelteZa.Tests;
+
+/// <summary>The connection modes of a database that is on, with the router stand-in in the website stand-in.</summary>
+[Collection("In-process program")]
+public class DirectModes
+{
+    [Fact]
+    public async Task AutoTurnsDirectThenStandardClosesListenerAndMappings()
+    {
+        await using var web = new WebsiteHost();
+        var (port, folder) = Settings("auto");
+        using var run = await HostRun.StartAsync(web, folder, router: true);
+        await run.UntilAsync(h => h.ConnState == "direct", "auto did not turn direct");
+        Assert.StartsWith("Fast connection active.", run.Host.ConnText);
+        Assert.Contains(("TCP", port), Mapped(web));
+        Assert.Contains(("UDP", port), Mapped(web));
+        Assert.Equal("127.0.0.1", web.Site.Mappings[("TCP", port)].Client);
+        // The website's probe put its own address on the listener's list.
+        Assert.Contains("127.0.0.1", DbSettings.Load(folder).DirectAllow);
+
+        // A key's question goes straight to the listener's /ask.
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await RtcPaths.KeyAsync(web));
+        var a = await RtcPaths.Call(http, web.Address + "/api/data", new JsonObject { ["query"] = "first_rows", ["params"] = new JsonObject { ["table"] = "notes" } });
+        Assert.Equal(20, a["result"]?["rows"]?.AsArray().Count);
+        Assert.Contains(run.Host.DbRecent(), e => e.Text == "20 row(s), direct");
+
+        var s = DbSettings.Load(folder);
+        s.ConnectionMode = "standard";
+        s.Save(folder);
+        await run.UntilAsync(h => h.ConnState == "standard" && h.DirectState == "off" && Mapped(web).Count == 0, "standard did not close everything");
+        Assert.False(Listening(port));
+    }
+
+    [Fact]
+    public async Task AutoGoesBackToStandardWhenTheProbeFails()
+    {
+        await using var web = new WebsiteHost();
+        web.Site.ProbeBlocked = true;
+        var (port, folder) = Settings("auto");
+        using var run = await HostRun.StartAsync(web, folder, router: true);
+        await run.UntilAsync(h => h.ConnText.Contains("did not work"), "auto did not give up");
+        Assert.Equal("standard", run.Host.ConnState);
+        Assert.Contains($"Nothing answered on port {port}", run.Host.ConnText);
+        Assert.Empty(Mapped(web));
+        Assert.False(Listening(port));
+    }
+
+    [Fact]
+    public async Task ManualDirectListensWithoutTheRouterAndPassesTheProbe()
+    {
+        await using var web = new WebsiteHost();
+        var (port, folder) = Settings("direct");
+        using var run = await HostRun.StartAsync(web, folder, router: true);
+        await run.UntilAsync(h => h.ConnState == "direct", "direct did not start");
+        Assert.Equal("listening", run.Host.DirectState);
+        Assert.Contains($"listening on port {port}", run.Host.ConnText);
+        Assert.Empty(Mapped(web));
+        var (ok, text) = await run.Host.ProbeAsync();
+        Assert.True(ok, text);
+        Assert.Contains("127.0.0.1:" + port, text);
+    }
+
+    private static List<(string, int)> Mapped(WebsiteHost web)
+    {
+        lock (web.Site.Gate) return web.Site.Mappings.Keys.ToList();
+    }
+
+    private static bool Listening(int port)
+    {
+        try { using var c = new TcpClient(); c.Connect("127.0.0.1", port); return true; }
+        catch (SocketException) { return false; }
+    }
+
+    /// <summary>A database that is on, in the given mode, with a free port for the listener.</summary>
+    internal static (int Port, string Folder) Settings(string mode)
+    {
+        var (s, folder) = RtcPaths.SqliteSettings();
+        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        s.DirectPort = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        s.ConnectionMode = mode;
+        s.P2pOff = true;
+        s.Save(folder);
+        return (s.DirectPort, folder);
+    }
+}
