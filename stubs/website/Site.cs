@@ -65,7 +65,7 @@ public sealed partial class Site
         MapRtc(app);
         MapDirect(app);
         MapPull(app);
-        app.MapPost("/api/bridge.php", Handle);
+        app.MapPost("/api/bridge.php", (Delegate)Handle);
         app.MapPost("/test/plan", async (HttpContext h) =>
         {
             var o = (await JsonNode.ParseAsync(h.Request.Body))!.AsObject();
