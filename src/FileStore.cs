@@ -423,7 +423,7 @@ public static class FileStore
     private static long FreeBytes(string root)
     {
         // -1 tells Put the free space is unknown.
-        try { return new DriveInfo(Path.GetPathRoot(Path.GetFullPath(root))!).AvailableFreeSpace; }
+        try { return new DriveInfo(Path.GetFullPath(root)).AvailableFreeSpace; }
         catch (Exception) { return -1; }
     }
 

@@ -322,7 +322,10 @@ public sealed partial class Site
         var (key, error, status) = CheckKey(auth.StartsWith("Bearer ") ? auth[7..] : null, query, h);
         if (key == null) return Fail(error!, status);
 
-        var ps = (body["params"] as JsonObject)?.DeepClone().AsObject() ?? new JsonObject();
+        // Values reach the program as text, the way a web form or a query string gives them.
+        var ps = new JsonObject();
+        foreach (var (name, v) in body["params"] as JsonObject ?? new JsonObject())
+            ps[name] = v == null ? null : v.GetValueKind() == System.Text.Json.JsonValueKind.String ? (string?)v : v.ToJsonString();
         string? upload = null;
         if (query.StartsWith("file_"))
         {
