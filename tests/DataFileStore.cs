@@ -104,7 +104,7 @@ public class DataFileStore
             var folder = Store(root: disk);
             Assert.Equal("The disk of the computer holding the files is almost full.", FileStore.Put(folder, "web", "", Image(), "").Error);
         }
-        finally { Run("umount", disk); }
+        finally { Run("umount", disk); Directory.Delete(disk, true); }
     }
 
     private static bool Run(string file, params string[] args)
