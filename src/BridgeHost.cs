@@ -45,6 +45,10 @@ public sealed class BridgeHost : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly List<Visitor> _visitors = new();
 
+    /// <summary>The unsafe-mode choice last made in the app (cookies kept across BelteZa sites).
+    /// The website does the cookie handling; this only records what the owner chose.</summary>
+    public static volatile bool UnsafeCookies;
+
     /// <summary>Ports whose links are paused; visitors and requests for them are turned away.</summary>
     public readonly System.Collections.Concurrent.ConcurrentDictionary<int, bool> PausedPorts = new();
 

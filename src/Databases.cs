@@ -153,6 +153,9 @@ public sealed class DbSource
     [JsonIgnore] public string Where => IsSqlite ? File : $"{Host}:{Port} as {User}";
     [JsonIgnore] public string KindLabel => IsSqlite ? "SQLite" : "MySQL / MariaDB";
 
+    /// <summary>How a source reads in a list: its name and its kind, e.g. "mydata  (SQLite)".</summary>
+    public string DisplayName() => Name + "  (" + KindLabel + ")";
+
     [JsonIgnore] public string ConnectionString
     {
         get

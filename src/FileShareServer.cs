@@ -217,6 +217,19 @@ public sealed class FileShareServer : IDisposable
         catch { }
     }
 
+    /// <summary>The folder under a deck's own folder that holds its slide images. Dispose deletes
+    /// the folder above the first slide's, so the slides must sit one level down, never in the
+    /// deck's folder itself (that would take the shared temp folder with it).</summary>
+    internal static string SlideFolder(string dir) => Path.Combine(dir, "slides");
+
+    /// <summary>ConvertWithPowerPoint for a deck in its own folder: the slides go into
+    /// SlideFolder(dir). Returns the sentence for the phone (null = done) and the slide files.</summary>
+    public static (string? Text, string[] Slides) RenderSlides(string deck, string dir, string pdf)
+    {
+        var text = ConvertWithPowerPoint(deck, pdf, SlideFolder(dir), out var slides);
+        return (text, slides);
+    }
+
     // Render each slide to a JPEG 1920 wide with PowerPoint, and save a PDF copy
     // alongside. null = done; otherwise a sentence for the phone.
     public static string? ConvertWithPowerPoint(string pptx, string pdf, string slideDir, out string[] slides)

@@ -420,6 +420,26 @@ public static class LocalDb
     public static string SqliteFolder(string? folder = null) =>
         Path.Combine(DbSettings.DataFolder(folder), "databases");
 
+    /// <summary>The folder where new SQLite files are kept, as the app shows it.</summary>
+    public static string Folder => SqliteFolder();
+
+    /// <summary>The file a new SQLite database of this name gets: the cleaned name, as the source
+    /// itself is named, so the file and the name in the address always match.</summary>
+    public static string PathForName(string name, string? folder = null) =>
+        Path.Combine(SqliteFolder(folder), DbSource.CleanName(name) + ".sqlite");
+
+    /// <summary>Why a typed name cannot name a new database, or null when it can. Names already in
+    /// the list are the caller's to check; these are the rules that hold for any list.</summary>
+    public static string? NameProblem(string name, string? folder = null)
+    {
+        var clean = DbSource.CleanName(name);
+        if (clean.Length == 0) return "The name needs at least one letter or digit.";
+        // Keys name their source by this name, so a database may not share it with the image
+        // storage (the command line's "db add" keeps the same rule).
+        if (clean == FileSettings.Load(folder).Name) return $"'{clean}' is the name of the image storage: choose another.";
+        return null;
+    }
+
     /// <summary>Makes a new, empty SQLite file in WAL mode.</summary>
     public static string? CreateSqlite(string path)
     {

@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
     /// <summary>The state text and class a card's status line expects.</summary>
     private string CardStatus(DbSource d) => !d.Enabled
         ? "off"
-        : _host == null ? "connecting" : _host.SourceStates.TryGetValue(d.Name, out var s) ? s.Summary + "|" + s.Class : "connecting";
+        : _host == null ? "connecting" : _host.SourceStates.TryGetValue(d.Name, out var s) ? s.State + "|" + s.Detail : "connecting";
 
     // ── Small builders ───────────────────────────────────────────
 

@@ -4,14 +4,18 @@ using System.IO;
 
 namespace BelteZa;
 
-// One remote source to pull from.
-public sealed class PullSource
+// One remote source to pull from. A record, so the app can copy it with one field changed
+// (`src with { Enabled = false }`).
+public sealed record PullSource
 {
     public string Name { get; set; } = "";
     public string Address { get; set; } = "";
     public string Key { get; set; } = "";
     public string Folder { get; set; } = "";
     public bool Enabled { get; set; } = true;
+
+    /// <summary>The key PullService runs and reports this source under.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public string Id => PullService.Id(this);
 }
 
 // The persisted list of remote sources, kept in pull.json.

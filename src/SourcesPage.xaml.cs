@@ -10,6 +10,9 @@ namespace BelteZa;
 // One shared link or file.
 public sealed record LinkRow(string Url, string Detail, string Code, bool Unsafe = false, int Port = 0, bool Paused = false, bool IsFile = false, string Path = "/", bool IsFolder = false)
 {
+    /// <summary>Settable, so the link settings dialog can mark the row as soon as the website
+    /// agrees, before the next poll rebuilds the list.</summary>
+    public bool Unsafe { get; set; } = Unsafe;
     public string Glyph => IsFile ? "\uE8A5" : "\uE71B";
     /// <summary>
     /// Only links can be edited. File rows always report false.

@@ -16,6 +16,10 @@ public sealed class ApiResult
     public int Status;
     public string Error = "";
     public JsonObject Data = new();
+
+    /// <summary>A text field of the answer, or null when it is missing or not text.</summary>
+    public string? String(string key) =>
+        Data[key] is JsonValue v && v.TryGetValue<string>(out var text) ? text : null;
 }
 
 public sealed class BridgeLink
@@ -283,6 +287,22 @@ public sealed class BridgeApi
     {
         var r = await Post(new JsonObject { ["action"] = "set_unsafe", ["code"] = code, ["on"] = on });
         return Wrap(r, meInside: true);
+    }
+
+    /// <summary>SetUnsafe for every link that serves a local port, as the app's link row knows
+    /// its port. Returns the first refusal, else the last answer (its "reason" says "global" when
+    /// unsafe mode is on for the whole account).</summary>
+    public async Task<ApiResult> SetUnsafeAsync(int port, bool on)
+    {
+        var (me, state) = await Me();
+        if (!me.Ok || state == null) return me;
+        var last = new ApiResult { Error = "That link is no longer there." };
+        foreach (var link in state.Links.Where(l => l.Port == port))
+        {
+            (last, _) = await SetUnsafe(link.Code, on);
+            if (!last.Ok) break;
+        }
+        return last;
     }
 
     // ── Access rules ──────────────────────────────────────────────────────────
