@@ -231,7 +231,9 @@ public static class LocalDb
         var binds = new Dictionary<string, string>();
         foreach (var key in query.Params)
         {
-            var value = (string?)values[key];
+            // A number or true/false (as JSON often carries an id) is taken as its text; reading
+            // it as a string would throw and leave the caller without an answer.
+            var value = values[key] is JsonValue v && v.GetValueKind() == JsonValueKind.String ? (string?)v : values[key]?.ToJsonString();
             // Null is always refused. An empty string is accepted only by a writing query, and
             // only for a value bound as a parameter; a {name} place or a reading query needs a
             // non-empty value.

@@ -40,6 +40,7 @@ public class CliDbRules
         Assert.True((await LocalDb.OwnerSqlAsync(d, "CREATE TABLE notes (id INTEGER PRIMARY KEY, title TEXT)")).ok);
         Assert.True((await LocalDb.OwnerSqlAsync(d, "INSERT INTO notes (title) VALUES ('milk')")).ok);
         d.CustomQueries.Add(new CustomQuery { Name = "bytitle", Sql = "SELECT id FROM notes WHERE title = @t" });
+        d.CustomQueries.Add(new CustomQuery { Name = "byid", Sql = "SELECT title FROM notes WHERE id = @id" });
         d.CustomQueries.Add(new CustomQuery { Name = "addnote", Sql = "INSERT INTO notes (title) VALUES (@t)", Write = true });
         // A statement that no longer passes the checks (the file was edited by hand) is not offered.
         d.CustomQueries.Add(new CustomQuery { Name = "sneaky", Sql = "SELECT 1; DELETE FROM notes" });
@@ -51,6 +52,7 @@ public class CliDbRules
         }
 
         Assert.Single((await Ask("bytitle", new() { ["t"] = "milk" })).rows!);
+        Assert.Equal("[[\"milk\"]]", (await Ask("byid", JsonNode.Parse("{\"id\": 1}")!.AsObject())).rows!.ToJsonString());
         var quoted = await Ask("bytitle", new() { ["t"] = "x' OR '1'='1" });
         Assert.True(quoted.ok);
         Assert.Empty(quoted.rows!);
