@@ -36,12 +36,12 @@ public class CliDb
         Assert.Contains(missing, list);
     }
 
-    [MariaDbFact]
+    [CliMariaDbFact]
     public void AddMySqlConnectsWithAPassword()
     {
         var user = "bz_" + Guid.NewGuid().ToString("N")[..10];
         var pass = "pw-" + Guid.NewGuid().ToString("N")[..10];
-        Assert.Equal(0, MariaDb.Run($"CREATE USER '{user}'@'127.0.0.1' IDENTIFIED BY '{pass}'; CREATE USER '{user}'@'localhost' IDENTIFIED BY '{pass}';"));
+        Assert.Equal(0, CliMariaDb.Run($"CREATE USER '{user}'@'127.0.0.1' IDENTIFIED BY '{pass}'; CREATE USER '{user}'@'localhost' IDENTIFIED BY '{pass}';"));
         try
         {
             using var cli = new Cli();
@@ -57,7 +57,7 @@ public class CliDb
             Assert.Equal(1, wrong.Code);
             Assert.Contains("refused the user name or password", wrong.Out);
         }
-        finally { MariaDb.Run($"DROP USER '{user}'@'127.0.0.1'; DROP USER '{user}'@'localhost';"); }
+        finally { CliMariaDb.Run($"DROP USER '{user}'@'127.0.0.1'; DROP USER '{user}'@'localhost';"); }
     }
 
     [Fact]
@@ -133,16 +133,16 @@ public class CliDb
 }
 
 /// <summary>A test that needs the local MariaDB server; skipped when none answers.</summary>
-public sealed class MariaDbFactAttribute : FactAttribute
+public sealed class CliMariaDbFactAttribute : FactAttribute
 {
-    public MariaDbFactAttribute()
+    public CliMariaDbFactAttribute()
     {
-        if (!MariaDb.Answers) Skip = "No MariaDB server answers on this machine.";
+        if (!CliMariaDb.Answers) Skip = "No MariaDB server answers on this machine.";
     }
 }
 
 /// <summary>The local MariaDB server, reached as root through its socket with the mariadb client.</summary>
-public static class MariaDb
+public static class CliMariaDb
 {
     public static readonly bool Answers = Run("SELECT 1") == 0;
 

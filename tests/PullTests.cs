@@ -19,21 +19,21 @@ public class PullJob
         var folder = Temp.Folder();
         File.WriteAllText(Path.Combine(folder, "report.txt"), "monthly report");
         File.WriteAllText(Path.Combine(folder, "old.txt"), "old");
-        await Dash.Add(web, "job", new JsonArray(
-            Dash.Save("1", "in/new.txt", "hello"),
+        await PullDash.Add(web, "job", new JsonArray(
+            PullDash.Save("1", "in/new.txt", "hello"),
             new JsonObject { ["id"] = "2", ["op"] = "send", ["path"] = "report.txt", ["url"] = web.Address + "/dash/job/up/report.txt" },
             new JsonObject { ["id"] = "3", ["op"] = "delete", ["path"] = "old.txt" }));
         try
         {
-            Dash.Apply(Dash.Source(web, "job", folder));
-            var board = await Dash.WaitFor(web, "job", b => b["acks"]!.AsArray().Count == 3);
+            PullDash.Apply(PullDash.Source(web, "job", folder));
+            var board = await PullDash.WaitFor(web, "job", b => b["acks"]!.AsArray().Count == 3);
 
             Assert.All(board["acks"]!.AsArray(), a => Assert.True((bool)a!["ok"]!, a.ToJsonString()));
             Assert.Equal("hello", File.ReadAllText(Path.Combine(folder, "in", "new.txt")));
             Assert.Equal("monthly report", Encoding.UTF8.GetString(Convert.FromBase64String((string)board["uploads"]!["report.txt"]!)));
             Assert.False(File.Exists(Path.Combine(folder, "old.txt")));
         }
-        finally { Dash.Apply(); }
+        finally { PullDash.Apply(); }
     }
 }
 
@@ -50,20 +50,20 @@ public class PullRules
         File.WriteAllText(Path.Combine(folder, "secret.txt"), "secret");
         File.WriteAllText(Path.Combine(folder, "kept.txt"), "old");
         var other = web.Address.Replace("127.0.0.1", "localhost");
-        var wrongHash = Dash.Save("5", "kept.txt", null);
+        var wrongHash = PullDash.Save("5", "kept.txt", null);
         wrongHash["url"] = web.Address + "/dash/rules/files/kept.txt";
         wrongHash["sha256"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("not this")));
-        var wrongSize = Dash.Save("4", "sized.txt", "abc");
+        var wrongSize = PullDash.Save("4", "sized.txt", "abc");
         wrongSize["size"] = 99;
-        await Dash.Add(web, "rules", new JsonArray(
-            Dash.Save("1", "../escaped.txt", "x"),
-            Dash.Save("2", "C:/escaped.txt", "x"),
+        await PullDash.Add(web, "rules", new JsonArray(
+            PullDash.Save("1", "../escaped.txt", "x"),
+            PullDash.Save("2", "C:/escaped.txt", "x"),
             new JsonObject { ["id"] = "3", ["op"] = "send", ["path"] = "secret.txt", ["url"] = other + "/dash/rules/up/secret.txt" },
             wrongSize, wrongHash), new JsonObject { ["kept.txt"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("new")) });
         try
         {
-            Dash.Apply(Dash.Source(web, "rules", folder));
-            var board = await Dash.WaitFor(web, "rules", b => b["acks"]!.AsArray().Count == 5);
+            PullDash.Apply(PullDash.Source(web, "rules", folder));
+            var board = await PullDash.WaitFor(web, "rules", b => b["acks"]!.AsArray().Count == 5);
 
             var errors = board["acks"]!.AsArray().ToDictionary(a => (string)a!["id"]!, a => (string)a!["error"]!);
             Assert.Equal("that path is not allowed", errors["1"]);
@@ -77,7 +77,7 @@ public class PullRules
             Assert.Equal(new[] { "share" }, Directory.GetFileSystemEntries(root).Select(x => Path.GetFileName(x)));
             Assert.Equal(new[] { "kept.txt", "secret.txt" }, Directory.GetFiles(folder).Select(x => Path.GetFileName(x)).Order());
         }
-        finally { Dash.Apply(); }
+        finally { PullDash.Apply(); }
     }
 
     [Fact]
@@ -95,26 +95,26 @@ public class PullRules
     public async Task SwitchingASourceOffStopsItsLoop()
     {
         await using var web = new WebsiteHost();
-        await Dash.Add(web, "off", new JsonArray());
-        var src = Dash.Source(web, "off", Temp.Folder());
+        await PullDash.Add(web, "off", new JsonArray());
+        var src = PullDash.Source(web, "off", Temp.Folder());
         try
         {
-            Dash.Apply(src);
-            await Dash.WaitFor(web, "off", b => (int)b["waiting"]! == 1);
+            PullDash.Apply(src);
+            await PullDash.WaitFor(web, "off", b => (int)b["waiting"]! == 1);
             Assert.True(PullService.States.ContainsKey(PullService.Id(src)));
 
             src.Enabled = false;
-            Dash.Apply(src);
+            PullDash.Apply(src);
             Assert.False(PullService.States.ContainsKey(PullService.Id(src)));
             // The held poll is closed rather than left to run out.
-            await Dash.WaitFor(web, "off", b => (int)b["waiting"]! == 0);
+            await PullDash.WaitFor(web, "off", b => (int)b["waiting"]! == 0);
         }
-        finally { Dash.Apply(); }
+        finally { PullDash.Apply(); }
     }
 }
 
 /// <summary>Talks to the dashboard stand-in's test side and saves the sources PullService runs.</summary>
-internal static class Dash
+internal static class PullDash
 {
     public const string Key = "board-key-123";
     private static readonly HttpClient Http = new();

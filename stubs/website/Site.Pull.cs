@@ -14,7 +14,7 @@ using System.Text.Json.Nodes;
 
 namespace Website;
 
-public sealed class Board
+public sealed class PullBoard
 {
     public string Key = "";
     public readonly List<JsonObject> Items = new();
@@ -29,21 +29,21 @@ public sealed class Board
 
 public sealed partial class Site
 {
-    public readonly Dictionary<string, Board> Boards = new();
+    public readonly Dictionary<string, PullBoard> PullBoards = new();
 
     partial void MapPull(WebApplication app)
     {
-        app.MapGet("/dash/{board}", NextItems);
+        app.MapGet("/dash/{board}", PullNext);
         app.MapPost("/dash/{board}", async (string board, HttpContext h) =>
         {
-            if (BoardOf(board, h) is not { } b) return Results.Unauthorized();
+            if (PullBoardOf(board, h) is not { } b) return Results.Unauthorized();
             var acks = (await JsonNode.ParseAsync(h.Request.Body))?["ack"] as JsonArray ?? new JsonArray();
             lock (Gate) foreach (var a in acks) b.Acks.Add(a?.DeepClone());
             return Results.Json(new JsonObject { ["ok"] = true });
         });
         app.MapPut("/dash/{board}/up/{name}", async (string board, string name, HttpContext h) =>
         {
-            if (BoardOf(board, h) is not { } b) return Results.Unauthorized();
+            if (PullBoardOf(board, h) is not { } b) return Results.Unauthorized();
             using var ms = new MemoryStream();
             await h.Request.Body.CopyToAsync(ms);
             lock (Gate) b.Uploads[name] = ms.ToArray();
@@ -51,16 +51,16 @@ public sealed partial class Site
         });
         app.MapGet("/dash/{board}/files/{name}", (string board, string name, HttpContext h) =>
         {
-            if (BoardOf(board, h) is not { } b) return Results.Unauthorized();
+            if (PullBoardOf(board, h) is not { } b) return Results.Unauthorized();
             lock (Gate) return b.Files.TryGetValue(name, out var f) ? Results.Bytes(f) : Results.NotFound();
         });
         app.MapPost("/test/dash/{board}", async (string board, HttpContext h) =>
         {
             var o = (await JsonNode.ParseAsync(h.Request.Body))!.AsObject();
-            Board b;
+            PullBoard b;
             lock (Gate)
             {
-                if (!Boards.TryGetValue(board, out b!)) Boards[board] = b = new Board();
+                if (!PullBoards.TryGetValue(board, out b!)) PullBoards[board] = b = new PullBoard();
                 b.Key = (string?)o["key"] ?? b.Key;
                 foreach (var it in o["items"] as JsonArray ?? new JsonArray()) b.Items.Add(it!.DeepClone().AsObject());
                 foreach (var (name, f) in o["files"] as JsonObject ?? new JsonObject()) b.Files[name] = Convert.FromBase64String((string)f!);
@@ -72,7 +72,7 @@ public sealed partial class Site
         {
             lock (Gate)
             {
-                if (!Boards.TryGetValue(board, out var b)) return Results.NotFound();
+                if (!PullBoards.TryGetValue(board, out var b)) return Results.NotFound();
                 var up = new JsonObject();
                 foreach (var (name, data) in b.Uploads) up[name] = Convert.ToBase64String(data);
                 return Results.Json(new JsonObject { ["acks"] = b.Acks.DeepClone(), ["uploads"] = up, ["waiting"] = b.Waiting });
@@ -81,16 +81,16 @@ public sealed partial class Site
     }
 
     /// <summary>The board when the call carries its key, else null.</summary>
-    private Board? BoardOf(string board, HttpContext h)
+    private PullBoard? PullBoardOf(string board, HttpContext h)
     {
         lock (Gate)
-            return Boards.TryGetValue(board, out var b) && h.Request.Headers.Authorization.ToString() == "Bearer " + b.Key ? b : null;
+            return PullBoards.TryGetValue(board, out var b) && h.Request.Headers.Authorization.ToString() == "Bearer " + b.Key ? b : null;
     }
 
     /// <summary>Hands out every item waiting; with none, holds the call until some come or the wait ends.</summary>
-    private async Task<IResult> NextItems(string board, HttpContext h)
+    private async Task<IResult> PullNext(string board, HttpContext h)
     {
-        if (BoardOf(board, h) is not { } b) return Results.Unauthorized();
+        if (PullBoardOf(board, h) is not { } b) return Results.Unauthorized();
         int.TryParse(h.Request.Query["wait"], out var wait);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(h.RequestAborted);
         timeout.CancelAfter(TimeSpan.FromSeconds(Math.Clamp(wait, 0, 30)));
