@@ -465,8 +465,8 @@ internal static class Program
                     var clean = DbSource.CleanName(nn);
                     if (clean.Length == 0) return Fail(2, "bad name");
                     // ReferenceEquals lets a database keep its current name without counting as a
-                    // clash with itself. The image storage's name is refused too, as in add.
-                    if (s.Sources.Any(x => !ReferenceEquals(x, d) && x.Name == clean) || clean == FileSettings.Load().Name) return Fail(2, "that name is already used.");
+                    // clash with itself.
+                    if (s.Sources.Any(x => !ReferenceEquals(x, d) && x.Name == clean)) return Fail(2, "that name is already used.");
                     d.Name = clean;
                 }
                 if (d.IsSqlite)

@@ -82,8 +82,6 @@ public class CliDb
         var clash = cli.Run("db", "set", "--db", "b", "--name", "a");
         Assert.Equal(2, clash.Code);
         Assert.Contains("already used", clash.Err);
-        // The image storage's name is taken as well: keys name their source by it.
-        Assert.Equal(2, cli.Run("db", "set", "--db", "b", "--name", "files").Code);
         Assert.Equal(0, cli.Run("db", "set", "--db", "b", "--name", "c").Code);
 
         // A MySQL source on a closed port: kept, reported as not connected, and its port checked.
