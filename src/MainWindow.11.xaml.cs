@@ -80,8 +80,8 @@ public sealed partial class MainWindow : Window
                 "Unsafe mode"));
             dialog.Content = panel;
             await dialog.ShowAsync();
-            if (next == "access") await AccessDialog();
-            else if (next == "gate") await GateDialog();
+            if (next == "access") await EditAccess();
+            else if (next == "gate") await ShowPasscodeRequests();
             else break;
         }
     }

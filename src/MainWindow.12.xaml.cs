@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
     }
 
     // Open the address with the system's default handler. A failure here is ignored.
-    private static async void PostWebsite(string url)
+    private static async void Open(string url)
     {
         try { await Launcher.LaunchUriAsync(new Uri(url)); }
         catch { /* not fatal */ }
@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
         // the chosen name.
         var src = new DbSource { Kind = "sqlite", File = file.Path, Name = UniqueName(s, Path.GetFileNameWithoutExtension(file.Path) == "db" ? (Path.GetFileName(Path.GetDirectoryName(file.Path)) ?? "db") : Path.GetFileNameWithoutExtension(file.Path), null) };
         // If the edit is cancelled, s.Sources stays unchanged.
-        if (await EditSourceAsync(s, src, true))
+        if (await EditDatabase(src, s, true))
             s.Sources.Add(src);
     }
 }

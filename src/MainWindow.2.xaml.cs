@@ -69,24 +69,18 @@ public sealed partial class MainWindow : Window
         left.Children.Add(toggle);
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        buttons.Children.Add(IconButton("\uE943", "Run SQL", (_, _) => { }, false));
-        buttons.Children.Add(IconButton("\uE8A5", "My queries", (_, _) =>
+        // The card's buttons open the page-wide dialogs on this card's database.
+        buttons.Children.Add(IconButton("\uE943", "Run SQL", (s, e) => { _dbFocus = d.Name; OnRunSql(s, e); }, false));
+        buttons.Children.Add(IconButton("\uE8A5", "My queries", (s, e) =>
         {
-            new QueriesWindow(d).Activate();
+            _dbFocus = d.Name;
+            OnMyQueries(s, e);
         }, false));
 
         // Its Click is wired at the end of Card, after its enabled state is set from _bench.
         var test = IconButton("\uE9D9", "Test speed", (_, _) => { }, false);
         buttons.Children.Add(test);
-        if (LocalAdmin.IsOurs(d))
-            buttons.Children.Add(IconButton("\uE774", "Open in browser", async (_, _) =>
-            {
-                var ok = await LocalAdmin.StartAsync(d);
-                Say(ok ? "phpMyAdmin is starting. Your browser tab should appear."
-                       : "Could not start phpMyAdmin. It needs the PHP that came with this computer to be there.", !ok);
-            }, true));
-        buttons.Children.Add(IconButton("\uE71B", "Connect a website", async (_, _) =>
-            await new ConnectWindow(d).ActivateAsync(), false));
+        buttons.Children.Add(IconButton("\uE71B", "Connect a website", (s, e) => { _dbFocus = d.Name; OnConnectSite(s, e); }, false));
         var menu = new Button
         {
             Content = new FontIcon { Glyph = "\uE712", FontSize = 14 },
@@ -95,7 +89,16 @@ public sealed partial class MainWindow : Window
         ToolTipService.SetToolTip(menu, "More");
         var flyout = new MenuFlyout();
         var edit = new MenuFlyoutItem { Text = "Edit settings", Icon = new FontIcon { Glyph = "\uE70F" } };
-        edit.Click += (_, _) => new Template(_host, DbSettings.Load(null), d).Activate();
+        edit.Click += async (_, _) =>
+        {
+            // The editor changes the saved entry of this name; it is saved only when confirmed.
+            var settings = DbSettings.Load(null);
+            var saved = settings.Databases.FirstOrDefault(x => x.Name == d.Name);
+            if (saved == null || !await EditDatabase(saved, settings, false)) return;
+            settings.Save(null);
+            BridgeHost.DbChanged = true;
+            _dbSig = "";
+        };
         var remove = new MenuFlyoutItem
         {
             Text = "Stop offering this database", Icon = new FontIcon { Glyph = "\uE74D" },
@@ -103,10 +106,6 @@ public sealed partial class MainWindow : Window
         remove.Click += async (_, _) =>
         {
             var settings = DbSettings.Load(null);
-            // The delete step runs before the entry is removed from the settings, and it is given
-            // the settings as they are before the removal.
-            if (LocalAdmin.IsOurs(d))
-                await LocalAdmin.Run("delete", settings, d);
             var was = settings.Databases.First(x => x.Name == d.Name);
             string? keep = null;
             // An entry without a file never counts as sharing one. Otherwise the first other entry
@@ -116,7 +115,7 @@ public sealed partial class MainWindow : Window
             settings.Databases.RemoveAll(x => x.Name == d.Name);
             settings.Save(null);
             if (keep is not null)
-                new AlertWindow("Your zaltaDor home folder has databases from before, so your data is still there. One was kept: \"" + keep + "\", because it was saving from the same bao folder as this one.\n\nIf the kept database was actually the emptier one, its copy of the name can be replaced in Template.xml's \"Database name\" (the rename is automatic from the surname). Make it match the name the pages reference, or the pages will stop finding their <bao> in the kept database.", "Another copy of your data is there  -  " + keep).Activate();
+                await Alert("Your zaltaDor home folder has databases from before, so your data is still there. One was kept: \"" + keep + "\", because it was saving from the same bao folder as this one.\n\nIf the kept database was actually the emptier one, its copy of the name can be replaced in Template.xml's \"Database name\" (the rename is automatic from the surname). Make it match the name the pages reference, or the pages will stop finding their <bao> in the kept database.", "Another copy of your data is there  -  " + keep);
         };
         flyout.Items.Add(edit);
         flyout.Items.Add(remove);
@@ -182,6 +181,13 @@ public sealed partial class MainWindow : Window
             Background = (Brush)Application.Current.Resources["AcrylicInAppFillColorDefaultBrush"],
         };
     }
+
+    /// <summary>A message that waits for OK.</summary>
+    private async Task Alert(string text, string title) => await new ContentDialog
+    {
+        XamlRoot = Content.XamlRoot, Title = title, CloseButtonText = "OK",
+        Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true },
+    }.ShowAsync();
 
     private async Task SpeedTestAsync(DbSource d, Button test, ProgressBar bar, TextBlock barText)
     {

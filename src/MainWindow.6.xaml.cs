@@ -168,27 +168,19 @@ public sealed partial class MainWindow : Window
         {
             // The step is only stored here, and the list dialog closes. Running it is left to
             // whoever opened the dialog.
-            action = () => window.NewSqliteAsync(s);
+            action = () => window.AddNewSqlite(s);
             host.Hide();
         }
 
         public void OnUseSqliteFile(object sender, RoutedEventArgs e)
         {
-            action = () => window.UseSqliteFileAsync(s);
+            action = () => window.AddSqliteFile(s);
             host.Hide();
         }
 
         public void OnAddMysql(object sender, RoutedEventArgs e)
         {
-            action = async () =>
-            {
-                // The new source joins the list only when the editor returns true.
-                var d = new DbSource { Name = UniqueName(s, "xampp", null), Kind = "mysql" };
-                if (await window.EditSourceAsync(s, d, true))
-                {
-                    s.Sources.Add(d);
-                }
-            };
+            action = () => window.AddMySql(s);
             host.Hide();
         }
 
@@ -196,7 +188,7 @@ public sealed partial class MainWindow : Window
         {
             if (list.SelectedItem is ListViewItem item && item.Tag is DbSource d)
             {
-                action = async () => { await window.EditSourceAsync(s, d, false); };
+                action = async () => { await window.EditDatabase(d, s, false); };
                 host.Hide();
             }
         }

@@ -226,118 +226,6 @@ namespace BelteZa
                 }
             }
 
-            // One query of one database, written, checked and tried in place; saved into q only on Save.
-            async System.Threading.Tasks.Task<bool> EditQuery(DbSource db, CustomQuery q, bool isNew)
-            {
-                var name = new TextBox { Header = "Name (lower case letters, digits and _; this is what callers use)", Text = q.Name, MaxLength = 40 };
-                var description = new TextBox { Header = "What it does (shown to you and in the control panel)", Text = q.Description, MaxLength = 120 };
-                var write = new CheckBox { Content = "Changes data (INSERT, UPDATE or DELETE)", IsChecked = q.Write };
-                var sql = new TextBox { Header = "Statement", Text = q.Sql, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 120 };
-                sql.FontFamily = new FontFamily("Consolas");
-                sql.PlaceholderText = db.IsSqlite ? "SELECT id, title FROM notes WHERE id = @id" : "SELECT id, total FROM shop.orders WHERE customer_id = @id";
-                var status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
-                var test = new Button();
-                var values = new TextBox { Header = "Values to try, one per line as name=value", AcceptsReturn = true, MinHeight = 50 };
-
-                // All checks and trial runs use this throwaway query, so q changes only on Save.
-                CustomQuery Trial() => new CustomQuery { Name = "trial", Sql = sql.Text, Write = write.IsChecked == true };
-
-                void Check()
-                {
-                    var problem = LocalDb.Validate(Trial());
-                    var nm = name.Text.Trim();
-                    // ReferenceEquals leaves q out, so saving a query under its own name is not a
-                    // clash.
-                    var taken = LocalDb.IsBuiltIn(nm) || db.CustomQueries.Any(k => !ReferenceEquals(k, q) && k.Name == nm);
-                    test.Content = write.IsChecked == true ? "Run it once (this really changes data)" : "Run it once (asks for the values)";
-                    // The write example is swapped in only while the box is checked. Unchecking
-                    // keeps whichever placeholder is showing.
-                    sql.PlaceholderText = write.IsChecked == true
-                        ? db.IsSqlite ? "INSERT INTO notes (title, body) VALUES (@title, @body)" : "UPDATE shop.orders SET status = @status WHERE id = @id"
-                        : sql.PlaceholderText;
-                    string text;
-                    if (!LocalDb.IsValidCustomName(nm)) text = "Name: start with a letter; then lower case letters, digits and _.";
-                    else if (taken) text = "That name is already used.";
-                    else if (problem != null) text = problem;
-                    else
-                    {
-                        var ps = LocalDb.ParamsOf(sql.Text);
-                        text = "Fine. Callers give: " + (ps != null && ps.Length > 0 ? string.Join(", ", ps) : "nothing") + ".";
-                    }
-                    status.Text = text;
-                }
-
-                name.TextChanged += (_, _) => Check();
-                sql.TextChanged += (_, _) => Check();
-                write.Click += (_, _) => Check();
-                Check();
-                test.Click += async (_, _) =>
-                {
-                    var problem = LocalDb.Validate(Trial());
-                    if (problem != null) { status.Text = problem; return; }
-                    var given = new JsonObject();
-                    // Example: "id = 7" gives id="7". In "a=b=c", a gets "b=c". Lines with no name
-                    // before '=' are skipped, and a repeated name keeps its last value. Every
-                    // value is passed as a string.
-                    foreach (var line in values.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    {
-                        var eq = line.IndexOf('=');
-                        if (eq > 0) given[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
-                    }
-                    // This copies the connection fields with only the trial query, so it runs by
-                    // the name "trial" and db's own list is left alone.
-                    var copy = new DbSource { Name = db.Name, Kind = db.Kind, File = db.File, Host = db.Host, Port = db.Port, User = db.User, PasswordProtected = db.PasswordProtected };
-                    copy.CustomQueries = new List<CustomQuery> { Trial() };
-                    status.Text = "Running...";
-                    var (ok, result, error) = await LocalDb.RunAsync(copy, "trial", given);
-                    // Columns that are exactly affected and last_id are read as a write result.
-                    // Row 0 then holds the count and the last id, for example [[3, 41]] gives "3
-                    // row(s) changed (last id 41)". Any other columns are reported as a row count.
-                    status.Text = ok
-                        ? !result["columns"]!.AsArray().Select(c => (string)c!).SequenceEqual(new[] { "affected", "last_id" })
-                            ? $"Worked: {result["rows"]!.AsArray().Count} row(s), columns: {string.Join(", ", result["columns"]!.AsArray().Select(c => c!.ToString()))}."
-                            : $"Worked: {(long)result["rows"]![0]![0]!} row(s) changed (last id {result["rows"]![0]![1]})."
-                        : "Did not work: " + error;
-                };
-
-                var dialog = new ContentDialog
-                {
-                    XamlRoot = Content!.XamlRoot,
-                    Title = (isNew ? "New query for " : "Edit query of ") + db.Name,
-                    PrimaryButtonText = "Save",
-                    CloseButtonText = "Cancel",
-                    DefaultButton = ContentDialogButton.Primary
-                };
-                var panel = new StackPanel { Spacing = 8, MinWidth = 500 };
-                panel.Children.Add(name);
-                panel.Children.Add(description);
-                panel.Children.Add(write);
-                panel.Children.Add(sql);
-                panel.Children.Add(status);
-                panel.Children.Add(values);
-                panel.Children.Add(test);
-                dialog.Content = new ScrollViewer { MaxHeight = 560, Content = panel };
-                dialog.PrimaryButtonClick += (_, args) =>
-                {
-                    var nm = name.Text.Trim();
-                    // This blocks Save on the same faults Check reports, and refreshes the status
-                    // to say why. The description is not checked.
-                    if (!LocalDb.IsValidCustomName(nm) || LocalDb.IsBuiltIn(nm) || db.CustomQueries.Any(k => !ReferenceEquals(k, q) && k.Name == nm) || LocalDb.Validate(Trial()) != null)
-                    {
-                        args.Cancel = true;
-                        Check();
-                    }
-                };
-                // On Cancel, q is left exactly as it was.
-                if (await dialog.ShowAsync() != ContentDialogResult.Primary) return false;
-                q.Name = name.Text.Trim();
-                q.Description = description.Text.Trim();
-                // Example: "SELECT 1 ;" becomes "SELECT 1".
-                q.Sql = sql.Text.Trim().TrimEnd(';').Trim();
-                q.Write = write.IsChecked == true;
-                return true;
-            }
-
             pick.SelectionChanged += (_, _) => ShowQueries();
             ShowQueries();
 
@@ -392,6 +280,119 @@ namespace BelteZa
             };
             await dialogHost.ShowAsync();
             if (action != null) await action();
+        }
+
+        // One query of one database, written, checked and tried in place; saved into q only on Save.
+        // The My queries dialog and the custom queries editor both open it.
+        private async System.Threading.Tasks.Task<bool> EditQuery(DbSource db, CustomQuery q, bool isNew)
+        {
+            var name = new TextBox { Header = "Name (lower case letters, digits and _; this is what callers use)", Text = q.Name, MaxLength = 40 };
+            var description = new TextBox { Header = "What it does (shown to you and in the control panel)", Text = q.Description, MaxLength = 120 };
+            var write = new CheckBox { Content = "Changes data (INSERT, UPDATE or DELETE)", IsChecked = q.Write };
+            var sql = new TextBox { Header = "Statement", Text = q.Sql, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 120 };
+            sql.FontFamily = new FontFamily("Consolas");
+            sql.PlaceholderText = db.IsSqlite ? "SELECT id, title FROM notes WHERE id = @id" : "SELECT id, total FROM shop.orders WHERE customer_id = @id";
+            var status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
+            var test = new Button();
+            var values = new TextBox { Header = "Values to try, one per line as name=value", AcceptsReturn = true, MinHeight = 50 };
+
+            // All checks and trial runs use this throwaway query, so q changes only on Save.
+            CustomQuery Trial() => new CustomQuery { Name = "trial", Sql = sql.Text, Write = write.IsChecked == true };
+
+            void Check()
+            {
+                var problem = LocalDb.Validate(Trial());
+                var nm = name.Text.Trim();
+                // ReferenceEquals leaves q out, so saving a query under its own name is not a
+                // clash.
+                var taken = LocalDb.IsBuiltIn(nm) || db.CustomQueries.Any(k => !ReferenceEquals(k, q) && k.Name == nm);
+                test.Content = write.IsChecked == true ? "Run it once (this really changes data)" : "Run it once (asks for the values)";
+                // The write example is swapped in only while the box is checked. Unchecking
+                // keeps whichever placeholder is showing.
+                sql.PlaceholderText = write.IsChecked == true
+                    ? db.IsSqlite ? "INSERT INTO notes (title, body) VALUES (@title, @body)" : "UPDATE shop.orders SET status = @status WHERE id = @id"
+                    : sql.PlaceholderText;
+                string text;
+                if (!LocalDb.IsValidCustomName(nm)) text = "Name: start with a letter; then lower case letters, digits and _.";
+                else if (taken) text = "That name is already used.";
+                else if (problem != null) text = problem;
+                else
+                {
+                    var ps = LocalDb.ParamsOf(sql.Text);
+                    text = "Fine. Callers give: " + (ps != null && ps.Length > 0 ? string.Join(", ", ps) : "nothing") + ".";
+                }
+                status.Text = text;
+            }
+
+            name.TextChanged += (_, _) => Check();
+            sql.TextChanged += (_, _) => Check();
+            write.Click += (_, _) => Check();
+            Check();
+            test.Click += async (_, _) =>
+            {
+                var problem = LocalDb.Validate(Trial());
+                if (problem != null) { status.Text = problem; return; }
+                var given = new JsonObject();
+                // Example: "id = 7" gives id="7". In "a=b=c", a gets "b=c". Lines with no name
+                // before '=' are skipped, and a repeated name keeps its last value. Every
+                // value is passed as a string.
+                foreach (var line in values.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                {
+                    var eq = line.IndexOf('=');
+                    if (eq > 0) given[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                }
+                // This copies the connection fields with only the trial query, so it runs by
+                // the name "trial" and db's own list is left alone.
+                var copy = new DbSource { Name = db.Name, Kind = db.Kind, File = db.File, Host = db.Host, Port = db.Port, User = db.User, PasswordProtected = db.PasswordProtected };
+                copy.CustomQueries = new List<CustomQuery> { Trial() };
+                status.Text = "Running...";
+                var (ok, result, error) = await LocalDb.RunAsync(copy, "trial", given);
+                // Columns that are exactly affected and last_id are read as a write result.
+                // Row 0 then holds the count and the last id, for example [[3, 41]] gives "3
+                // row(s) changed (last id 41)". Any other columns are reported as a row count.
+                status.Text = ok
+                    ? !result["columns"]!.AsArray().Select(c => (string)c!).SequenceEqual(new[] { "affected", "last_id" })
+                        ? $"Worked: {result["rows"]!.AsArray().Count} row(s), columns: {string.Join(", ", result["columns"]!.AsArray().Select(c => c!.ToString()))}."
+                        : $"Worked: {(long)result["rows"]![0]![0]!} row(s) changed (last id {result["rows"]![0]![1]})."
+                    : "Did not work: " + error;
+            };
+
+            var dialog = new ContentDialog
+            {
+                XamlRoot = Content!.XamlRoot,
+                Title = (isNew ? "New query for " : "Edit query of ") + db.Name,
+                PrimaryButtonText = "Save",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary
+            };
+            var panel = new StackPanel { Spacing = 8, MinWidth = 500 };
+            panel.Children.Add(name);
+            panel.Children.Add(description);
+            panel.Children.Add(write);
+            panel.Children.Add(sql);
+            panel.Children.Add(status);
+            panel.Children.Add(values);
+            panel.Children.Add(test);
+            dialog.Content = new ScrollViewer { MaxHeight = 560, Content = panel };
+            dialog.PrimaryButtonClick += (_, args) =>
+            {
+                var nm = name.Text.Trim();
+                // This blocks Save on the same faults Check reports, and refreshes the status
+                // to say why. The description is not checked.
+                if (!LocalDb.IsValidCustomName(nm) || LocalDb.IsBuiltIn(nm) || db.CustomQueries.Any(k => !ReferenceEquals(k, q) && k.Name == nm) || LocalDb.Validate(Trial()) != null)
+                {
+                    args.Cancel = true;
+                    Check();
+                }
+            };
+            // On Cancel, q is left exactly as it was.
+            if (await dialog.ShowAsync() != ContentDialogResult.Primary) return false;
+            q.Name = name.Text.Trim();
+            q.Description = description.Text.Trim();
+            // Example: "SELECT 1 ;" becomes "SELECT 1".
+            q.Sql = sql.Text.Trim().TrimEnd(';').Trim();
+            q.Write = write.IsChecked == true;
+            return true;
         }
     }
 }

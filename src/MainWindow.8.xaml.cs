@@ -53,7 +53,9 @@ public sealed partial class MainWindow : Window
             Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["SystemFillColorCriticalBrush"],
             TextWrapping = TextWrapping.Wrap,
         };
-        addMine.Click += (_, _) => AddCurrentAddress(box, error);
+        // The access editor adds this PC's address and saves the list.
+        var editor = new AccessEditor { window = this, box = box, only = only, error = error, row = l, version = version };
+        addMine.Click += editor.OnAddMyIp;
 
         var info = "One entry per line: an IP address, a range (203.0.113.0/24), a host name, or a website (https://app.example.com). A website check is a courtesy: a visitor can hide where they came from, so combine it with IP entries. The website enforces this list; the control panel edits the same one.";
         var dialog = new ContentDialog
@@ -71,7 +73,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(addMine);
         panel.Children.Add(error);
         dialog.Content = panel;
-        dialog.PrimaryButtonClick += (sender, args) => SaveAccess(args, l, version, only, box, error);
+        dialog.PrimaryButtonClick += editor.OnSave;
         await dialog.ShowAsync();
     }
 
@@ -123,7 +125,9 @@ public sealed partial class MainWindow : Window
         }
         panel.Children.Add(test);
         panel.Children.Add(result);
-        test.Click += (_, _) => TestDatabase(d, s, on, name, file, host, port, user, pass, result);
+        // The source form reads, tests and checks what is typed; d changes only after the dialog.
+        var form = new SourceForm { name = name, d = d, on = on, file = file!, host = host!, port = port!, user = user!, pass = pass!, result = result, s = s };
+        test.Click += form.OnTest;
 
         var dialog = new ContentDialog
         {
@@ -134,7 +138,7 @@ public sealed partial class MainWindow : Window
             DefaultButton = ContentDialogButton.Primary,
             Content = new ScrollViewer { MaxHeight = 520, Content = panel },
         };
-        dialog.PrimaryButtonClick += (sender, args) => ConfirmDatabase(args, d, s, on, name, file, host, port, user, pass, result);
+        dialog.PrimaryButtonClick += form.OnPrimary;
 
         // Cancel returns before anything is copied, so the caller's DbSource keeps its old values.
         if (await dialog.ShowAsync() != ContentDialogResult.Primary)
@@ -142,7 +146,7 @@ public sealed partial class MainWindow : Window
 
         // The form is read again after the dialog has closed, from the same controls that
         // ConfirmDatabase saw.
-        var read = ReadDatabaseForm(d, s, on, name, file, host, port, user, pass);
+        var read = form.Read();
         // The rename warning applies only to an existing source; a new one has no keys yet.
         if (!isNew && read.Name != d.Name)
             Say($"Renamed to {read.Name}. Access keys made for \"{d.Name}\" on the website do not work for the new name: make new ones.", false);

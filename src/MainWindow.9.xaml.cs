@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
 		ContentDialog? host = null;
 
 		add.Click += (_, _) => { action = () => AddNewSqlite(s); host?.Hide(); };
-		addSqlite.Click += (_, _) => { action = () => AddSqlite(s); host?.Hide(); };
+		addSqlite.Click += (_, _) => { action = () => AddSqliteFile(s); host?.Hide(); };
 		addMy.Click += (_, _) => { action = () => AddMySql(s); host?.Hide(); };
 
 		edit.Click += async (_, _) =>
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
 			// Refill adds names in the same order as s.Sources, so a list position is a position
 			// in s.Sources.
 			DbSource d = s.Sources[list.Items.IndexOf(list.SelectedItem)];
-			if (await EditSource(s, d))
+			if (await EditDatabase(d, s, false))
 				Refill();
 		};
 		remove.Click += (_, _) =>

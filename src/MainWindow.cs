@@ -12,20 +12,6 @@ namespace BelteZa
 {
     public sealed partial class MainWindow : Window
     {
-        private sealed class MethodRow
-        {
-            public Ellipse Dot;
-            public TextBlock Status;
-            public TextBlock Info;
-            public string Intro = "";
-            public void Set(Brush color, string status, string detail)
-            {
-                Dot.Fill = color;
-                Status.Text = status;
-                Info.Text = detail == null ? Intro : Intro + "\n\n" + detail;
-            }
-        }
-
         [System.CodeDom.Compiler.GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", "3.0.0.2501")]
         [System.Diagnostics.DebuggerNonUserCode]
         private static class XamlBindingSetters

@@ -66,6 +66,110 @@ public sealed partial class MainWindow : Window
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(nint hwnd, int command);
 
+    /// <summary>
+    /// One row of the connection settings: its dot, status line and info text, set together.
+    /// </summary>
+    private sealed class MethodRow
+    {
+        public Microsoft.UI.Xaml.Shapes.Ellipse Dot = null!;
+        public Microsoft.UI.Xaml.Controls.TextBlock Status = null!;
+        public Microsoft.UI.Xaml.Controls.TextBlock Info = null!;
+        public string Intro = "";
+        public void Set(Microsoft.UI.Xaml.Media.Brush color, string status, string? detail)
+        {
+            Dot.Fill = color;
+            Status.Text = status;
+            Info.Text = detail == null ? Intro : Intro + "\n\n" + detail;
+        }
+    }
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        Title = "BelteZa";
+        // The poll keeps the links and the plan in step with the website; it runs while signed in
+        // (ShowMain starts it, BackToLogin stops it).
+        _tick = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+        _tick.Tick += async (_, _) => await Poll();
+        // The firewall rarely changes, so once a minute is enough for the fix button.
+        _netTick = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        InitStatus();
+        StartNetworkCheck();
+        // Closing the window hides it in the tray, so links keep running; the tray's Quit ends
+        // the program.
+        _tray = new BridgeTray(this, Quit);
+        AppWindow.Closing += (_, args) =>
+        {
+            if (_quitting) return;
+            args.Cancel = true;
+            AppWindow.Hide();
+        };
+        _ = OpenSessionAsync();
+    }
+
+    /// <summary>
+    /// The saved session opens the window already inside; without one, or when the website no
+    /// longer accepts it, the login view shows.
+    /// </summary>
+    private async Task OpenSessionAsync()
+    {
+        var api = BridgeApi.Restore();
+        if (api is { SignedIn: true })
+        {
+            var (result, state) = await api.Me();
+            if (result.Ok && state != null)
+            {
+                _api = api;
+                ShowMain(state);
+                return;
+            }
+            // A refused token is not worth keeping; other failures (no network) keep it for the next
+            // start and say why.
+            if (result.Status == 401) BridgeApi.Forget();
+            else LoginSay(result.Error, InfoBarSeverity.Warning);
+        }
+        LoginView.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>The e-mail and password sign-in, as the command line's login does it.</summary>
+    private async void OnSignIn(object sender, RoutedEventArgs e)
+    {
+        LoginError.IsOpen = false;
+        // Both sign-in buttons stay off while this runs, so a second sign-in cannot start.
+        SignIn.IsEnabled = false;
+        GoogleButton.IsEnabled = false;
+        try
+        {
+            var api = BridgeApi.Restore() ?? new BridgeApi();
+            var (result, state) = await api.Login(LoginEmail.Text.Trim(), LoginPassword.Password);
+            if (!result.Ok || state == null)
+            {
+                LoginSay(result.Error);
+                return;
+            }
+            _api = api;
+            LoginPassword.Password = "";
+            ShowMain(state);
+        }
+        // A reply without the account, or a session that cannot be saved, ends here rather than
+        // closing the app.
+        catch (Exception ex) { LoginSay(ex.Message); }
+        finally
+        {
+            SignIn.IsEnabled = true;
+            GoogleButton.IsEnabled = true;
+        }
+    }
+
+    /// <summary>The tray's Quit: the window really closes and the links stop being answered.</summary>
+    private void Quit()
+    {
+        _quitting = true;
+        StopHost();
+        _tray.Dispose();
+        Close();
+    }
+
     private void OnSettings(object sender, RoutedEventArgs e)
     {
         BuildSettings();
