@@ -266,17 +266,20 @@ public sealed partial class MainWindow : Window
         error.Text = got.Ok ? "" : got.Error;
         if (!got.Ok || _api == null) return;
         var gate = got.Data["gate"] as JsonObject ?? got.Data;
+        // Fields are read leniently (a missing or differently typed one gives the empty value), so a
+        // website that sends less still fills what it can.
+        static T Read<T>(JsonNode? node, T empty) => node is JsonValue v && v.TryGetValue<T>(out var x) ? x : empty;
         async Task Show(ApiResult r)
         {
             if (!r.Ok) { error.Text = r.Error; return; }
             await FillGate(await _api.GateGet(code), code, list, error);
         }
 
-        var passcode = new TextBox { Header = "Passcode (empty: no passcode)", Text = (string?)gate["passcode"] ?? "", Width = 240 };
+        var passcode = new TextBox { Header = "Passcode (empty: no passcode)", Text = Read(gate["passcode"], ""), Width = 240 };
         var setPasscode = new Button { Content = "Save passcode", VerticalAlignment = VerticalAlignment.Bottom };
         setPasscode.Click += async (_, _) => await Show(await _api.GateSet(code, passcode.Text.Trim()));
         list.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { passcode, setPasscode } });
-        var asking = new ToggleSwitch { Header = "Let people without the passcode ask to get in", IsOn = (bool?)gate["requests"] ?? false };
+        var asking = new ToggleSwitch { Header = "Let people without the passcode ask to get in", IsOn = Read(gate["requests"], false) };
         asking.Toggled += async (_, _) => await Show(await _api.GateSet(code, null, asking.IsOn));
         list.Children.Add(asking);
 
@@ -284,7 +287,7 @@ public sealed partial class MainWindow : Window
         list.Children.Add(new TextBlock { Text = pending.Count == 0 ? "Nobody is asking to get in." : "Asking to get in", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
         foreach (var p in pending)
         {
-            var id = (int?)p["id"] ?? 0;
+            var id = Read(p["id"], 0);
             var grant = new ComboBox { MinWidth = 130 };
             foreach (var (gid, label) in GrantChoices) grant.Items.Add(new ComboBoxItem { Content = label, Tag = gid });
             grant.SelectedIndex = 1;
@@ -293,7 +296,7 @@ public sealed partial class MainWindow : Window
                 Orientation = Orientation.Horizontal, Spacing = 8,
                 Children =
                 {
-                    new TextBlock { Text = ((string?)p["ip"] ?? "") + "  " + ((string?)p["at"] ?? ""), VerticalAlignment = VerticalAlignment.Center, MinWidth = 180 },
+                    new TextBlock { Text = Read(p["ip"], "") + "  " + Read(p["at"], ""), VerticalAlignment = VerticalAlignment.Center, MinWidth = 180 },
                     grant,
                     GateAnswerButton(code, id, grant, Show, "Let in", "allow", accent: true),
                     GateAnswerButton(code, id, grant, Show, "Turn away", "deny"),
@@ -301,7 +304,7 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        var blocked = (gate["blocked"] as JsonArray ?? []).Select(b => b is JsonObject o ? (string?)o["ip"] : (string?)b).OfType<string>().ToList();
+        var blocked = (gate["blocked"] as JsonArray ?? []).Select(b => b is JsonObject o ? Read(o["ip"], "") : Read(b, "")).Where(ip => ip.Length > 0).ToList();
         if (blocked.Count > 0) list.Children.Add(new TextBlock { Text = "Blocked", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
         foreach (var ip in blocked)
         {
