@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         StartNetworkCheck();
         // Closing the window hides it in the tray, so links keep running; the tray's Quit ends
         // the program.
-        _tray = new BridgeTray(this, Quit);
+        _tray = new BridgeTray("BelteZa", ShowFromTray, Quit);
         AppWindow.Closing += (_, args) =>
         {
             if (_quitting) return;
@@ -159,6 +159,13 @@ public sealed partial class MainWindow : Window
             SignIn.IsEnabled = true;
             GoogleButton.IsEnabled = true;
         }
+    }
+
+    /// <summary>The tray's click or Open: the hidden window comes back in front.</summary>
+    private void ShowFromTray()
+    {
+        AppWindow.Show();
+        SetForegroundWindow(WinRT.Interop.WindowNative.GetWindowHandle(this));
     }
 
     /// <summary>The tray's Quit: the window really closes and the links stop being answered.</summary>
