@@ -161,6 +161,12 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Enter in the password box signs in, as it unlocks in the lock view.
+    private void OnLoginKey(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    {
+        if (e.Key == Windows.System.VirtualKey.Enter && SignIn.IsEnabled) OnSignIn(sender, e);
+    }
+
     /// <summary>The tray's click or Open: the hidden window comes back in front.</summary>
     private void ShowFromTray()
     {
