@@ -100,6 +100,8 @@ public sealed partial class Site
     /// </summary>
     public async Task<JsonObject?> AskProgramAsync(Account a, string source, string query, JsonObject ps, TimeSpan wait, CancellationToken ct = default)
     {
+        // A source registered with a direct port is asked at its /ask, not through the queue.
+        if (await AskDirectAsync(a, source, query, ps, ct) is { } direct) return direct;
         var job = new DataJob { Owner = a };
         lock (Gate)
         {

@@ -43,7 +43,7 @@ public sealed partial class Site
         {
             var o = (await JsonNode.ParseAsync(h.Request.Body))!.AsObject();
             var auth = h.Request.Headers.Authorization.ToString();
-            var key = RtcKey(auth.StartsWith("Bearer ") ? auth[7..] : "");
+            var key = RtcKey(auth.StartsWith("Bearer ") ? auth[7..] : "", h);
             if (key == null) return Fail("Unknown key.", 401);
             var item = new JsonObject { ["source"] = key.Value.Source, ["queries"] = key.Value.Queries };
             return Ok(new JsonObject { ["sid"] = Offer(key.Value.Owner, true, o, item) });
@@ -143,7 +143,18 @@ public sealed partial class Site
     }
 
     /// <summary>The key's owner, database and the queries it may ask (the data area keeps the keys).</summary>
-    private (Account Owner, string Source, JsonArray Queries)? RtcKey(string secret) => null;
+    private (Account Owner, string Source, JsonArray Queries)? RtcKey(string secret, HttpContext h)
+    {
+        DataKey? k;
+        lock (Gate) k = _keys.FirstOrDefault(x => x.Secret == secret && !x.Revoked);
+        if (k == null || !Allowed(k.Access, h)) return null;
+        // "*" stands for every reading query the database offers, as it does for /api/data.
+        var offered = SourcesOf(k.Owner)?.OfType<JsonObject>().FirstOrDefault(s => (string?)s["name"] == k.Source)?["queries"] as JsonArray;
+        var names = k.Queries.Where(q => q != "*").Concat(k.Queries.Contains("*") && offered != null
+            ? offered.OfType<JsonObject>().Where(q => (bool?)q["write"] != true).Select(q => (string?)q["name"] ?? "")
+            : []);
+        return (k.Owner, k.Source, new JsonArray(names.Distinct().Select(n => (JsonNode)n).ToArray()));
+    }
 
     partial void PollExtras(Account a, JsonObject answer) => answer["offers"] = Pending(a, false);
 
