@@ -610,7 +610,16 @@ internal static class Program
                 // Cancelling the default Ctrl+C handling keeps the process alive, so the host's
                 // using scope can end and dispose it.
                 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-                await stop.Task;
+                // How questions reach this PC and whether peer to peer works are shown as they
+                // change, since this command has no other window on them.
+                var said = "";
+                while (!stop.Task.IsCompleted)
+                {
+                    var now = $"Connection: {host.ConnState}. {host.ConnText}\nPeer to peer: {host.P2pVerdict}. {host.P2pDetail}";
+                    if (now != said && !Json) Console.Error.WriteLine(now);
+                    said = now;
+                    await Task.WhenAny(stop.Task, Task.Delay(500));
+                }
                 return 0;
             }
 

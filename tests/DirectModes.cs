@@ -64,6 +64,46 @@ public class DirectModes
         Assert.Contains("127.0.0.1:" + port, text);
     }
 
+    [Fact]
+    public async Task DbServeTurnsDirectAnswersAtAskAndLeavesNoMappingAfterCtrlC()
+    {
+        await using var web = new WebsiteHost();
+        using var cli = new Cli(web.Address);
+        cli.Env["BELTEZA_TOKEN"] = await web.TokenAsync();
+        cli.Env["BELTEZA_UPNP"] = "127.0.0.1:" + web.Site.RouterPort;
+        Assert.Equal(0, cli.Run("db", "add", "sqlite", "--name", "shop").Code);
+        Assert.Equal(0, cli.Run("db", "sql", "--db", "shop", "CREATE TABLE notes (id INTEGER); INSERT INTO notes VALUES (1), (2)").Code);
+        var s = DbSettings.Load(cli.Data);
+        s.DirectPort = FreePort();
+        s.LongPoll = false;
+        s.Save(cli.Data);
+
+        using var serve = cli.Start("db", "serve");
+        var log = new System.Text.StringBuilder();
+        serve.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        serve.BeginErrorReadLine();
+        async Task Until(Func<bool> done, string what)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(40); !done(); await Task.Delay(100))
+                lock (log) Assert.True(DateTime.UtcNow < end, what + ":\n" + log);
+        }
+        bool Said(string text) { lock (log) return log.ToString().Contains(text); }
+        await Until(() => Said("Connection: direct. Fast connection active."), "direct");
+        // The real engine's check, from a network that cannot reach any STUN server.
+        await Until(() => Said("Peer to peer: Won't work here.") && Said("The engine answers in about"), "the engine check");
+
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", await RtcPaths.KeyAsync(web));
+        var a = await RtcPaths.Call(http, web.Address + "/api/data", new JsonObject { ["query"] = "first_rows", ["params"] = new JsonObject { ["table"] = "notes" } });
+        Assert.Equal(2, a["result"]?["rows"]?.AsArray().Count);
+        Assert.Equal(1, web.Site.DirectAnswers);
+
+        System.Diagnostics.Process.Start("kill", ["-INT", serve.Id.ToString()])!.WaitForExit();
+        Assert.True(serve.WaitForExit(20_000));
+        Assert.Equal(0, serve.ExitCode);
+        Assert.Empty(Mapped(web));
+    }
+
     private static List<(string, int)> Mapped(WebsiteHost web)
     {
         lock (web.Site.Gate) return web.Site.Mappings.Keys.ToList();
@@ -75,14 +115,20 @@ public class DirectModes
         catch (SocketException) { return false; }
     }
 
+    private static int FreePort()
+    {
+        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     /// <summary>A database that is on, in the given mode, with a free port for the listener.</summary>
     internal static (int Port, string Folder) Settings(string mode)
     {
         var (s, folder) = RtcPaths.SqliteSettings();
-        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        s.DirectPort = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        s.DirectPort = FreePort();
         s.ConnectionMode = mode;
         s.P2pOff = true;
         s.Save(folder);

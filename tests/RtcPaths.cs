@@ -82,7 +82,6 @@ public class RtcPaths
         Send(visitor.Channel, new JsonObject { ["id"] = 8, ["query"] = "tables", ["params"] = new JsonObject() });
         var refused = await frames.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal("query_not_allowed", (string)JsonNode.Parse((string)refused["data"]!)!["error"]!);
-        Directory.Delete(folder, true);
     }
 
     private static void Send(NativeChannel ch, JsonObject o) => Assert.True(ch.Send(Encoding.UTF8.GetBytes(o.ToJsonString())));
@@ -242,11 +241,12 @@ internal sealed class HostRun : IDisposable
 {
     private static readonly string[] Names = ["BELTEZA_SERVER", "BELTEZA_DATA", "BELTEZA_UPNP", "XDG_DATA_HOME"];
     private readonly Dictionary<string, string?> _was = Names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+    private string _data = "";
     public BridgeHost Host = null!;
 
     public static async Task<HostRun> StartAsync(WebsiteHost web, string data, bool router = false)
     {
-        var run = new HostRun();
+        var run = new HostRun { _data = data };
         Environment.SetEnvironmentVariable("BELTEZA_SERVER", web.Address);
         Environment.SetEnvironmentVariable("BELTEZA_DATA", data);
         Environment.SetEnvironmentVariable("BELTEZA_UPNP", router ? "127.0.0.1:" + web.Site.RouterPort : "127.0.0.1:9");
@@ -271,6 +271,7 @@ internal sealed class HostRun : IDisposable
     {
         Host.Dispose();
         foreach (var (n, v) in _was) Environment.SetEnvironmentVariable(n, v);
+        try { Directory.Delete(_data, true); } catch (IOException) { }
     }
 }
 

@@ -33,6 +33,8 @@ public sealed partial class Site
     public const string ExternalAddress = "203.0.113.7";
     /// <summary>Set by a test: the way in from the internet is shut, as when the router does not forward.</summary>
     public volatile bool ProbeBlocked;
+    /// <summary>How many questions a direct listener's /ask answered.</summary>
+    public int DirectAnswers;
     /// <summary>Each registered source's direct entry (port, pin, key), by account and source name.</summary>
     private readonly Dictionary<(Account, string), JsonObject> _direct = new();
 
@@ -126,6 +128,7 @@ public sealed partial class Site
             using var r = await CallDirect(d, req, ct);
             if (r.StatusCode is not (HttpStatusCode.OK or HttpStatusCode.UnprocessableEntity)) return null;
             var o = JsonNode.Parse(await r.Content.ReadAsStringAsync(ct))!.AsObject();
+            Interlocked.Increment(ref DirectAnswers);
             return (bool?)o["ok"] == true
                 ? new JsonObject { ["ok"] = true, ["result"] = o["result"]?.DeepClone(), ["direct"] = true }
                 : new JsonObject { ["ok"] = false, ["error"] = (string?)o["error"], ["direct"] = true };
