@@ -976,6 +976,9 @@ internal static class Program
             if (!host.WebsiteOk) return Fail(6, "the website cannot be reached from this PC, so visitors could not connect.");
         }
 
+        // Ctrl+C is caught before the link is printed, so stopping at once still stops it on the website.
+        var stop = new TaskCompletionSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
         if (Json)
             Console.WriteLine(new JsonObject
             {
@@ -995,11 +998,10 @@ internal static class Program
         if (open) { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); } catch { } }
 
         // keep it alive until stopped (or the --for time is up)
-        var stop = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
         // Ctrl+C, process exit and the --for timer all complete the same task. TrySetResult makes
         // a second completion harmless, so whichever comes first ends the share.
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+        // On a plain exit (SIGTERM) the runtime ends once the handlers return, so the link is stopped in the handler.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { cleanup.Dispose(); stop.TrySetResult(); };
         if (forMinutes > 0)
             _ = Task.Delay(TimeSpan.FromMinutes(forMinutes)).ContinueWith(_ => stop.TrySetResult());
         await stop.Task;

@@ -25,7 +25,7 @@ public sealed class Cli : IDisposable
         Env["XDG_CONFIG_HOME"] = null;
         Env["XDG_DATA_HOME"] = null;
         Env["BELTEZA_SERVER"] = server ?? "http://127.0.0.1:9";
-        Env["PATH"] = Path.Combine(Temp.Root, "..", "..", "..", "..", "..", "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+        Env["PATH"] = Path.Combine(Temp.Root, "..", "..", "..", "..", "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
     }
 
     public CliResult Run(params string[] args) => RunWith(null, args);

@@ -65,7 +65,8 @@ public sealed partial class Site
         MapRtc(app);
         MapDirect(app);
         MapPull(app);
-        app.MapPost("/api/bridge.php", Handle);
+        // A lambda, not the method group: Handle would bind as a RequestDelegate and its result never run.
+        app.MapPost("/api/bridge.php", Task<IResult> (HttpContext h) => Handle(h));
         app.MapPost("/test/plan", async (HttpContext h) =>
         {
             var o = (await JsonNode.ParseAsync(h.Request.Body))!.AsObject();
