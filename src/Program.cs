@@ -796,7 +796,8 @@ internal static class Program
         var entries = (access["entries"] as JsonArray) ?? new JsonArray();
         var list = entries.Select(x => (string?)x["value"] ?? "").Where(x => x != "").ToList();
 
-        var opts = a.Skip(1).ToList();
+        // --json was read in Main: left here, "access <link> --json" would save instead of list.
+        var opts = a.Skip(1).Where(x => x != "--json").ToList();
         // --list, or no option at all, only prints. With --list present, any --add or --remove
         // given with it is not applied.
         if (opts.Contains("--list") || opts.Count == 0)
