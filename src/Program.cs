@@ -1001,8 +1001,7 @@ internal static class Program
         // keep it alive until stopped (or the --for time is up)
         // Ctrl+C, process exit and the --for timer all complete the same task. TrySetResult makes
         // a second completion harmless, so whichever comes first ends the share.
-        // On a plain exit (SIGTERM) the runtime ends once the handlers return, so the link is stopped in the handler.
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { cleanup.Dispose(); stop.TrySetResult(); };
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
         if (forMinutes > 0)
             _ = Task.Delay(TimeSpan.FromMinutes(forMinutes)).ContinueWith(_ => stop.TrySetResult());
         await stop.Task;

@@ -210,8 +210,8 @@ public sealed partial class Site
         if (rest == "__gate") return await GatePost(h, l, ip);
         var refusal = Refusal(h, l, ip);
         if (refusal != null) return refusal;
-        // The link's own address opens the page it was made for.
-        if (string.IsNullOrEmpty(rest) && l.Path.Trim('/') != "")
+        // The link's own address opens the page it was made for (and ends in "/", for relative addresses).
+        if (string.IsNullOrEmpty(rest) && (l.Path.Trim('/') != "" || !h.Request.Path.Value!.EndsWith('/')))
             return Results.Redirect(h.Request.PathBase + h.Request.Path.ToString().TrimEnd('/') + "/" + l.Path.TrimStart('/'));
         return await Relay(h, l, "/" + rest + h.Request.QueryString);
     }
@@ -284,9 +284,10 @@ public sealed partial class Site
         var headers = new JsonObject();
         foreach (var (k, v) in h.Request.Headers) headers[k.ToLowerInvariant()] = v.ToString();
         var done = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
+        int id;
         lock (Gate)
         {
-            var id = ++_jobId;
+            id = ++_jobId;
             _waiting[id] = done;
             var list = _jobs.TryGetValue(l.Owner, out var q) ? q : _jobs[l.Owner] = new();
             list.Add(new JsonObject
@@ -297,7 +298,11 @@ public sealed partial class Site
         }
         Wake(l.Owner);
         var r = await done.Task.WaitAsync(TimeSpan.FromSeconds(30)).ContinueWith(t => t.IsCompletedSuccessfully ? t.Result : null);
-        if (r == null) return Results.Text("The PC that shares this link did not answer.", statusCode: 504);
+        if (r == null)
+        {
+            lock (Gate) _waiting.Remove(id);
+            return Results.Text("The PC that shares this link did not answer.", statusCode: 504);
+        }
         var status = (int?)r["status"] ?? 0;
         if (status == 0) return Results.Text((string?)r["error"] ?? "The PC could not reach the site.", statusCode: 502);
         var bytes = Convert.FromBase64String((string?)r["body_b64"] ?? "");
