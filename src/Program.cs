@@ -796,7 +796,8 @@ internal static class Program
         var entries = (access["entries"] as JsonArray) ?? new JsonArray();
         var list = entries.Select(x => (string?)x["value"] ?? "").Where(x => x != "").ToList();
 
-        var opts = a.Skip(1).ToList();
+        // --json was read in Main: left here, "access <link> --json" would save instead of list.
+        var opts = a.Skip(1).Where(x => x != "--json").ToList();
         // --list, or no option at all, only prints. With --list present, any --add or --remove
         // given with it is not applied.
         if (opts.Contains("--list") || opts.Count == 0)
@@ -976,6 +977,9 @@ internal static class Program
             if (!host.WebsiteOk) return Fail(6, "the website cannot be reached from this PC, so visitors could not connect.");
         }
 
+        // Ctrl+C is caught before the link is printed, so stopping at once still stops it on the website.
+        var stop = new TaskCompletionSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
         if (Json)
             Console.WriteLine(new JsonObject
             {
@@ -995,8 +999,6 @@ internal static class Program
         if (open) { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); } catch { } }
 
         // keep it alive until stopped (or the --for time is up)
-        var stop = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
         // Ctrl+C, process exit and the --for timer all complete the same task. TrySetResult makes
         // a second completion harmless, so whichever comes first ends the share.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
