@@ -45,10 +45,14 @@ public sealed class Cli : IDisposable
     /// <summary>Starts a command that keeps running (share, db serve); the caller reads and stops it.</summary>
     public Process Start(params string[] args)
     {
-        var psi = new ProcessStartInfo("dotnet")
+        // python3 puts Ctrl+C (SIGINT) back to its default first: a test run started in the
+        // background of a shell has it ignored, and the program would inherit that.
+        var psi = new ProcessStartInfo("python3")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
+        foreach (var a in new[] { "-c", "import os, signal, sys; signal.signal(signal.SIGINT, signal.SIG_DFL); os.execvp('dotnet', sys.argv[1:])", "dotnet" })
+            psi.ArgumentList.Add(a);
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "belteza.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         foreach (var (k, v) in Env)

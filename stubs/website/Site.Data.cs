@@ -51,7 +51,7 @@ public sealed partial class Site
     partial void MapData(WebApplication app)
     {
         // A Delegate, so the answer is written (a RequestDelegate would drop it).
-        app.MapPost("/api/data", (Delegate)Visit);
+        app.MapPost("/api/data", (Delegate)AskWithKey);
         Actions["data_register"] = c =>
         {
             lock (Gate) _sources[c.User!] = c.Body["sources"] is JsonArray s ? (JsonArray)s.DeepClone() : new JsonArray();
@@ -312,7 +312,7 @@ public sealed partial class Site
     /// <summary>Each files key keeps its images in a space of its own, labelled with the key's label.</summary>
     public static string SpaceOf(DataKey k) => "key" + k.Id;
 
-    private async Task<IResult> Visit(HttpContext h)
+    private async Task<IResult> AskWithKey(HttpContext h)
     {
         JsonObject body;
         try { body = (await JsonNode.ParseAsync(h.Request.Body))!.AsObject(); }

@@ -24,7 +24,7 @@ public sealed class Link
 public sealed partial class Site
 {
     public readonly Dictionary<string, Link> Links = new();
-    private readonly Dictionary<Account, List<JsonObject>> _jobs = new();
+    private readonly Dictionary<Account, List<JsonObject>> _httpJobs = new();
     private readonly Dictionary<int, TaskCompletionSource<JsonObject>> _waiting = new();
     private int _jobId, _askId;
     /// <summary>How long a link lives on the website when the program does not stop it.</summary>
@@ -194,7 +194,7 @@ public sealed partial class Site
         var answer = new JsonObject();
         lock (Gate)
         {
-            var jobs = _jobs.Remove(a, out var list) ? list : new();
+            var jobs = _httpJobs.Remove(a, out var list) ? list : new();
             answer["http_jobs"] = new JsonArray(jobs.ToArray<JsonNode>());
         }
         PollExtras(a, answer);
@@ -289,7 +289,7 @@ public sealed partial class Site
         {
             id = ++_jobId;
             _waiting[id] = done;
-            var list = _jobs.TryGetValue(l.Owner, out var q) ? q : _jobs[l.Owner] = new();
+            var list = _httpJobs.TryGetValue(l.Owner, out var q) ? q : _httpJobs[l.Owner] = new();
             list.Add(new JsonObject
             {
                 ["id"] = id, ["port"] = l.Port, ["method"] = h.Request.Method, ["path"] = path, ["headers"] = headers,
