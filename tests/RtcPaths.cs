@@ -43,8 +43,10 @@ public class RtcPaths
         await using var web = new WebsiteHost();
         using var run = await HostRun.StartAsync(web, Temp.Folder());
         using var visitor = new Visitor("tunnel");
-        await visitor.ConnectAsync(web.Address + "/rtc/offer",
-            new JsonObject { ["email"] = WebsiteHost.Email, ["port"] = site.Port }, null);
+        using var owner = new HttpClient();
+        owner.DefaultRequestHeaders.Authorization = new("Bearer", await web.TokenAsync());
+        var link = await Call(owner, web.Address + "/api/bridge.php", new JsonObject { ["action"] = "start", ["port"] = site.Port });
+        await visitor.ConnectAsync(web.Address + "/rtc/offer", new JsonObject { ["link"] = (string?)link["code"] }, null);
         var edge = new Edge(visitor.Channel);
 
         var get = await edge.RequestAsync(1, "GET", "/hello", null);

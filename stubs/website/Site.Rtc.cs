@@ -3,7 +3,7 @@
 // ("answer" / data_rtc_answer) and trades candidates ("candidate", "candidates" /
 // data_rtc_exchange) until the two connect; "close" ends the relay. The visitor's side:
 //
-//   POST /rtc/offer       {"email", "port", "sdp", "candidates": [...]}          -> {"sid"}
+//   POST /rtc/offer       {"link": code, "sdp", "candidates": [...]}            -> {"sid"}
 //   POST /rtc/data/offer  Authorization: Bearer <key>  {"sdp", "candidates"}    -> {"sid"}
 //   POST /rtc/answer      {"sid"}  -> {"sdp" (null until answered), "candidates": [...], "closed"}
 //   POST /rtc/candidate   {"sid", "candidate"}
@@ -34,10 +34,10 @@ public sealed partial class Site
         app.MapPost("/rtc/offer", async (HttpContext h) =>
         {
             var o = (await JsonNode.ParseAsync(h.Request.Body))!.AsObject();
-            Account? a;
-            lock (Gate) Accounts.TryGetValue((string?)o["email"] ?? "", out a);
-            if (a == null) return Fail("No such account.", 404);
-            return Ok(new JsonObject { ["sid"] = Offer(a, false, o, new JsonObject { ["port"] = (int?)o["port"] ?? 0 }) });
+            var l = FindLink(l => l.Code == (string?)o["link"]);
+            if (l == null) return Fail("There is no such link, or it has ended.", 404);
+            if (l.Paused) return Fail("This link is paused.", 503);
+            return Ok(new JsonObject { ["sid"] = Offer(l.Owner, false, o, new JsonObject { ["port"] = l.Port }) });
         });
         app.MapPost("/rtc/data/offer", async (HttpContext h) =>
         {
