@@ -40,8 +40,9 @@ public sealed class Upnp
         while (DateTime.UtcNow < deadline)
         {
             UdpReceiveResult r;
-            // Each receive is bounded by the time left, so the whole search ends at the deadline.
-            using var cts = new CancellationTokenSource(deadline - DateTime.UtcNow);
+            // Each receive is bounded by the time left, so the whole search ends at the deadline; the
+            // time left is taken as zero once it has run out, as the constructor refuses less.
+            using var cts = new CancellationTokenSource(TimeSpan.FromTicks(Math.Max(0, (deadline - DateTime.UtcNow).Ticks)));
             try { r = await udp.ReceiveAsync(cts.Token); }
             catch (OperationCanceledException) { break; }
             catch (SocketException) { break; }
