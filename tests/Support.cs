@@ -22,6 +22,10 @@ public sealed class Cli : IDisposable
     {
         Env["BELTEZA_DATA"] = Data;
         Env["HOME"] = Home;
+        // .NET names no application data folder on Linux until it exists (the sign-in and the key
+        // ring would land in the working folder, shared by every run).
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         Env["XDG_CONFIG_HOME"] = null;
         Env["XDG_DATA_HOME"] = null;
         Env["BELTEZA_SERVER"] = server ?? "http://127.0.0.1:9";
