@@ -13,7 +13,7 @@ public static class ProtectedData
 {
     private static readonly Lazy<IDataProtector> Protector = new(() =>
         DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelteZa", "keys")))
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "BelteZa", "keys")))
             .CreateProtector("BelteZa.ProtectedData"));
 
     public static byte[] Protect(byte[] userData, byte[]? optionalEntropy, DataProtectionScope scope)
