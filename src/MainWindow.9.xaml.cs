@@ -54,15 +54,16 @@ public sealed partial class MainWindow : Window
 		addSqlite.Click += (_, _) => { action = () => AddSqliteFile(s); host?.Hide(); };
 		addMy.Click += (_, _) => { action = () => AddMySql(s); host?.Hide(); };
 
-		edit.Click += async (_, _) =>
+		edit.Click += (_, _) =>
 		{
 			if (list.SelectedItem == null)
 				return;
 			// Refill adds names in the same order as s.Sources, so a list position is a position
-			// in s.Sources.
+			// in s.Sources. The editor is a dialog too, so it runs once this one has closed, like
+			// the add steps, and the next round's Refill shows the change.
 			DbSource d = s.Sources[list.Items.IndexOf(list.SelectedItem)];
-			if (await EditDatabase(d, s, false))
-				Refill();
+			action = () => EditDatabase(d, s, false);
+			host?.Hide();
 		};
 		remove.Click += (_, _) =>
 		{
@@ -191,9 +192,13 @@ public sealed partial class MainWindow : Window
 			DefaultButton = ContentDialogButton.Primary,
 			Content = new StackPanel { Spacing = 8, MinWidth = 460, Children = { name, where, status } },
 		};
-		dialog.PrimaryButtonClick += (_, _) =>
+		dialog.PrimaryButtonClick += (_, a) =>
 		{
-			status.Text = LocalDb.NameProblem(name.Text.Trim()) ?? "";
+			// A name with a problem, or one another source already has, keeps the dialog open with
+			// the reason, so no file is made under it.
+			status.Text = LocalDb.NameProblem(name.Text.Trim())
+					?? NameProblem(s, DbSource.CleanName(name.Text), new DbSource()) ?? "";
+			a.Cancel = status.Text.Length > 0;
 		};
 		if (await dialog.ShowAsync() != ContentDialogResult.Primary)
 			return;
