@@ -314,7 +314,9 @@ public sealed partial class MainWindow : Window
         PauseIcon.Glyph = "\uE769";
         _api = null;
         MainView.Visibility = Visibility.Collapsed;
-        SettingsView.Visibility = Visibility.Collapsed;
+        // Sign out is pressed in the settings, so the next sign-in opens on the dashboard, not on
+        // a page with every pane hidden.
+        ShowPane(0);
         LockView.Visibility = Visibility.Collapsed;
         try { File.Delete(LockFile); } catch { }
         LoginView.Visibility = Visibility.Visible;
