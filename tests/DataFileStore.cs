@@ -8,9 +8,10 @@ namespace BelteZa.Tests;
 /// <summary>FileStore's rules, on a settings folder of each test's own.</summary>
 public class DataFileStore
 {
-    private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
+    internal static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
 
-    private static byte[] Image(int size = 1000) => [.. Png, .. RandomNumberGenerator.GetBytes(size)];
+    /// <summary>An image of its own for each call: the PNG signature and random bytes.</summary>
+    internal static byte[] Image(int size = 1000) => [.. Png, .. RandomNumberGenerator.GetBytes(size)];
 
     /// <summary>A settings folder with the storage switched on, its images kept in root (or beside it).</summary>
     private static string Store(Action<FileSettings>? change = null, string? root = null)

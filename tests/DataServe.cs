@@ -54,22 +54,12 @@ public sealed class DataServeFixture : IAsyncLifetime
     private void AddMaria()
     {
         var name = "bz_" + Guid.NewGuid().ToString("N")[..10];
-        if (!Mariadb($"CREATE DATABASE {name}; CREATE TABLE {name}.items (id INT PRIMARY KEY, name VARCHAR(20)); " +
+        if (CliMariaDb.Run($"CREATE DATABASE {name}; CREATE TABLE {name}.items (id INT PRIMARY KEY, name VARCHAR(20)); " +
                      $"INSERT INTO {name}.items VALUES (1, 'cup'), (2, 'pot'); CREATE USER '{name}'@'%' IDENTIFIED BY 'pw-{name}'; " +
-                     $"GRANT SELECT ON {name}.* TO '{name}'@'%';")) return;
+                     $"GRANT SELECT ON {name}.* TO '{name}'@'%';") != 0) return;
         Maria = name;
         Ok("db", "add", "mysql", "--name", "maria", "--host", "127.0.0.1", "--user", name, "--password", "pw-" + name);
         Ok("db", "query", "add", "items", "--db", "maria", "--sql", $"SELECT id, name FROM {name}.items ORDER BY id");
-    }
-
-    private static bool Mariadb(string sql)
-    {
-        try
-        {
-            using var p = Process.Start(new ProcessStartInfo("mariadb", ["-e", sql]) { RedirectStandardError = true, RedirectStandardOutput = true })!;
-            return p.WaitForExit(20_000) && p.ExitCode == 0;
-        }
-        catch (System.ComponentModel.Win32Exception) { return false; }
     }
 
     public CliResult Ok(params string[] args)
@@ -126,17 +116,14 @@ public sealed class DataServeFixture : IAsyncLifetime
         await Web.DisposeAsync();
         Cli.Dispose();
         try { Directory.Delete(Images, true); } catch (IOException) { }
-        if (Maria != null) Mariadb($"DROP DATABASE {Maria}; DROP USER '{Maria}'@'%';");
+        if (Maria != null) CliMariaDb.Run($"DROP DATABASE {Maria}; DROP USER '{Maria}'@'%';");
     }
 }
 
 /// <summary>The jobs of `db serve`: a visitor's website asks this PC's databases and image storage.</summary>
 public class DataServe(DataServeFixture f) : IClassFixture<DataServeFixture>
 {
-    private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
-
-    /// <summary>An image of its own for each call: the PNG signature and random bytes.</summary>
-    private static byte[] Image(int size = 2000) => [.. Png, .. System.Security.Cryptography.RandomNumberGenerator.GetBytes(size)];
+    private static byte[] Image(int size = 2000) => DataFileStore.Image(size);
 
     private JsonObject KeyOf(int id) =>
         JsonNode.Parse(f.Ok("db", "key", "list", "--json").Out)!["keys"]!.AsArray().OfType<JsonObject>().Single(k => (int)k["id"]! == id);

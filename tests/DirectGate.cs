@@ -16,10 +16,7 @@ public class DirectGate
         s.ConnectionMode = "direct";
         s.DirectKey = "key-1";
         s.Save(folder);
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var port = WebKit.FreePort();
         var (srv, problem) = await DirectServer.StartAsync(port, folder);
         Assert.True(srv != null, problem);
         await using var _ = srv;

@@ -74,7 +74,7 @@ public class DirectModes
         Assert.Equal(0, cli.Run("db", "add", "sqlite", "--name", "shop").Code);
         Assert.Equal(0, cli.Run("db", "sql", "--db", "shop", "CREATE TABLE notes (id INTEGER); INSERT INTO notes VALUES (1), (2)").Code);
         var s = DbSettings.Load(cli.Data);
-        s.DirectPort = FreePort();
+        s.DirectPort = WebKit.FreePort();
         s.LongPoll = false;
         s.Save(cli.Data);
 
@@ -115,20 +115,11 @@ public class DirectModes
         catch (SocketException) { return false; }
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>A database that is on, in the given mode, with a free port for the listener.</summary>
     internal static (int Port, string Folder) Settings(string mode)
     {
         var (s, folder) = RtcPaths.SqliteSettings();
-        s.DirectPort = FreePort();
+        s.DirectPort = WebKit.FreePort();
         s.ConnectionMode = mode;
         s.P2pOff = true;
         s.Save(folder);
