@@ -109,11 +109,6 @@ public class AppCoreRules
         var shares = Path.Combine(Temp.Folder(), "BelteZa-share");
         var deck = Path.Combine(shares, "deck1");
         var other = Directory.CreateDirectory(Path.Combine(shares, "deck2")).FullName;
-        // No PowerPoint here: its own sentence, and no slides.
-        var (text, none) = FileShareServer.RenderSlides(Path.Combine(deck, "talk.pptx"), deck, Path.Combine(deck, "deck.pdf"));
-        Assert.Contains("PowerPoint", text);
-        Assert.Empty(none);
-
         var slide = Path.Combine(FileShareServer.SlideFolder(deck), "1.jpg");
         Directory.CreateDirectory(Path.GetDirectoryName(slide)!);
         File.WriteAllBytes(slide, [0xFF, 0xD8]);

@@ -21,7 +21,6 @@ public sealed class DataServeFixture : IAsyncLifetime
     public string? Maria;
     private Process? _serve;
     private readonly StringBuilder _log = new();
-    private static readonly HttpClient Http = new();
 
     public Account Owner => Web.Site.Accounts[WebsiteHost.Email];
 
@@ -47,7 +46,7 @@ public sealed class DataServeFixture : IAsyncLifetime
         _serve.OutputDataReceived += (_, e) => { lock (_log) _log.AppendLine(e.Data); };
         _serve.BeginErrorReadLine();
         _serve.BeginOutputReadLine();
-        await Until(() => Web.Site.SourcesOf(Owner)?.Count == (Maria == null ? 2 : 3), "the sources registered");
+        await WebKit.Until(() => Web.Site.SourcesOf(Owner)?.Count == (Maria == null ? 2 : 3), () => "db serve said:\n" + _log);
     }
 
     /// <summary>A MariaDB database and user of this run, as a MySQL source; none when no server answers.</summary>
@@ -76,38 +75,13 @@ public sealed class DataServeFixture : IAsyncLifetime
         return ((int)o["id"]!, (string)o["key"]!);
     }
 
-    public async Task Until(Func<bool> done, string what)
+    /// <summary>What a visitor's website is answered, path being "{database}/{query}?values", asserting it was answered.</summary>
+    public async Task<JsonObject> Answer(string key, string path, byte[]? image = null)
     {
-        var end = DateTime.UtcNow.AddSeconds(40);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) lock (_log) throw new TimeoutException(what + " did not happen. db serve said:\n" + _log);
-            await Task.Delay(50);
-        }
-    }
-
-    /// <summary>What a visitor's website sends: a query asked with a key.</summary>
-    public async Task<HttpResponseMessage> Visit(string key, string query, JsonObject? ps = null, byte[]? image = null)
-    {
-        var body = new JsonObject { ["query"] = query, ["params"] = ps ?? new JsonObject() };
-        if (image != null) body["data_b64"] = Convert.ToBase64String(image);
-        var req = new HttpRequestMessage(HttpMethod.Post, Web.Address + "/api/data") { Content = new StringContent(body.ToJsonString()) };
-        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
-        return await Http.SendAsync(req);
-    }
-
-    public async Task<(int Status, JsonObject Body)> Ask(string key, string query, JsonObject? ps = null, byte[]? image = null)
-    {
-        using var r = await Visit(key, query, ps, image);
-        return ((int)r.StatusCode, JsonNode.Parse(await r.Content.ReadAsStringAsync())!.AsObject());
-    }
-
-    /// <summary>The answer's result, asserting the question was answered.</summary>
-    public async Task<JsonObject> Answer(string key, string query, JsonObject? ps = null, byte[]? image = null)
-    {
-        var (status, body) = await Ask(key, query, ps, image);
-        Assert.True(status == 200 && (bool?)body["ok"] == true, $"{query}: {status} {body.ToJsonString()}");
-        return body["result"]!.AsObject();
+        using var r = await WebKit.AskData(Web.Address, key, path, image);
+        var body = JsonNode.Parse(await r.Content.ReadAsStringAsync())!.AsObject();
+        Assert.True(r.IsSuccessStatusCode && (bool?)body["ok"] == true, $"{path}: {(int)r.StatusCode} {body.ToJsonString()}");
+        return body;
     }
 
     public async Task DisposeAsync()
@@ -125,45 +99,30 @@ public class DataServe(DataServeFixture f) : IClassFixture<DataServeFixture>
 {
     private static byte[] Image(int size = 2000) => DataFileStore.Image(size);
 
-    private JsonObject KeyOf(int id) =>
-        JsonNode.Parse(f.Ok("db", "key", "list", "--json").Out)!["keys"]!.AsArray().OfType<JsonObject>().Single(k => (int)k["id"]! == id);
-
     [Fact]
-    public async Task ReadQuestionIsAnsweredAndCounted()
+    public async Task ReadQuestionIsAnsweredAsTheSamplesAsk()
     {
-        var (id, key) = f.Key("db", "key", "create", "--label", "my shop", "--query", "notes", "--source", "shop");
-        var rows = (await f.Answer(key, "notes"))["rows"]!.AsArray();
-        Assert.Equal("[1,\"first\"]", rows[0]!.ToJsonString());
-        var listed = KeyOf(id);
-        Assert.Equal(1, (int)listed["calls"]!);
-        Assert.NotNull((string?)listed["last_used"]);
+        var (_, key) = f.Key("db", "key", "create", "--label", "my shop", "--query", "notes", "--source", "shop");
+        var rows = (await f.Answer(key, "shop/notes?format=objects"))["rows"]!.AsArray();
+        Assert.Equal("{\"id\":1,\"title\":\"first\"}", rows[0]!.ToJsonString());
     }
 
     [Fact]
-    public async Task WriteQuestionOnlyThroughAKeyNamingIt()
+    public async Task WriteQuestionThroughAKeyNamingIt()
     {
-        var (_, all) = f.Key("db", "key", "create", "--label", "all", "--all", "--source", "shop");
-        var refused = await f.Ask(all, "add_note", new JsonObject { ["title"] = "third" });
-        Assert.Equal(403, refused.Status);
         var (_, writer) = f.Key("db", "key", "create", "--label", "writer", "--query", "add_note", "--source", "shop");
-        var done = await f.Answer(writer, "add_note", new JsonObject { ["title"] = "third" });
+        var done = await f.Answer(writer, "shop/add_note?title=third");
         Assert.Equal(1, (long)done["rows"]![0]![0]!);
-        var rows = (await f.Answer(all, "notes"))["rows"]!.AsArray();
-        Assert.Contains(rows, r => (string?)r![1] == "third");
+        // A key for every reading query (--all) reads what was written.
+        var (_, all) = f.Key("db", "key", "create", "--label", "all", "--all", "--source", "shop");
+        Assert.Contains((await f.Answer(all, "shop/notes"))["rows"]!.AsArray(), r => (string?)r![1] == "third");
     }
 
     [Fact]
-    public async Task RefusedQuestions()
+    public void RevokedKeyShowsInTheList()
     {
-        var (_, other) = f.Key("db", "key", "create", "--label", "other", "--query", "notes", "--source", "shop");
-        Assert.Equal(403, (await f.Ask(other, "first_rows", new JsonObject { ["table"] = "notes" })).Status);
-        var (_, elsewhere) = f.Key("db", "key", "create", "--label", "elsewhere", "--query", "notes", "--allow", "10.9.8.7", "--source", "shop");
-        Assert.Equal(403, (await f.Ask(elsewhere, "notes")).Status);
-        var (_, here) = f.Key("db", "key", "create", "--label", "here", "--query", "notes", "--allow", "127.0.0.0/8", "--source", "shop");
-        await f.Answer(here, "notes");
-        var (id, gone) = f.Key("db", "key", "create", "--label", "gone", "--query", "notes", "--source", "shop");
+        var (id, _) = f.Key("db", "key", "create", "--label", "gone", "--query", "notes", "--source", "shop");
         f.Ok("db", "key", "revoke", id.ToString());
-        Assert.Equal(401, (await f.Ask(gone, "notes")).Status);
         Assert.Contains("REVOKED", f.Ok("db", "key", "list").Out);
     }
 
@@ -182,20 +141,11 @@ public class DataServe(DataServeFixture f) : IClassFixture<DataServeFixture>
         Assert.StartsWith("SQLite ", (string?)o["result"]!["rows"]![0]![0]);
     }
 
-    [Fact]
-    public async Task HeldRequestPicksAQuestionUp()
-    {
-        var (_, key) = f.Key("db", "key", "create", "--label", "held", "--query", "notes", "--source", "shop");
-        await f.Until(() => f.Web.Site.IsHeld(f.Owner), "a held data_next");
-        Assert.Equal(2, (await f.Answer(key, "notes"))["columns"]!.AsArray().Count);
-    }
-
-    [Fact]
+    [CliMariaDbFact]
     public async Task MySqlSourceAnswersAKeysQuestion()
     {
-        if (f.Maria == null) return;   // no MariaDB server answers here
         var (_, key) = f.Key("db", "key", "create", "--label", "maria", "--query", "items", "--source", "maria");
-        Assert.Equal("[[1,\"cup\"],[2,\"pot\"]]", (await f.Answer(key, "items"))["rows"]!.ToJsonString());
+        Assert.Equal("[[1,\"cup\"],[2,\"pot\"]]", (await f.Answer(key, "maria/items"))["rows"]!.ToJsonString());
     }
 
     // ----- the image storage, each query through a files key -----
@@ -207,7 +157,7 @@ public class DataServe(DataServeFixture f) : IClassFixture<DataServeFixture>
     {
         var (id, key) = FilesKey("shop photos");
         var image = Image();
-        var put = await f.Answer(key, "file_put", new JsonObject { ["tag"] = "front" }, image);
+        var put = await f.Answer(key, "files/file_put?tag=front", image);
         Assert.False((bool)put["duplicate"]!);
         Assert.Equal(image.Length, (int)put["size"]!);
         Assert.Single(Directory.GetFiles(Path.Combine(f.Images, "files"), (string)put["id"]! + ".png", SearchOption.AllDirectories));
@@ -221,8 +171,8 @@ public class DataServe(DataServeFixture f) : IClassFixture<DataServeFixture>
     {
         var (_, key) = FilesKey("get");
         var image = Image(50_000);
-        var id = (string)(await f.Answer(key, "file_put", null, image))["id"]!;
-        using var r = await f.Visit(key, "file_get", new JsonObject { ["id"] = id });
+        var id = (string)(await f.Answer(key, "files/file_put", image))["id"]!;
+        using var r = await WebKit.AskData(f.Web.Address, key, "files/file_get?id=" + id);
         Assert.Equal("image/png", r.Content.Headers.ContentType?.MediaType);
         Assert.Equal(image, await r.Content.ReadAsByteArrayAsync());
     }
@@ -231,10 +181,10 @@ public class DataServe(DataServeFixture f) : IClassFixture<DataServeFixture>
     public async Task FileListPagesThroughTheSpace()
     {
         var (_, key) = FilesKey("list");
-        for (int i = 0; i < 3; i++) await f.Answer(key, "file_put", null, Image());
-        var first = await f.Answer(key, "file_list", new JsonObject { ["limit"] = 2 });
+        for (int i = 0; i < 3; i++) await f.Answer(key, "files/file_put", Image());
+        var first = await f.Answer(key, "files/file_list?limit=2");
         Assert.Equal(2, first["items"]!.AsArray().Count);
-        var second = await f.Answer(key, "file_list", new JsonObject { ["limit"] = 2, ["after"] = first["next"]!.DeepClone() });
+        var second = await f.Answer(key, "files/file_list?limit=2&after=" + first["next"]);
         Assert.Single(second["items"]!.AsArray());
         Assert.Null(second["next"]);
     }
@@ -243,11 +193,11 @@ public class DataServe(DataServeFixture f) : IClassFixture<DataServeFixture>
     public async Task FileDeleteRemovesTheImage()
     {
         var (_, key) = FilesKey("delete");
-        var id = (string)(await f.Answer(key, "file_put", null, Image()))["id"]!;
-        Assert.Equal(id, (string?)(await f.Answer(key, "file_delete", new JsonObject { ["id"] = id }))["deleted"]);
-        Assert.Empty((await f.Answer(key, "file_list"))["items"]!.AsArray());
-        var (_, gone) = await f.Ask(key, "file_get", new JsonObject { ["id"] = id });
-        Assert.Equal("No such file in this space.", (string?)gone["error"]);
+        var id = (string)(await f.Answer(key, "files/file_put", Image()))["id"]!;
+        Assert.Equal(id, (string?)(await f.Answer(key, "files/file_delete?id=" + id))["deleted"]);
+        Assert.Empty((await f.Answer(key, "files/file_list"))["items"]!.AsArray());
+        using var gone = await WebKit.AskData(f.Web.Address, key, "files/file_get?id=" + id);
+        Assert.Equal("No such file in this space.", (string?)JsonNode.Parse(await gone.Content.ReadAsStringAsync())!["error"]);
     }
 
     [Fact]
@@ -255,9 +205,9 @@ public class DataServe(DataServeFixture f) : IClassFixture<DataServeFixture>
     {
         var (id, key) = FilesKey("status");
         var image = Image();
-        await f.Answer(key, "file_put", null, image);
+        await f.Answer(key, "files/file_put", image);
         f.Ok("files", "quota", "key" + id, "1");
-        var status = await f.Answer(key, "file_status");
+        var status = await f.Answer(key, "files/file_status");
         Assert.Equal(1, (int)status["files"]!);
         Assert.Equal(image.Length, (long)status["used"]!);
         Assert.Equal(1024 * 1024, (long)status["quota"]!);

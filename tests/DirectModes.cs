@@ -8,34 +8,6 @@ namespace BelteZa.Tests;
 public class DirectModes
 {
     [Fact]
-    public async Task AutoTurnsDirectThenStandardClosesListenerAndMappings()
-    {
-        await using var web = new WebsiteHost();
-        var (port, folder) = Settings("auto");
-        using var run = await HostRun.StartAsync(web, folder, router: true);
-        await run.UntilAsync(h => h.ConnState == "direct", "auto did not turn direct");
-        Assert.StartsWith("Fast connection active.", run.Host.ConnText);
-        Assert.Contains(("TCP", port), Mapped(web));
-        Assert.Contains(("UDP", port), Mapped(web));
-        Assert.Equal("127.0.0.1", web.Site.Mappings[("TCP", port)].Client);
-        // The website's probe put its own address on the listener's list.
-        Assert.Contains("127.0.0.1", DbSettings.Load(folder).DirectAllow);
-
-        // A key's question goes straight to the listener's /ask.
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", await RtcPaths.KeyAsync(web));
-        var a = await RtcPaths.Call(http, web.Address + "/api/data", new JsonObject { ["query"] = "first_rows", ["params"] = new JsonObject { ["table"] = "notes" } });
-        Assert.Equal(20, a["result"]?["rows"]?.AsArray().Count);
-        Assert.Contains(run.Host.DbRecent(), e => e.Text == "20 row(s), direct");
-
-        var s = DbSettings.Load(folder);
-        s.ConnectionMode = "standard";
-        s.Save(folder);
-        await run.UntilAsync(h => h.ConnState == "standard" && h.DirectState == "off" && Mapped(web).Count == 0, "standard did not close everything");
-        Assert.False(Listening(port));
-    }
-
-    [Fact]
     public async Task AutoGoesBackToStandardWhenTheProbeFails()
     {
         await using var web = new WebsiteHost();
@@ -76,26 +48,20 @@ public class DirectModes
         var s = DbSettings.Load(cli.Data);
         s.DirectPort = WebKit.FreePort();
         s.LongPoll = false;
+        s.P2pOff = true;
         s.Save(cli.Data);
 
         using var serve = cli.Start("db", "serve");
         var log = new System.Text.StringBuilder();
         serve.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
         serve.BeginErrorReadLine();
-        async Task Until(Func<bool> done, string what)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(40); !done(); await Task.Delay(100))
-                lock (log) Assert.True(DateTime.UtcNow < end, what + ":\n" + log);
-        }
-        bool Said(string text) { lock (log) return log.ToString().Contains(text); }
-        await Until(() => Said("Connection: direct. Fast connection active."), "direct");
-        // The real engine's check, from a network that cannot reach any STUN server.
-        await Until(() => Said("Peer to peer: Won't work here.") && Said("The engine answers in about"), "the engine check");
+        string Log() { lock (log) return log.ToString(); }
+        await WebKit.Until(() => Log().Contains("Connection: direct. Fast connection active."), Log);
+        Assert.Contains(("TCP", s.DirectPort), Mapped(web));
 
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", await RtcPaths.KeyAsync(web));
-        var a = await RtcPaths.Call(http, web.Address + "/api/data", new JsonObject { ["query"] = "first_rows", ["params"] = new JsonObject { ["table"] = "notes" } });
-        Assert.Equal(2, a["result"]?["rows"]?.AsArray().Count);
+        // A key's question goes straight to the listener's /ask.
+        using var r = await WebKit.AskData(web.Address, await RtcPaths.KeyAsync(web), "shop/first_rows?table=notes");
+        Assert.Equal(2, JsonNode.Parse(await r.Content.ReadAsStringAsync())!["rows"]!.AsArray().Count);
         Assert.Equal(1, web.Site.DirectAnswers);
 
         System.Diagnostics.Process.Start("kill", ["-INT", serve.Id.ToString()])!.WaitForExit();

@@ -137,17 +137,12 @@ internal static class PullDash
         r.EnsureSuccessStatusCode();
     }
 
-    /// <summary>The board's acks, uploads and held polls, once they meet the condition (15 s at most).</summary>
+    /// <summary>The board's acks, uploads and held polls, once they meet the condition.</summary>
     public static async Task<JsonObject> WaitFor(WebsiteHost web, string board, Func<JsonObject, bool> done)
     {
-        var until = DateTime.UtcNow.AddSeconds(15);
-        while (true)
-        {
-            var b = (await Http.GetFromJsonAsync<JsonObject>(web.Address + "/test/dash/" + board))!;
-            if (done(b)) return b;
-            if (DateTime.UtcNow > until) throw new TimeoutException(b.ToJsonString());
-            await Task.Delay(50);
-        }
+        JsonObject b = null!;
+        await WebKit.Until(() => done(b = Http.GetFromJsonAsync<JsonObject>(web.Address + "/test/dash/" + board).Result!), () => b.ToJsonString());
+        return b;
     }
 
     /// <summary>

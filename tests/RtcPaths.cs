@@ -43,9 +43,7 @@ public class RtcPaths
         await using var web = new WebsiteHost();
         using var run = await HostRun.StartAsync(web, Temp.Folder());
         using var visitor = new Visitor("tunnel");
-        using var owner = new HttpClient();
-        owner.DefaultRequestHeaders.Authorization = new("Bearer", await web.TokenAsync());
-        var link = await Call(owner, web.Address + "/api/bridge.php", new JsonObject { ["action"] = "start", ["port"] = site.Port });
+        var link = await WebKit.Post(web.Address + "/api/bridge.php", new JsonObject { ["action"] = "start", ["port"] = site.Port }, await web.TokenAsync());
         await visitor.ConnectAsync(web.Address + "/rtc/offer", new JsonObject { ["link"] = (string?)link["code"] }, null);
         var edge = new Edge(visitor.Channel);
 
@@ -112,25 +110,11 @@ public class RtcPaths
     /// <summary>A key of the owner's for "first_rows" only, made as the owner makes one.</summary>
     internal static async Task<string> KeyAsync(WebsiteHost web)
     {
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", await web.TokenAsync());
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (true)
+        var r = await WebKit.Post(web.Address + "/api/bridge.php", new JsonObject
         {
-            var r = await Call(http, web.Address + "/api/bridge.php", new JsonObject
-            {
-                ["action"] = "data_key_create", ["label"] = "shop site", ["source"] = "shop", ["queries"] = new JsonArray("first_rows"),
-            });
-            if ((bool?)r["ok"] == true) return (string)r["key"]!;
-            Assert.True(DateTime.UtcNow < deadline, r.ToJsonString());
-            await Task.Delay(200);
-        }
-    }
-
-    internal static async Task<JsonObject> Call(HttpClient http, string url, JsonObject body)
-    {
-        var r = await http.PostAsync(url, new StringContent(body.ToJsonString()));
-        return JsonNode.Parse(await r.Content.ReadAsStringAsync())!.AsObject();
+            ["action"] = "data_key_create", ["label"] = "shop site", ["source"] = "shop", ["queries"] = new JsonArray("first_rows"),
+        }, await web.TokenAsync());
+        return (string)r["key"]!;
     }
 
     /// <summary>The visitor's browser: a peer with one channel that offers, then takes the answer through the website.</summary>
@@ -153,21 +137,15 @@ public class RtcPaths
 
         public async Task ConnectAsync(string url, JsonObject offer, string? key)
         {
-            using var http = new HttpClient();
-            if (key != null) http.DefaultRequestHeaders.Authorization = new("Bearer", key);
             offer["sdp"] = await _offer.Task.WaitAsync(TimeSpan.FromSeconds(5));
             offer["candidates"] = new JsonArray(await _candidate.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-            var sid = (string?)(await Call(http, url, offer))["sid"];
+            var sid = (string?)(await WebKit.Post(url, offer, key))["sid"];
             Assert.NotNull(sid);
             var site = url[..url.IndexOf("/rtc/")];
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            string? answer;
-            while ((answer = (string?)(await Call(http, site + "/rtc/answer", new JsonObject { ["sid"] = sid }))["sdp"]) == null)
-            {
-                Assert.True(DateTime.UtcNow < deadline, "no answer came through the website");
-                await Task.Delay(100);
-            }
-            Peer.SetRemoteDescription(answer, "answer");
+            string? answer = null;
+            await WebKit.Until(() => (answer = (string?)WebKit.Post(site + "/rtc/answer", new JsonObject { ["sid"] = sid }).Result["sdp"]) != null,
+                () => "no answer came through the website");
+            Peer.SetRemoteDescription(answer!, "answer");
             await _open.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
 
@@ -259,15 +237,8 @@ internal sealed class HostRun : IDisposable
     }
 
     /// <summary>Waits for a condition of the running host.</summary>
-    public async Task UntilAsync(Func<BridgeHost, bool> done, string what, int seconds = 30)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done(Host))
-        {
-            Assert.True(DateTime.UtcNow < end, what + ": " + Host.ConnState + " / " + Host.ConnText);
-            await Task.Delay(100);
-        }
-    }
+    public Task UntilAsync(Func<BridgeHost, bool> done, string what)
+        => WebKit.Until(() => done(Host), () => what + ": " + Host.ConnState + " / " + Host.ConnText);
 
     public void Dispose()
     {

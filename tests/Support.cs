@@ -100,13 +100,8 @@ public sealed class WebsiteHost : IAsyncDisposable
     public string Address => Site.Address;
 
     /// <summary>A sign-in token for the account, as login hands one out.</summary>
-    public async Task<string> TokenAsync()
-    {
-        using var http = new HttpClient();
-        var r = await http.PostAsync(Address + "/api/bridge.php", new StringContent(
-            new JsonObject { ["action"] = "login", ["email"] = Email, ["password"] = Password }.ToJsonString()));
-        return (string)JsonNode.Parse(await r.Content.ReadAsStringAsync())!["token"]!;
-    }
+    public async Task<string> TokenAsync() => (string)(await WebKit.Post(Address + "/api/bridge.php",
+        new JsonObject { ["action"] = "login", ["email"] = Email, ["password"] = Password }))["token"]!;
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 }

@@ -35,17 +35,24 @@ public class WebAccountTests
         using var cli = new Cli(web.Address);
         Assert.Equal(2, cli.RunWith("owner@example.com\nsecret-pass\n", "login").Code);
 
-        var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-        foreach (var a in new[] { "-c", Keyboard, "dotnet", Path.Combine(AppContext.BaseDirectory, "belteza.dll"), "login" })
-            psi.ArgumentList.Add(a);
-        foreach (var (k, v) in cli.Env)
-            if (v == null) psi.Environment.Remove(k); else psi.Environment[k] = v;
-        psi.Environment["BZ_EMAIL"] = WebsiteHost.Email;
-        psi.Environment["BZ_PASS"] = WebsiteHost.Password;
-        using var p = Process.Start(psi)!;
-        var typed = await p.StandardOutput.ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(60));
-        await p.WaitForExitAsync();
-        Assert.Equal(0, p.ExitCode);
+        async Task<(int Code, string Out)> Typed(string password)
+        {
+            var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
+            foreach (var a in new[] { "-c", Keyboard, "dotnet", Path.Combine(AppContext.BaseDirectory, "belteza.dll"), "login" })
+                psi.ArgumentList.Add(a);
+            foreach (var (k, v) in cli.Env)
+                if (v == null) psi.Environment.Remove(k); else psi.Environment[k] = v;
+            psi.Environment["BZ_EMAIL"] = WebsiteHost.Email;
+            psi.Environment["BZ_PASS"] = password;
+            using var p = Process.Start(psi)!;
+            var o = await p.StandardOutput.ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(60));
+            await p.WaitForExitAsync();
+            return (p.ExitCode, o);
+        }
+        // A rejected sign-in ends with exit code 3.
+        Assert.Equal(3, (await Typed("not-it")).Code);
+        var (code, typed) = await Typed(WebsiteHost.Password);
+        Assert.Equal(0, code);
         Assert.Contains($"Signed in as {WebsiteHost.Email} (plan: free).", typed);
         Assert.DoesNotContain(WebsiteHost.Password, typed);
 
@@ -68,8 +75,7 @@ public class WebAccountTests
         Assert.Equal(3, cli.Run("login", "--token", new string('a', 64)).Code);
         Assert.Equal(2, cli.Run("login", "--token", "short").Code);
 
-        var token = System.Text.Json.Nodes.JsonNode.Parse(await WebKit.Post(web, "/test/token",
-            new() { ["email"] = WebsiteHost.Email }))!["token"]!.ToString();
+        var token = (string)(await WebKit.Post(web.Address + "/test/token", new() { ["email"] = WebsiteHost.Email }))["token"]!;
         var login = cli.Run("login", "--token", token);
         Assert.Equal(0, login.Code);
         Assert.Contains("Signed in (plan: free).", login.Out);

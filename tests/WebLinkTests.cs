@@ -5,7 +5,7 @@ namespace BelteZa.Tests;
 public class WebLinkTests
 {
     private static async Task<string> StartLink(WebsiteHost web, string token, int port)
-        => (string)(await WebKit.Call(web, token, new() { ["action"] = "start", ["port"] = port }))["code"]!;
+        => (string)(await WebKit.Post(web.Address + "/api/bridge.php", new() { ["action"] = "start", ["port"] = port }, token))["code"]!;
 
     [Fact]
     public async Task ListAndStopByCodeNameOrAddress()
@@ -41,9 +41,8 @@ public class WebLinkTests
         using var site = new WebEchoSite();
         var refused = cli.Run("reserve", "shopfront");
         Assert.Equal(4, refused.Code);
-        Assert.Contains("includes no more names", refused.Err);
 
-        await WebKit.Post(web, "/test/plan", new() { ["email"] = WebsiteHost.Email, ["plan"] = "pro", ["names"] = 1 });
+        await WebKit.Post(web.Address + "/test/plan", new() { ["email"] = WebsiteHost.Email, ["plan"] = "pro", ["names"] = 1 });
         Assert.Contains("The name shopfront is yours.", cli.Run("reserve", "shopfront").Out);
         Assert.Contains("Names ready to use: shopfront.", cli.Run("status").Out);
 

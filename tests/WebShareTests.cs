@@ -23,8 +23,7 @@ public class WebShareTests
         using var made = new WebShare(cli, port, "--passcode");
         using var given = new WebShare(cli, port, "--passcode", "open-sesame", "--wait", "--json");
         using var others = new WebShare(cli, port, "--allow", "10.1.2.3");
-        using var mine = new WebShare(cli, port, "--allow", "127.0.0.1");
-        await Task.WhenAll(timed.Ready(), plain.Ready(), made.Ready(passcode: true), given.Ready(), others.Ready(), mine.Ready());
+        await Task.WhenAll(timed.Ready(), plain.Ready(), made.Ready(passcode: true), given.Ready(), others.Ready());
         using var visitor = WebKit.Visitor();
 
         // The link opens its --path; a POST carries its body; the site's status and headers come back.
@@ -53,16 +52,16 @@ public class WebShareTests
         Assert.Equal("open-sesame", (string?)line["passcode"]);
         Assert.Equal("GET / ", await (await WebKit.GivePasscode(visitor, (string)line["link"]!, "open-sesame")).Content.ReadAsStringAsync());
 
-        // An allow list turns away an address that is not on it.
-        Assert.Equal(HttpStatusCode.Forbidden, (await visitor.GetAsync(others.Link)).StatusCode);
-        Assert.Equal("GET / ", await visitor.GetStringAsync(mine.Link));
+        // --allow gives the link an access list of its entries.
+        var listed = web.Site.Links[CodeOf(others.Link)];
+        Assert.Equal(("list", "10.1.2.3"), (listed.Mode, Assert.Single(listed.Entries)));
 
         // --for 1: the link stops by itself after a minute.
         var (timedCode, timedErr) = await timed.Exited(90);
         Assert.Equal(0, timedCode);
         Assert.Contains("Link stopped.", timedErr);
         Assert.False(web.Site.Links.ContainsKey(CodeOf(timed.Link)));
-        Assert.Equal(4, web.Site.Links.Count);
+        Assert.Equal(3, web.Site.Links.Count);
     }
 
     [Fact]

@@ -3,8 +3,8 @@
 // question becomes a job queued for the account's program; the program picks it up with data_next
 // (plain, or the held request with "wait"), answers with data_result, and the visitor gets that.
 //
-//   POST /api/data   Authorization: Bearer <key>   {"query": "...", "params": {...}}
-//                    file_put also takes "data_b64" (the image); file_get answers the image's bytes.
+//   GET {site}/data/{database}/{query}?name=value&...&format=objects   Authorization: Bearer <key>
+//   (as the app's samples ask); file_put POSTs the image as the body; file_get answers its bytes.
 using System.Net;
 using System.Text.Json.Nodes;
 
@@ -51,7 +51,7 @@ public sealed partial class Site
     partial void MapData(WebApplication app)
     {
         // A Delegate, so the answer is written (a RequestDelegate would drop it).
-        app.MapPost("/api/data", (Delegate)AskWithKey);
+        app.Map("/data/{database}/{query}", (Delegate)AskWithKey);
         Actions["data_register"] = c =>
         {
             lock (Gate) _sources[c.User!] = c.Body["sources"] is JsonArray s ? (JsonArray)s.DeepClone() : new JsonArray();
@@ -227,13 +227,14 @@ public sealed partial class Site
     /// or the key itself (its call then counted). "*" opens every reading query; a query that
     /// changes data must be named for the key.
     /// </summary>
-    public (DataKey? Key, string? Error, int Status) CheckKey(string? secret, string query, HttpContext h)
+    public (DataKey? Key, string? Error, int Status) CheckKey(string? secret, string database, string query, HttpContext h)
     {
         DataKey? k;
         lock (Gate) k = _keys.FirstOrDefault(x => x.Secret == secret);
         if (k == null) return (null, "Unknown key.", 401);
         if (k.Revoked) return (null, "This key was revoked.", 401);
         if (!Allowed(k.Access, h)) return (null, "This key may not be used from here.", 403);
+        if (k.Source != database) return (null, $"This key is not for \"{database}\".", 403);
         var q = OfferedQuery(k.Owner, k.Source, query);
         if (q == null) return (null, $"\"{query}\" is not offered by \"{k.Source}\" (or the computer holding it is not online).", 404);
         if (!k.Queries.Contains(query) && !(k.Queries.Contains("*") && (bool?)q["write"] != true))
@@ -314,20 +315,21 @@ public sealed partial class Site
     /// <summary>Each files key keeps its images in a space of its own, labelled with the key's label.</summary>
     public static string SpaceOf(DataKey k) => "key" + k.Id;
 
-    private async Task<IResult> AskWithKey(HttpContext h)
+    /// <summary>
+    /// A visitor's website asks, the database and query in the address and the values in its query
+    /// string. The answer is the result itself ({"ok", "columns", "rows", ...}); format=objects
+    /// gives each row as an object keyed by its columns.
+    /// </summary>
+    private async Task<IResult> AskWithKey(HttpContext h, string database, string query)
     {
-        JsonObject body;
-        try { body = (await JsonNode.ParseAsync(h.Request.Body))!.AsObject(); }
-        catch { return Fail("Bad request.", 400); }
         var auth = h.Request.Headers.Authorization.ToString();
-        var query = (string?)body["query"] ?? "";
-        var (key, error, status) = CheckKey(auth.StartsWith("Bearer ") ? auth[7..] : null, query, h);
+        var (key, error, status) = CheckKey(auth.StartsWith("Bearer ") ? auth[7..] : null, database, query, h);
         if (key == null) return Fail(error!, status);
 
-        // Values reach the program as text, the way a web form or a query string gives them.
+        // Values reach the program as text, the way the query string gives them.
         var ps = new JsonObject();
-        foreach (var (name, v) in body["params"] as JsonObject ?? new JsonObject())
-            ps[name] = v == null ? null : v.GetValueKind() == System.Text.Json.JsonValueKind.String ? (string?)v : v.ToJsonString();
+        foreach (var (name, v) in h.Request.Query)
+            if (name != "format") ps[name] = v.ToString();
         string? upload = null;
         if (query.StartsWith("file_"))
         {
@@ -335,11 +337,10 @@ public sealed partial class Site
             ps["space"] = SpaceOf(key);
             if (query == "file_put")
             {
-                byte[] bytes;
-                try { bytes = Convert.FromBase64String((string?)body["data_b64"] ?? ""); }
-                catch (FormatException) { return Fail("data_b64 is not base64.", 400); }
+                using var image = new MemoryStream();
+                await h.Request.Body.CopyToAsync(image);
                 upload = NewId();
-                lock (Gate) _blobs[upload] = (key.Owner, bytes, "");
+                lock (Gate) _blobs[upload] = (key.Owner, image.ToArray(), "");
                 ps["blob"] = upload;
                 ps["label"] = key.Label;
             }
@@ -352,6 +353,10 @@ public sealed partial class Site
         if (query == "file_get" && (string?)r["result"]?["blob"] is { } blob)
             lock (Gate)
                 return _blobs.Remove(blob, out var b) ? Results.Bytes(b.Bytes, b.Type) : Fail("The image did not arrive.");
-        return Ok(new JsonObject { ["result"] = r["result"]?.DeepClone() });
+        var result = r["result"]?.DeepClone() as JsonObject ?? new JsonObject();
+        if (h.Request.Query["format"] == "objects" && result["columns"] is JsonArray cols && result["rows"] is JsonArray rows)
+            result["rows"] = new JsonArray(rows.Select(row => (JsonNode)new JsonObject(
+                cols.Select((c, i) => KeyValuePair.Create((string)c!, row![i]?.DeepClone())))).ToArray());
+        return Ok(result);
     }
 }

@@ -207,7 +207,8 @@ public sealed partial class Site
         if (l == null) return Results.Text("There is no such link, or it has ended.", statusCode: 404);
         if (l.Paused) return Results.Text("This link is paused.", statusCode: 503);
         var ip = h.Connection.RemoteIpAddress!.MapToIPv4().ToString();
-        if (rest == "__gate") return await GatePost(h, l, ip);
+        // The passcode form posts to the relative "__gate", so it comes at any depth of the link.
+        if (rest == "__gate" || rest?.EndsWith("/__gate") == true) return await GatePost(h, l, ip);
         var refusal = Refusal(h, l, ip);
         if (refusal != null) return refusal;
         // The link's own address opens the page it was made for (and ends in "/", for relative addresses).
@@ -250,7 +251,8 @@ public sealed partial class Site
         + (l.Requests ? " <button name=ask value=1>Ask the owner to let me in</button>" : "")
         + "<p>" + WebUtility.HtmlEncode(note) + "</p></form>";
 
-    /// <summary>The passcode form (or a request to be let in); five wrong passcodes block the address.</summary>
+    /// <summary>The passcode form (or a request to be let in); five wrong passcodes block the address.
+    /// The pass (a cookie named for the link) holds for the whole link and its WebRTC offers.</summary>
     private async Task<IResult> GatePost(HttpContext h, Link l, string ip)
     {
         var form = h.Request.HasFormContentType ? await h.Request.ReadFormAsync() : null;
@@ -268,7 +270,7 @@ public sealed partial class Site
             {
                 var pass = NewId();
                 l.Passes.Add(pass);
-                h.Response.Cookies.Append("bz_" + l.Code, pass, new CookieOptions { HttpOnly = true, Path = back });
+                h.Response.Cookies.Append("bz_" + l.Code, pass, new CookieOptions { HttpOnly = true, Path = "/" });
                 return Results.Redirect(back);
             }
             if ((l.WrongTries[ip] = l.WrongTries.GetValueOrDefault(ip) + 1) >= 5) l.Blocked.Add(ip);

@@ -37,6 +37,8 @@ public sealed partial class Site
             var l = FindLink(l => l.Code == (string?)o["link"]);
             if (l == null) return Fail("There is no such link, or it has ended.", 404);
             if (l.Paused) return Fail("This link is paused.", 503);
+            // The link's gate holds for WebRTC visitors as for those who come over HTTP.
+            if (Refusal(h, l, h.Connection.RemoteIpAddress!.MapToIPv4().ToString()) is { } refused) return refused;
             return Ok(new JsonObject { ["sid"] = Offer(l.Owner, false, o, new JsonObject { ["port"] = l.Port }) });
         });
         app.MapPost("/rtc/data/offer", async (HttpContext h) =>
@@ -148,7 +150,7 @@ public sealed partial class Site
         DataKey? k;
         lock (Gate) k = _keys.FirstOrDefault(x => x.Secret == secret && !x.Revoked);
         if (k == null || !Allowed(k.Access, h)) return null;
-        // "*" stands for every reading query the database offers, as it does for /api/data.
+        // "*" stands for every reading query the database offers, as it does for a question at /data/.
         var offered = SourcesOf(k.Owner)?.OfType<JsonObject>().FirstOrDefault(s => (string?)s["name"] == k.Source)?["queries"] as JsonArray;
         var names = k.Queries.Where(q => q != "*").Concat(k.Queries.Contains("*") && offered != null
             ? offered.OfType<JsonObject>().Where(q => (bool?)q["write"] != true).Select(q => (string?)q["name"] ?? "")

@@ -169,7 +169,7 @@ public sealed partial class Site
             lock (Gate)
             {
                 if (!Accounts.TryGetValue(email, out var a) || a.Password != (string?)c.Body["password"])
-                    return Task.FromResult(Fail("Wrong e-mail or password."));
+                    return Task.FromResult(Fail("Wrong e-mail or password.", 401));
                 var token = NewId(32);
                 Tokens[token] = a;
                 return Task.FromResult(Ok(new JsonObject { ["token"] = token, ["user_name"] = a.Email, ["me"] = Me(a) }));
@@ -184,8 +184,9 @@ public sealed partial class Site
         // Google sign-in is off on this stand-in.
         Actions["auth_options"] = c => Task.FromResult(Ok(new JsonObject { ["google"] = new JsonObject { ["enabled"] = false } }));
         Actions["google_login"] = c => Task.FromResult(Fail("Google sign-in is not switched on."));
-        Actions["verify_password"] = c =>
-            Task.FromResult(c.User!.Password == (string?)c.Body["password"] ? Ok() : Fail("Wrong password."));
+        // An empty password is the app's probe that this action is known (before it locks): ok.
+        Actions["verify_password"] = c => Task.FromResult((string?)c.Body["password"] is "" or null
+            || c.User!.Password == (string?)c.Body["password"] ? Ok() : Fail("Wrong password."));
         Actions["my_ip"] = c => Task.FromResult(Ok(new JsonObject { ["ip"] = c.Http.Connection.RemoteIpAddress?.MapToIPv4().ToString() }));
     }
 }
