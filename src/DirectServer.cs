@@ -80,6 +80,7 @@ public sealed class DirectServer : IAsyncDisposable
     /// <summary>Starts the listener. A taken port is the expected way for this to fail, so it comes back null rather than throwing.</summary>
     public static async Task<(DirectServer? Server, string? Problem)> StartAsync(int port, string? certFolder = null)
     {
+        WebApplication? app = null;
         try
         {
             var (cert, pin) = LoadOrCreateCertificate(certFolder);
@@ -88,7 +89,16 @@ public sealed class DirectServer : IAsyncDisposable
             builder.Logging.ClearProviders();
             // Every interface, HTTPS only; no plain HTTP endpoint is opened.
             builder.WebHost.ConfigureKestrel(k => k.ListenAnyIP(port, o => o.UseHttps(cert)));
-            var app = builder.Build();
+            // Kestrel leaves its listen socket to the finalizer when the bind fails, so each retry
+            // on a taken port would keep one more open. This makes the same socket and closes it.
+            builder.WebHost.UseSockets(o => o.CreateBoundListenSocket = ep =>
+            {
+                var socket = new Socket(ep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                if (ep is IPEndPoint ip && ip.Address.Equals(IPAddress.IPv6Any)) socket.DualMode = true;
+                try { socket.Bind(ep); return socket; }
+                catch (Exception) { socket.Dispose(); throw; }
+            });
+            app = builder.Build();
 
             // Checked on every request, not captured at start: both switches and the list have
             // to be able to take effect while this is running.
@@ -180,9 +190,12 @@ public sealed class DirectServer : IAsyncDisposable
         }
         catch (Exception e) when (e is IOException or SocketException || e.InnerException is SocketException)
         {
+            // A listener that did not start still holds its file watcher and threads, and
+            // BridgeHost tries again on every step, so it is disposed here.
+            if (app != null) await app.DisposeAsync();
             return (null, $"Port {port} is already in use or blocked. Choose another port.");
         }
-        catch (Exception e) { return (null, e.Message); }
+        catch (Exception e) { if (app != null) await app.DisposeAsync(); return (null, e.Message); }
     }
 
     /// <summary>Call before asking the user to type the phrase; it is cleared after its first use.</summary>

@@ -35,6 +35,10 @@ public sealed partial class MainWindow : Window
         Apply(state);
         _tick.Start();
         StartHost();
+        // The saved push sources start with the window, and their errors reach the activity list
+        // as the host's do. Both are safe to repeat at the next sign-in.
+        PullService.Log = text => DispatcherQueue.TryEnqueue(() => AddActivity(text));
+        PullService.Apply();
         if (File.Exists(LockFile)) ShowLock();
     }
 

@@ -275,8 +275,12 @@ public sealed partial class MainWindow : Window
             await FillGate(await _api.GateGet(code), code, list, error);
         }
 
-        var passcode = new TextBox { Header = "Passcode (empty: no passcode)", Text = Read(gate["passcode"], ""), Width = 240 };
-        var setPasscode = new Button { Content = "Save passcode", VerticalAlignment = VerticalAlignment.Bottom };
+        // The website says only whether a passcode is set, never the passcode itself. So a set one
+        // shows in the box's hint, and Save waits for a change, so an untouched box keeps it.
+        var isSet = Read(gate["passcode"], false);
+        var passcode = new TextBox { Header = "Passcode (empty: no passcode)", PlaceholderText = isSet ? "A passcode is set" : "", Width = 240 };
+        var setPasscode = new Button { Content = "Save passcode", VerticalAlignment = VerticalAlignment.Bottom, IsEnabled = !isSet };
+        passcode.TextChanged += (_, _) => setPasscode.IsEnabled = true;
         setPasscode.Click += async (_, _) => await Show(await _api.GateSet(code, passcode.Text.Trim()));
         list.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { passcode, setPasscode } });
         var asking = new ToggleSwitch { Header = "Let people without the passcode ask to get in", IsOn = Read(gate["requests"], false) };

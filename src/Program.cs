@@ -612,10 +612,13 @@ internal static class Program
                 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
                 // How questions reach this PC and whether peer to peer works are shown as they
                 // change, since this command has no other window on them.
+                // A state that already ends in dots ("Checking...") takes no other, and an empty
+                // text adds nothing after it.
+                static string Part(string state, string text) => (state.EndsWith('.') ? state : state + ".") + (text == "" ? "" : " " + text);
                 var said = "";
                 while (!stop.Task.IsCompleted)
                 {
-                    var now = $"Connection: {host.ConnState}. {host.ConnText}\nPeer to peer: {host.P2pVerdict}. {host.P2pDetail}";
+                    var now = $"Connection: {Part(host.ConnState, host.ConnText)}\nPeer to peer: {Part(host.P2pVerdict, host.P2pDetail)}";
                     if (now != said && !Json) Console.Error.WriteLine(now);
                     said = now;
                     await Task.WhenAny(stop.Task, Task.Delay(500));
