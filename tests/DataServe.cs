@@ -46,7 +46,7 @@ public sealed class DataServeFixture : IAsyncLifetime
         _serve.OutputDataReceived += (_, e) => { lock (_log) _log.AppendLine(e.Data); };
         _serve.BeginErrorReadLine();
         _serve.BeginOutputReadLine();
-        await WebKit.Until(() => Web.Site.SourcesOf(Owner)?.Count == (Maria == null ? 2 : 3), () => "db serve said:\n" + _log);
+        await WebKit.Until(() => Web.Site.SourcesOf(Owner)?.Count == (Maria == null ? 2 : 3), () => { lock (_log) return "db serve said:\n" + _log; });
     }
 
     /// <summary>A MariaDB database and user of this run, as a MySQL source; none when no server answers.</summary>
