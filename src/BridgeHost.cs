@@ -1006,6 +1006,8 @@ public sealed class BridgeHost : IDisposable
         try { _direct?.DisposeAsync().AsTask().Wait(3000); } catch { }
         try { _upnp?.CloseAsync(_upnpPort, "TCP").Wait(4000); } catch { }
         try { _upnp?.CloseAsync(_upnpPort, "UDP").Wait(4000); } catch { }
+        // The visitors' firewall rule is taken back as StopFastAsync does.
+        if (_iceUdpOpen) FirewallRule.Close(FirewallRule.IceName);
 
         lock (_visitors)
             foreach (var v in _visitors.ToList()) v.Close();

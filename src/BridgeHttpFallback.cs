@@ -70,13 +70,15 @@ public static class BridgeHttpFallback
                 return BridgeHttpFallback.Result(id, 0, new JsonObject(), null,
                     $"The answer is too large for the fallback connection.");
             var headers = new JsonObject();
-            // Repeated header values become one string, e.g. "Accept, Cookie".
+            // Repeated header values become one string, e.g. "Accept, Cookie". Set-Cookie values
+            // are joined by line breaks instead, because a cookie's date holds a comma.
             foreach (var h in System.Linq.Enumerable.Concat(response.Headers, response.Content.Headers))
                 if (!NotForwarded.Contains(h.Key))
-                    headers[h.Key] = string.Join(", ", h.Value);
+                    headers[h.Key] = string.Join(h.Key.Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase) ? "\n" : ", ", h.Value);
             return Result(id, (int)response.StatusCode, headers, Convert.ToBase64String(body), null);
         }
-        catch (Exception e)
+        // The caller's own cancellation ends the job instead of answering it as unreachable.
+        catch (Exception e) when (!ct.IsCancellationRequested)
         {
             return Result(id, 0, new JsonObject(), null, $"Could not reach the site: {e.Message}");
         }

@@ -211,7 +211,9 @@ public static class DataRtc
             // the session without logging.
             var answerText = await answerTask.Task.WaitAsync(TimeSpan.FromSeconds(10), ct);
 
-            await call(new JsonObject { ["action"] = "data_rtc_answer", ["sid"] = sid, ["sdp"] = answerText });
+            // A refused answer ends the setup at once, with the reason, instead of waiting it out.
+            var posted = await call(new JsonObject { ["action"] = "data_rtc_answer", ["sid"] = sid, ["sdp"] = answerText });
+            if (!posted.Ok) { log("A peer-to-peer connection failed: the website did not take the answer."); return; }
             var deadline = DateTime.UtcNow + SetupTimeout;
             var gathered = 0;
             // Pump until connected or the time runs out: each round posts what we

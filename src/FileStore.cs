@@ -106,7 +106,8 @@ public static class FileStore
             "tag TEXT NOT NULL DEFAULT '', created TEXT NOT NULL); " +
             "CREATE INDEX IF NOT EXISTS ix_files_space ON files (space, seq); " +
             "CREATE INDEX IF NOT EXISTS ix_files_sha ON files (space, sha);";
-        cmd.ExecuteNonQuery();
+        // A failed setup closes the connection, so the index file is not left open.
+        try { cmd.ExecuteNonQuery(); } catch { c.Dispose(); throw; }
         return c;
     }
 
@@ -353,8 +354,10 @@ public static class FileStore
                 if (ext == null) return Fail("No such file in this space.");
                 // The file goes before the row. If the file is in use, the row stays, the image
                 // remains listed, and the delete can be retried. File.Delete does not throw for a
-                // missing file, so a row whose file has vanished is still removed.
+                // missing file, and a missing folder is passed over, so a row whose file has
+                // vanished is still removed.
                 try { File.Delete(PathOf(s, id, ext)); }
+                catch (DirectoryNotFoundException) { }
                 catch (IOException) { return Fail("The file is in use. Try again."); }
                 using var del = c.CreateCommand();
                 del.CommandText = "DELETE FROM files WHERE id = $i AND space = $s";   // the row goes with the file (§7.8)

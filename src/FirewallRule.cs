@@ -64,7 +64,8 @@ public static class FirewallRule
 
             return code == 0
                 && text.Contains("LocalPort:")
-                && text.Contains(port.ToString())
+                // The rule's whole port, so 80 is not found in a rule for 8080.
+                && Field(text, "LocalPort") == port.ToString()
                 && text.Contains("Allow")
                 && text.Contains("Enabled:")
                 // a disabled rule is as good as missing

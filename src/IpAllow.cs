@@ -36,7 +36,8 @@ public static class IpAllow
             return bits < 0 || bits > max ? null : $"{net}/{bits}";
         }
 
-        if (IPAddress.TryParse(s, out var ip)) return ip.ToString();
+        // An IPv4 address written in its IPv6 form (::ffff:a.b.c.d) is the IPv4 address.
+        if (IPAddress.TryParse(s, out var ip)) return (ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).ToString();
 
         // Not a number, so it is a name. A name with a space in it is a mistake, not a host.
         if (Uri.CheckHostName(s) != UriHostNameType.Dns || s.Contains(' ')) return null;
@@ -106,7 +107,9 @@ public static class IpAllow
     {
         var slash = cidr.Split('/');
         if (!IPAddress.TryParse(slash[0], out var net) || !int.TryParse(slash[1], out var bits)) return false;
-        if (net.IsIPv4MappedToIPv6) net = net.MapToIPv4();
+        // A subnet written in IPv6 form (::ffff:a.b.c.d/104) counts its bits over sixteen bytes,
+        // so an IPv4 caller is compared in that form.
+        if (net.IsIPv4MappedToIPv6 && ip.AddressFamily == AddressFamily.InterNetwork) ip = ip.MapToIPv6();
         var a = ip.GetAddressBytes();
         var n = net.GetAddressBytes();
         // An IPv4 address never matches an IPv6 network, nor the reverse.

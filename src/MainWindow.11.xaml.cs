@@ -32,12 +32,14 @@ public sealed partial class MainWindow : Window
             var unsafeSwitch = new ToggleSwitch { Header = "Unsafe mode (for testing)", IsOn = row.Unsafe, OnContent = "On", OffContent = "Off" };
             unsafeSwitch.Toggled += async (_, _) =>
             {
-                // Toggles raised before the dialog is built are ignored.
+                // Toggles raised before the dialog is built, or by putting the switch back, are
+                // ignored.
                 if (settling) return;
                 var want = unsafeSwitch!.IsOn;
                 var result = await _api.SetUnsafeAsync(row.Port, want);
-                // When the server refuses, the switch goes back to its previous position.
-                if (!result.Ok) { unsafeSwitch.IsOn = !want; return; }
+                // When the server refuses, the switch goes back to its previous position without
+                // asking the server again.
+                if (!result.Ok) { settling = true; unsafeSwitch.IsOn = !want; settling = false; return; }
                 BridgeHost.UnsafeCookies = want;
                 // The row stays marked unsafe when the server gives the reason "global", even if
                 // this link's switch was turned off.

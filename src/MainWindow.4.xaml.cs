@@ -32,9 +32,10 @@ public sealed partial class MainWindow : Window
     {
         LoginView.Visibility = Visibility.Collapsed;
         MainView.Visibility = Visibility.Visible;
+        // The host starts first, so Apply hands it the links the server has paused.
+        StartHost();
         Apply(state);
         _tick.Start();
-        StartHost();
         // The saved push sources start with the window, and their errors reach the activity list
         // as the host's do. Both are safe to repeat at the next sign-in.
         PullService.Log = text => DispatcherQueue.TryEnqueue(() => AddActivity(text));

@@ -120,12 +120,14 @@ namespace BelteZa
                 var s = new PullSource
                 {
                     Name = name.Text.Trim(), Address = addr.Text.Trim(), Key = key.Password.Trim(),
-                    Folder = folder.Text.Trim(), Enabled = true
+                    // The folder's %VARIABLES%, as the hint below the box offers them, are
+                    // expanded. An edited source keeps whether it was on or off.
+                    Folder = Environment.ExpandEnvironmentVariables(folder.Text.Trim()), Enabled = old?.Enabled ?? true
                 };
                 // The checks run in this order and the first failure wins. The taken-name check
-                // runs only when adding.
+                // leaves out the source's own name when editing.
                 string? bad = s.Name.Length == 0 ? "Give it a name"
-                    : old == null && PullSettings.Load().Sources.Any(z => z.Name == s.Name) ? "That name is taken"
+                    : PullSettings.Load().Sources.Any(z => z.Name == s.Name && z.Name != old?.Name) ? "That name is taken"
                     : PullService.Valid(s);
                 // The folder is created only after every other check passes. A folder that already
                 // exists is not an error.

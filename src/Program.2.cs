@@ -95,7 +95,7 @@ public sealed class FolderShareServer : IDisposable
             c.Response.AddHeader("X-Content-Type-Options", "nosniff");
 
             // Writes are routed before the method check and refuse themselves when the share is
-            // read-only.
+            // read-only or another website's page sends them.
             if (c.Request.HttpMethod is "PUT" or "POST") { await WriteAsync(c, path); return; }
             if (c.Request.HttpMethod is not "GET" and not "HEAD") { c.Response.StatusCode = 405; return; }
 
@@ -143,6 +143,7 @@ public sealed class FolderShareServer : IDisposable
     async Task WriteAsync(HttpListenerContext c, string raw)
     {
         if (!Writable) { Fail(c, 403, "This folder is shared read-only."); return; }
+        if (CrossSite(c.Request)) { Fail(c, 403, "Another website's page may not change this folder."); return; }
 
         if (c.Request.HttpMethod == "PUT" && raw.StartsWith("/f/"))
         {
@@ -305,6 +306,21 @@ public sealed class FolderShareServer : IDisposable
     /// <summary>
     /// This turns backslashes into slashes and trims outer slashes, so "/a\b/" becomes "a/b".
     /// </summary>
+    /// <summary>
+    /// A page of another website that the sharer opens could post to this port. Browsers mark such
+    /// a request in Sec-Fetch-Site, or else in an Origin that is not this server's own. Requests
+    /// without either (the link's helper, the website's relay) are not a browser's cross-site
+    /// request.
+    /// </summary>
+    static bool CrossSite(HttpListenerRequest r)
+    {
+        var site = r.Headers["Sec-Fetch-Site"];
+        if (site != null) return site is not ("same-origin" or "none");
+        var origin = r.Headers["Origin"];
+        return origin != null && !(Uri.TryCreate(origin, UriKind.Absolute, out var o)
+            && string.Equals(o.Authority, r.Headers["Host"], StringComparison.OrdinalIgnoreCase));
+    }
+
     static string Clean(string rel) => rel.Replace('\\', '/').Trim('/');
 
     // The place a new file or folder would go, checked to be inside this share.

@@ -105,7 +105,9 @@ public static class PullService
                 done += items.Count;
                 await Ack(src, acks, ct);
             }
-            catch (OperationCanceledException) { break; }
+            // Only the loop's own token ends it. A request that ran past the client's timeout is
+            // an error like any other, and the loop goes on after the backoff.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception ex)
             {
                 States[id] = ("error: " + Short(ex.Message), DateTime.Now, done);
@@ -153,6 +155,9 @@ public static class PullService
         var payload = new JsonObject { ["ack"] = acks }.ToJsonString();
         using var resp = await Http.SendAsync(Req(src, HttpMethod.Post, src.Address,
             new StringContent(payload, System.Text.Encoding.UTF8, "application/json")), ct);
+        // A refused acknowledgement is an error of the round, as a refused poll is.
+        if (!resp.IsSuccessStatusCode)
+            throw new IOException("the website answered " + (int)resp.StatusCode);
     }
 
     /// <summary>
@@ -197,7 +202,7 @@ public static class PullService
     {
         var id = it["id"]?.ToString() ?? "";
         // Any other failure becomes a failed result for this item, so one bad job does not stop
-        // the batch. Cancellation is rethrown to end the loop.
+        // the batch, a timed-out transfer included. Cancellation of the loop is rethrown to end it.
         try
         {
             var op = it["op"]?.ToString() ?? "";
@@ -290,7 +295,7 @@ public static class PullService
 
             return Result(id, false, "unknown op");
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) { return Result(id, false, Short(ex.Message)); }
     }
 }

@@ -21,18 +21,25 @@ public static class SavedShares
     /// This serialises file reads and writes within this process.
     /// </summary>
     private static readonly object Lock = new();
+    /// <summary>
+    /// Set when the last Load found the file but could not read it (locked, say), so Add does not
+    /// write it over with the new share alone.
+    /// </summary>
+    private static bool _unreadable;
 
     /// <summary>Everything saved, or an empty list.</summary>
     public static List<SavedShare> Load()
     {
         lock (Lock)
         {
+            _unreadable = false;
             try
             {
                 if (!File.Exists(FilePath)) return new();
                 // A missing, unreadable or malformed file, or a JSON null, gives an empty list.
                 return JsonSerializer.Deserialize<List<SavedShare>>(File.ReadAllText(FilePath)) ?? new();
             }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { _unreadable = true; return new(); }
             catch { return new(); }
         }
     }
@@ -54,20 +61,29 @@ public static class SavedShares
     /// <summary>Remember one, replacing any with the same code.</summary>
     public static void Add(SavedShare s)
     {
-        var all = Load();
-        // Codes stay unique; re-adding a code moves it to the end.
-        all.RemoveAll(x => x.Code == s.Code);
-        all.Add(s);
-        Save(all);
+        // The read and the write are one step under the lock, so a change made between them by
+        // another thread is not lost.
+        lock (Lock)
+        {
+            var all = Load();
+            if (_unreadable) return;
+            // Codes stay unique; re-adding a code moves it to the end.
+            all.RemoveAll(x => x.Code == s.Code);
+            all.Add(s);
+            Save(all);
+        }
     }
 
     /// <summary>Forget the given codes.</summary>
     public static void Forget(IEnumerable<string> codes)
     {
         var drop = codes.ToHashSet();
-        var all = Load();
-        // The file is rewritten only if something was removed, so no codes or no matches means no
-        // write.
-        if (all.RemoveAll(x => drop.Contains(x.Code)) > 0) Save(all);
+        lock (Lock)
+        {
+            var all = Load();
+            // The file is rewritten only if something was removed, so no codes or no matches
+            // means no write.
+            if (all.RemoveAll(x => drop.Contains(x.Code)) > 0) Save(all);
+        }
     }
 }

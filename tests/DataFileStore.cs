@@ -92,6 +92,10 @@ public class DataFileStore
         Assert.Equal("No such file in this space.", FileStore.Get(folder, "web", ids[2]).Error);
         Assert.Equal("No such file in this space.", FileStore.Get(folder, "other", ids[3]).Error);
         Assert.Equal(4, (long)FileStore.Status(folder, "web").Data!["files"]!);
+        // A row whose file and folder have vanished from the disk is still removed.
+        Directory.Delete(Path.Combine(folder, "images", "files", ids[4][..2], ids[4].Substring(2, 2)), true);
+        Assert.True(FileStore.Delete(folder, "web", ids[4]).Ok);
+        Assert.Equal(3, (long)FileStore.Status(folder, "web").Data!["files"]!);
     }
 
     [Fact]

@@ -85,6 +85,11 @@ public class DirectGate
         Assert.True(In("198.51.111.255"));
         Assert.False(In("198.51.112.0"));
         Assert.False(IpAllow.Allows(null, list));
+        // An IPv4 address or subnet may be written in its IPv6 form.
+        Assert.True(IpAllow.Allows(IPAddress.Parse("192.0.2.9"), ["::ffff:192.0.2.9"]));
+        Assert.False(IpAllow.Allows(IPAddress.Parse("192.0.2.10"), ["::ffff:192.0.2.9"]));
+        Assert.True(IpAllow.Allows(IPAddress.Parse("192.0.2.9"), ["::ffff:192.0.2.0/120"]));
+        Assert.False(IpAllow.Allows(IPAddress.Parse("192.0.3.9"), ["::ffff:192.0.2.0/120"]));
 
         // A name is looked up when asked; a lookup that fails lets nobody in.
         var name = "site-" + Guid.NewGuid().ToString("N")[..8] + ".test";

@@ -270,6 +270,12 @@ internal sealed class LocalSite : IAsyncDisposable
             await r.Body.CopyToAsync(m);
             return m.Length + ":" + Convert.ToHexString(SHA256.HashData(m.ToArray()));
         });
+        s._app.MapGet("/cookies", (HttpResponse r) =>
+        {
+            r.Headers.Append("Set-Cookie", "a=1; expires=Wed, 21 Oct 2037 07:28:00 GMT");
+            r.Headers.Append("Set-Cookie", "b=2");
+            return "two cookies";
+        });
         s._app.MapGet("/big", () => Results.Bytes(new byte[1536 * 1024], "application/octet-stream"));
         s._app.MapGet("/stream", async (HttpResponse r, CancellationToken ct) =>
         {

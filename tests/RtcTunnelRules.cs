@@ -30,6 +30,17 @@ public class RtcTunnelRules
     }
 
     [Fact]
+    public async Task EachCookieOfAnAnswerStaysWhole()
+    {
+        await using var site = await LocalSite.StartAsync();
+        using var t = new Edge("http://127.0.0.1:" + site.Port);
+        t.Head(1, "GET", "/cookies");
+        // A cookie's date holds a comma, so the cookies are kept apart by a line break.
+        var head = JsonNode.Parse((await t.NextAsync()).Payload)!;
+        Assert.Equal("a=1; expires=Wed, 21 Oct 2037 07:28:00 GMT\nb=2", (string?)head["headers"]!["Set-Cookie"]);
+    }
+
+    [Fact]
     public async Task ResponseKeepsToTheWindowAndGoesOnWhenGranted()
     {
         await using var site = await LocalSite.StartAsync();

@@ -88,5 +88,11 @@ public class WebRuleTests
         job["path"] = "/big";
         var big = await BridgeHttpFallback.AnswerAsync(job, default);
         Assert.Equal((0, "The answer is too large for the fallback connection."), ((int?)big["status"], (string?)big["error"]));
+
+        // Each cookie stays whole, though a cookie's date holds a comma.
+        await using var cookies = await LocalSite.StartAsync();
+        job["port"] = cookies.Port; job["method"] = "GET"; job["path"] = "/cookies";
+        var set = (string?)(await BridgeHttpFallback.AnswerAsync(job, default))["headers"]!["Set-Cookie"];
+        Assert.Equal("a=1; expires=Wed, 21 Oct 2037 07:28:00 GMT\nb=2", set);
     }
 }

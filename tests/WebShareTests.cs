@@ -124,6 +124,14 @@ public class WebShareTests
             Assert.True((await visitor.SendAsync(piece)).IsSuccessStatusCode);
         }
         Assert.Equal("abcdef", File.ReadAllText(Path.Combine(dir, "big.txt")));
+        // A page of another website, marked as such by the browser, may not change the folder.
+        foreach (var (header, value) in new[] { ("Sec-Fetch-Site", "cross-site"), ("Origin", "https://elsewhere.example") })
+        {
+            var cross = new HttpRequestMessage(HttpMethod.Post, rw.Link + "api/mkdir?p=cross");
+            cross.Headers.Add(header, value);
+            Assert.Equal(HttpStatusCode.Forbidden, (await visitor.SendAsync(cross)).StatusCode);
+        }
+        Assert.False(Directory.Exists(Path.Combine(dir, "cross")));
         Assert.True((await visitor.PostAsync(rw.Link + "api/mkdir?p=sub", null)).IsSuccessStatusCode);
         Assert.True((await visitor.PostAsync(rw.Link + "api/move?from=up.txt&to=sub/up.txt", null)).IsSuccessStatusCode);
         Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "sub", "up.txt")));

@@ -115,7 +115,8 @@ public sealed class RtcTunnel : IDisposable
                 existing.Body.Writer.TryComplete();
                 break;
             case Cancel:
-                existing.Cts.Cancel();
+                // The stream's handler may have just ended and disposed its token source.
+                try { existing.Cts.Cancel(); } catch (ObjectDisposedException) { }
                 existing.Body.Writer.TryComplete();
                 break;
             case WinRes: // the edge's window for our response opened
@@ -177,11 +178,12 @@ public sealed class RtcTunnel : IDisposable
             using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
 
             var headers = new Dictionary<string, string>();
-            // Repeated values are joined with ", ". A name present in both header sets keeps the
-            // content header's value.
+            // Repeated values are joined with ", ", and Set-Cookie values by line breaks, because a
+            // cookie's date holds a comma. A name present in both header sets keeps the content
+            // header's value.
             foreach (var h in response.Headers.Concat(response.Content.Headers))
                 if (!NotForwarded.Contains(h.Key))
-                    headers[h.Key] = string.Join(", ", h.Value);
+                    headers[h.Key] = string.Join(h.Key.Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase) ? "\n" : ", ", h.Value);
 
             await SendAsync(ResHead, id, JsonSerializer.SerializeToUtf8Bytes(new
             {

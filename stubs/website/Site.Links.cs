@@ -312,7 +312,7 @@ public sealed partial class Site
         if (r["headers"] is JsonObject hs)
             foreach (var (k, v) in hs)
                 if (k.ToLowerInvariant() is not ("content-length" or "transfer-encoding" or "connection" or "keep-alive"))
-                    h.Response.Headers[k] = (string?)v;
+                    h.Response.Headers[k] = ((string?)v)?.Split('\n');
         h.Response.ContentLength = bytes.Length;
         await h.Response.Body.WriteAsync(bytes);
         return Results.Empty;
