@@ -211,7 +211,7 @@ public static class DataRtc
             // the session without logging.
             var answerText = await answerTask.Task.WaitAsync(TimeSpan.FromSeconds(10), ct);
 
-            // A refused answer ends the setup at once, with the reason, instead of waiting it out.
+            // A refused answer ends the setup at once and says so, instead of waiting it out.
             var posted = await call(new JsonObject { ["action"] = "data_rtc_answer", ["sid"] = sid, ["sdp"] = answerText });
             if (!posted.Ok) { log("A peer-to-peer connection failed: the website did not take the answer."); return; }
             var deadline = DateTime.UtcNow + SetupTimeout;
