@@ -150,8 +150,8 @@ public sealed class FolderShareServer : IDisposable
             var rel = Clean(Uri.UnescapeDataString(raw[3..]));
             var full = ResolveNew(rel);
             if (full is null || Directory.Exists(full)) { Fail(c, 400, "That name cannot be used here."); return; }
-            var part = c.Request.Headers["X-WELVALIO-Upload"];
-            if (part is not null) { await PartAsync(c, rel, full, part); return; }
+            var upload = c.Request.Headers["X-WELVALIO-Upload"];
+            if (upload is not null) { await PartAsync(c, rel, full, upload); return; }
             // This is read before writing so the log can say "added" or "changed".
             var existed = File.Exists(full);
             // Write the whole file to a hidden temporary name beside it first, unique per upload.
@@ -201,10 +201,10 @@ public sealed class FolderShareServer : IDisposable
             if (full is null || full == _root) { SendJson(c, new { ok = true, gone = true }); return; }
             // This is read before deleting, because afterwards a folder and a file can no longer
             // be told apart.
-            var dir = Directory.Exists(full);
+            var isFolder = Directory.Exists(full);
             if (DeleteToRecycleBin) Recycle(full);
-            else if (dir) Directory.Delete(full, recursive: true); else File.Delete(full);
-            Record(c, dir ? "deleted the folder" : "deleted", rel);
+            else if (isFolder) Directory.Delete(full, recursive: true); else File.Delete(full);
+            Record(c, isFolder ? "deleted the folder" : "deleted", rel);
             SendJson(c, new { ok = true });
             return;
         }
@@ -304,9 +304,6 @@ public sealed class FolderShareServer : IDisposable
     }
 
     /// <summary>
-    /// This turns backslashes into slashes and trims outer slashes, so "/a\b/" becomes "a/b".
-    /// </summary>
-    /// <summary>
     /// A page of another website that the sharer opens could post to this port. Browsers mark such
     /// a request in Sec-Fetch-Site, or else in an Origin that is not this server's own. Requests
     /// without either (the link's helper, the website's relay) are not a browser's cross-site
@@ -321,6 +318,9 @@ public sealed class FolderShareServer : IDisposable
             && string.Equals(o.Authority, r.Headers["Host"], StringComparison.OrdinalIgnoreCase));
     }
 
+    /// <summary>
+    /// This turns backslashes into slashes and trims outer slashes, so "/a\b/" becomes "a/b".
+    /// </summary>
     static string Clean(string rel) => rel.Replace('\\', '/').Trim('/');
 
     // The place a new file or folder would go, checked to be inside this share.
@@ -335,7 +335,7 @@ public sealed class FolderShareServer : IDisposable
         if (folder is null || !Directory.Exists(folder)) return null;
         // Windows drops a trailing dot or space, so "a." would end up on "a". Such names are
         // refused rather than silently changed.
-        if (name.Length == 0 || name is "." or ".." || name.IndexOfAny(Bad) >= 0 || name.EndsWith('.') || name.EndsWith(' ') || name.Length > 255) return null;
+        if (name.Length == 0 || name is "." or ".." || name.IndexOfAny(InvalidNameChars) >= 0 || name.EndsWith('.') || name.EndsWith(' ') || name.Length > 255) return null;
         var full = Path.Combine(folder, name);
         // An existing hidden, system or linked entry cannot be a target. This keeps uploads and
         // moves from landing on temporary or part files.
@@ -375,7 +375,7 @@ public sealed class FolderShareServer : IDisposable
         var p = _root;
         foreach (var seg in rel.Split('/'))
         {
-            if (seg.Length == 0 || seg is "." or ".." || seg.IndexOfAny(Bad) >= 0 || seg.EndsWith('.') || seg.EndsWith(' ')) return null;
+            if (seg.Length == 0 || seg is "." or ".." || seg.IndexOfAny(InvalidNameChars) >= 0 || seg.EndsWith('.') || seg.EndsWith(' ')) return null;
             p = Path.Combine(p, seg);
             var e = Directory.Exists(p) ? (FileSystemInfo)new DirectoryInfo(p) : new FileInfo(p);
             // Every segment must exist and must not be skipped. A hidden item, system item or link
@@ -523,5 +523,5 @@ public sealed class FolderShareServer : IDisposable
     /// These are the platform's invalid file name characters plus separators and wildcards.
     /// Distinct drops the overlap.
     /// </summary>
-    static readonly char[] Bad = Path.GetInvalidFileNameChars().Concat(new[] { ':', '\\', '/', '*', '?' }).Distinct().ToArray();
+    static readonly char[] InvalidNameChars = Path.GetInvalidFileNameChars().Concat(new[] { ':', '\\', '/', '*', '?' }).Distinct().ToArray();
 }

@@ -559,11 +559,11 @@ internal static class Program
                 var qName = rest[1].ToLowerInvariant();
                 if (qAction == "remove")
                 {
-                    var qn = d.CustomQueries.RemoveAll(x => x.Name == qName);
+                    var removed = d.CustomQueries.RemoveAll(x => x.Name == qName);
                     s.Save();
-                    if (Json) Console.WriteLine(new JsonObject { ["ok"] = qn > 0 }.ToJsonString());
-                    else Console.WriteLine(qn > 0 ? "Removed." : "No such query of yours.");
-                    return qn > 0 ? 0 : 1;
+                    if (Json) Console.WriteLine(new JsonObject { ["ok"] = removed > 0 }.ToJsonString());
+                    else Console.WriteLine(removed > 0 ? "Removed." : "No such query of yours.");
+                    return removed > 0 ? 0 : 1;
                 }
                 if (qAction != "add") return Fail(2, "db query add | remove");
                 if (!LocalDb.IsValidCustomName(qName)) return Fail(2, "the name must be lower-case letters, digits and _ , starting with a letter (40 characters at most).");
@@ -762,7 +762,6 @@ internal static class Program
 
         var label = Opt(rest, "--label");
         if (string.IsNullOrWhiteSpace(label)) return Fail(2, "give the key a name: --label \"my shop website\"");
-        string? source = null;
         var queries = new JsonArray();
         // --all is sent as "*". Each --query adds one name. The loop stops one short of the end,
         // so a trailing --query with no value is ignored. Names are not checked here.
@@ -772,7 +771,7 @@ internal static class Program
         var access = new JsonArray();
         for (int i = 0; i < rest.Count - 1; i++) if (rest[i] == "--allow") access.Add(rest[i + 1]);
         // The source comes from --source first, then --db, then the primary database's name.
-        source = Opt(rest, "--source") ?? Opt(rest, "--db") ?? s.Primary.Name;
+        var source = Opt(rest, "--source") ?? Opt(rest, "--db") ?? s.Primary.Name;
         var resp = await api.Call(new JsonObject { ["action"] = "data_key_create", ["source"] = source, ["label"] = label, ["queries"] = queries, ["access"] = access });
         // A rejected sign-in gives 3; any other refusal gives 4.
         if (!resp.Ok) return Fail(resp.Status == 401 ? 3 : 4, resp.Error);
@@ -914,9 +913,9 @@ internal static class Program
             var file = Path.GetFullPath(target);
             if (!File.Exists(file)) return Fail(2, $"no such file or folder: {target}");
             var ext = Path.GetExtension(file).ToLowerInvariant();
-            var nice = Path.GetFileNameWithoutExtension(file);
+            var title = Path.GetFileNameWithoutExtension(file);
             if (ext == ".pdf")
-                server = new FileShareServer(file, nice, nice + ".pdf");
+                server = new FileShareServer(file, title, title + ".pdf");
             else if (ext is ".pptx" or ".ppt" or ".pptm")
             {
                 if (!Json) Console.Error.WriteLine("Making the slides with PowerPoint...");
@@ -929,7 +928,7 @@ internal static class Program
                 if (error != null) { try { Directory.Delete(temp, recursive: true); } catch { } return Fail(1, error); }
                 // When no PDF was produced, the server gets null for it along with the slide
                 // images.
-                server = new FileShareServer(File.Exists(pdf) ? pdf : null, nice, nice + ".pdf", images);
+                server = new FileShareServer(File.Exists(pdf) ? pdf : null, title, title + ".pdf", images);
             }
             else return Fail(2, "a file must be a presentation (.pptx, .ppt) or a .pdf.");
             port = server.Port;
@@ -938,9 +937,7 @@ internal static class Program
 
         // make the link
         using var cleanup = new Cleanup(server, folderServer);
-        ApiResult res;
-        BridgeState? now;
-        (res, now) = await api.Start(port, name, path);
+        var (res, now) = await api.Start(port, name, path);
         if (!res.Ok || now == null) return Fail(res.Status == 401 ? 3 : 4, res.Error);
         var linkCode = (string)res.Data["code"]!;
         // The address and expiry come from the state returned with the link. Both are empty
