@@ -343,7 +343,7 @@ public sealed class BridgeHost : IDisposable
         }
         if (_iceUdpOpen)
         {
-            FirewallRule.Close("BelteZa visitor access");
+            FirewallRule.Close(FirewallRule.IceName);
             _iceUdpOpen = false;
         }
         DirectState = "off";
@@ -406,10 +406,9 @@ public sealed class BridgeHost : IDisposable
                 // the listener's pin only while it is set.
                 _offerDirect = true;
                 await RegisterNow(s);
-                var ice = await OpenIceUdpAsync(null, s.DirectPort);
-                _iceUdpOpen = ice;
+                _iceUdpOpen = await OpenIceUdpAsync(null, s.DirectPort);
                 ConnState = "direct";
-                NeedsFirewall = !FirewallRule.IsOpen(s.DirectPort, "BelteZa direct access");
+                NeedsFirewall = !FirewallRule.IsOpen(s.DirectPort, FirewallRule.Name);
                 NeedsIceFirewall = !_iceUdpOpen;
                 ConnText = $"Direct: listening on port {s.DirectPort} (TCP and UDP). You open that port on your router yourself, both ways. Press Test to check it from the internet.";
             });
@@ -490,15 +489,15 @@ public sealed class BridgeHost : IDisposable
                 await RegisterNow(s);
                 _iceUdpOpen = await OpenIceUdpAsync(_upnp, s.DirectPort);
                 NeedsIceFirewall = !_iceUdpOpen;
-                var (up, upwhy) = await ProbeAsync();
+                var (up, probeText) = await ProbeAsync();
                 if (up)
                 {
                     ConnState = "direct";
-                    ConnText = "Fast connection active. " + upwhy + " If it ever stops working, the program quietly goes back to the standard connection.";
+                    ConnText = "Fast connection active. " + probeText + " If it ever stops working, the program quietly goes back to the standard connection.";
                     return;
                 }
-                why = upwhy;
-                NeedsFirewall = !FirewallRule.IsOpen(s.DirectPort, "BelteZa direct access");
+                why = probeText;
+                NeedsFirewall = !FirewallRule.IsOpen(s.DirectPort, FirewallRule.Name);
                 NeedsIceFirewall = !_iceUdpOpen;
                 if (NeedsFirewall) why += " Windows Firewall may be blocking it.";
             }
@@ -532,7 +531,7 @@ public sealed class BridgeHost : IDisposable
         else Log?.Invoke($"Direct mode is manual: make sure your router forwards port {port} for UDP as well as TCP, or website visitors on strict networks will still fail to connect.");
         // The result is only whether the Windows Firewall rule is open. A failed router request is
         // logged but does not change it.
-        return FirewallRule.IsOpen(port, "BelteZa visitor access");
+        return FirewallRule.IsOpen(port, FirewallRule.IceName);
     }
 
     private async Task<string?> StartListenerAsync(int port)
@@ -660,7 +659,7 @@ public sealed class BridgeHost : IDisposable
         }
 
         // The instant-pickup connection is already keeping one question ready at the website.
-        if (s.LongPoll && LongPollState == "waiting" && DateTime.UtcNow - _lpOk < TimeSpan.FromSeconds(20))
+        if (s.LongPoll && LongPollState == "waiting" && DateTime.UtcNow - _lastLongPollOk < TimeSpan.FromSeconds(20))
             return;
 
         // Otherwise ask the website for work, at most every 2.5 seconds.
@@ -775,7 +774,7 @@ public sealed class BridgeHost : IDisposable
     // ----- instant pick-up (long poll) -----
 
     public volatile string LongPollState = "off";
-    private DateTime _lpOk = DateTime.MinValue;
+    private DateTime _lastLongPollOk = DateTime.MinValue;
 
     /// <summary>
     /// Keeps one data_next request waiting at the website, so it can hand this program
@@ -813,7 +812,7 @@ public sealed class BridgeHost : IDisposable
                     await Task.Delay(5000, ct); continue;
                 }
 
-                _lpOk = DateTime.UtcNow; LongPollState = "waiting";
+                _lastLongPollOk = DateTime.UtcNow; LongPollState = "waiting";
                 bool gotSomething = lp.Data["rtc"] is JsonArray { Count: > 0 };
                 if (gotSomething) ProcessRtc(s, (JsonArray)lp.Data["rtc"]!);
 
@@ -926,7 +925,7 @@ public sealed class BridgeHost : IDisposable
 
             // Candidates are fetched every 700 ms for up to 25 seconds. Drop cancels visitor.Cts,
             // which ends the wait early.
-            var deadline = DateTime.UtcNow.AddSeconds(25);
+            var deadline = DateTime.UtcNow.AddSeconds(ConnectTimeoutSeconds);
             while (!visitor.Connected && DateTime.UtcNow < deadline && !visitor.Cts.IsCancellationRequested && !ct.IsCancellationRequested)
             {
                 var got = await _api.Call(new JsonObject { ["action"] = "candidates", ["sid"] = sid, ["after"] = after });

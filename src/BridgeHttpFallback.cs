@@ -67,8 +67,8 @@ public static class BridgeHttpFallback
             using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseContentRead, ct);
             var body = await response.Content.ReadAsByteArrayAsync(ct);
             if (body.Length > MaxBodyBytes)
-                return BridgeHttpFallback.Result(id, 0, new JsonObject(), null,
-                    $"The answer is too large for the fallback connection.");
+                return Result(id, 0, new JsonObject(), null,
+                    "The answer is too large for the fallback connection.");
             var headers = new JsonObject();
             // Repeated header values become one string, e.g. "Accept, Cookie". Set-Cookie values
             // are joined by line breaks instead, because a cookie's date holds a comma.

@@ -172,11 +172,11 @@ public sealed class DirectServer : IAsyncDisposable
 
                 var started = DateTime.UtcNow;
                 // Missing params become an empty object; a missing source is passed on as null.
-                var (ok, rows, error) = await LocalDb.RunAsync(s, (string?)p?["source"], query, p?["params"] as JsonObject ?? new JsonObject());
+                var (ok, result, error) = await LocalDb.RunAsync(s, (string?)p?["source"], query, p?["params"] as JsonObject ?? new JsonObject());
                 // Gives text such as "12 row(s), direct" on success.
-                OnAnswered?.Invoke(query, ok, ok ? (rows!["rows"]!.AsArray().Count + " row(s), direct") : (error ?? "failed"));
+                OnAnswered?.Invoke(query, ok, ok ? (result!["rows"]!.AsArray().Count + " row(s), direct") : (error ?? "failed"));
                 return ok
-                    ? Results.Json(new { ok = true, result = rows, ms = (int)(DateTime.UtcNow - started).TotalMilliseconds })
+                    ? Results.Json(new { ok = true, result, ms = (int)(DateTime.UtcNow - started).TotalMilliseconds })
                     : Results.Json(new { ok = false, error }, statusCode: 422);
             });
 

@@ -105,8 +105,8 @@ public static class IpAllow
 
     private static bool InNetwork(IPAddress ip, string cidr)
     {
-        var slash = cidr.Split('/');
-        if (!IPAddress.TryParse(slash[0], out var net) || !int.TryParse(slash[1], out var bits)) return false;
+        var parts = cidr.Split('/');
+        if (!IPAddress.TryParse(parts[0], out var net) || !int.TryParse(parts[1], out var bits)) return false;
         // A subnet written in IPv6 form (::ffff:a.b.c.d/104) counts its bits over sixteen bytes,
         // so an IPv4 caller is compared in that form.
         if (net.IsIPv4MappedToIPv6 && ip.AddressFamily == AddressFamily.InterNetwork) ip = ip.MapToIPv6();
