@@ -90,11 +90,11 @@ public sealed class DbSettings
         if (s.Sources is null)
         {
             // one empty XAMPP row from v1.0.0.3 is not a database to show
-            bool first = File.Exists(FilePath(folder)) && (s.Enabled || s.CustomQueries.Count > 0
+            bool keepLegacy = File.Exists(FilePath(folder)) && (s.Enabled || s.CustomQueries.Count > 0
                 || s.PasswordProtected.Length > 0 || s.Name != "xampp"
                 || s.Host != "127.0.0.1" || s.Port != 3306 || s.User != "root");
             // Sources is null for a file from the older format and when there is no file at all.
-            s.Sources = first ? new List<DbSource> { s.Legacy() } : new List<DbSource>();
+            s.Sources = keepLegacy ? new List<DbSource> { s.Legacy() } : new List<DbSource>();
         }
         return s;
     }

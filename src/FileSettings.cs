@@ -12,7 +12,7 @@ public sealed class FileSettings
 
     public int DefaultQuotaMB { get; set; } = 500;
 
-    // Tek dosya ust siniri (MB).
+    // The largest single file, in MB.
     public int MaxFileMB { get; set; } = 8;
 
     public List<FileSpace> Spaces { get; set; } = new();
@@ -47,7 +47,7 @@ public sealed class FileSettings
         File.Move(tmp, path, overwrite: true);
     }
 
-    // Alanin kendi kotasi 0'dan buyukse o, yoksa DefaultQuotaMB.
+    // The space's own quota when it is above 0, otherwise DefaultQuotaMB.
     public int QuotaOf(string spaceId)
     {
         // If several spaces share an Id, the first one wins.

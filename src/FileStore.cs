@@ -6,10 +6,10 @@ using Microsoft.Data.Sqlite;
 namespace BelteZa;
 
 /// <summary>
-/// File storage (storage.md §7). The website talks to the bridge, the bridge
+/// File storage. The website talks to the bridge, the bridge
 /// keeps the space list on disk and stores the bytes in the user's own folder.
 ///
-/// Files are stored as given (§7.8): no re-encoding, no stripping, no thumbnails.
+/// Files are stored as given: no re-encoding, no stripping, no thumbnails.
 ///
 ///   &lt;root&gt;\index.db                 list, seq, space, size, type, ext, sha, tag
 ///   &lt;root&gt;\files\ab\cd\abcdef….jpg  ab/cd = two hex pairs of the id (2 levels)
@@ -32,8 +32,8 @@ public static class FileStore
     private static readonly Regex SpaceRx = new("^[a-z0-9_-]{1,40}$");
     private static readonly Regex TagRx = new(@"^[A-Za-z0-9_.:\-]{1,64}$");
 
-    /// <summary>The pages this module serves (storage.md §7.5.1). One block here,
-    /// so what a page is told and what it is served can never diverge (§1.6).</summary>
+    /// <summary>The pages this module serves. One block here,
+    /// so what a page is told and what it is served can never diverge.</summary>
     public static object[] Queries => new object[]
     {
         new { name = "file_put", description = "Save an image (the request body) in your space; returns its id", @params = new[] { "blob", "space", "label", "tag" } },
@@ -43,9 +43,9 @@ public static class FileStore
         new { name = "file_status", description = "How much of your storage is used", @params = new[] { "space" } },
     };
 
-    /// <summary>The data source the website registers after pairing (storage.md
-    /// §7.5.1, §11): kind "files", no direct address, no p2p, every query needs
-    /// a space (§7.5.2).</summary>
+    /// <summary>The data source the website registers after pairing:
+    /// kind "files", no direct address, no p2p, every query needs
+    /// a space.</summary>
     public static object[] RegisterPayload(FileSettings s) =>
         new object[] { new { name = s.Name, kind = "files", queries = Queries, direct = (object?)null, p2p = false } };
 
@@ -54,9 +54,9 @@ public static class FileStore
     /// </summary>
     public static bool IsFileQuery(string q) => q.StartsWith("file_", StringComparison.Ordinal);
 
-    /// <summary>The format comes from the bytes, not the name or the Content-Type
-    /// (§7.4): jpg, png, gif and webp only. SVG, HTML and anything else are
-    /// refused, because these files are served back to guests (§7.3).</summary>
+    /// <summary>The format comes from the bytes, not the name or the Content-Type:
+    /// jpg, png, gif and webp only. SVG, HTML and anything else are
+    /// refused, because these files are served back to guests.</summary>
     public static (string Ext, string Mime)? Sniff(byte[] b)
     {
         // Only the leading signature is checked; what follows it is stored as given. JPEG starts
@@ -180,7 +180,7 @@ public static class FileStore
             using var c = Open(s);
 
             // Same bytes already here in the same space: hand back the one that is
-            // there, store nothing (storage.md §7.4). The quota check comes after.
+            // there, store nothing. The quota check comes after.
             using (var cmd = c.CreateCommand())
             {
                 cmd.CommandText = "SELECT id, size, type FROM files WHERE space = $s AND sha = $h LIMIT 1";
@@ -205,7 +205,7 @@ public static class FileStore
             if (used + bytes.Length > quota)
                 return Fail($"This storage space is full ({Mb(used)} of {Mb(quota)} used). Delete some images or ask the owner for more space.");
 
-            // A truncated disk is a damaged file, discovered too late (§7.8).
+            // A truncated disk is a damaged file, discovered too late.
             var free = FreeBytes(s.Root);
             // A negative value means the drive could not be read, and the free-space check is then
             // skipped. For example, with 600 MB free a 150 MB file leaves 450 MB, under the 500 MB
@@ -360,7 +360,7 @@ public static class FileStore
                 catch (DirectoryNotFoundException) { }
                 catch (IOException) { return Fail("The file is in use. Try again."); }
                 using var del = c.CreateCommand();
-                del.CommandText = "DELETE FROM files WHERE id = $i AND space = $s";   // the row goes with the file (§7.8)
+                del.CommandText = "DELETE FROM files WHERE id = $i AND space = $s";   // the row goes with the file
                 del.Parameters.AddWithValue("$i", id);
                 del.Parameters.AddWithValue("$s", space);
                 del.ExecuteNonQuery();
@@ -410,7 +410,7 @@ public static class FileStore
         // both.
         if (string.IsNullOrWhiteSpace(s.Root) || !File.Exists(Index(s))) return 0;
         using var c = Open(s);
-        return space == null ? Used(c, null) : Used(c, space);
+        return Used(c, space);
     }
 
     private static long Used(SqliteConnection c, string? space)
@@ -437,7 +437,7 @@ public static class FileStore
     private static string Mb(long b) => (b / 1024.0 / 1024.0).ToString("0.#") + " MB";
 
     /// <summary>
-    /// Bridge side of a file query (storage.md §7.6): the website gives a blob
+    /// Bridge side of a file query: the website gives a blob
     /// id, the bytes live in this process, so they are fetched from and handed
     /// back to the website as base64 through <paramref name="call"/>.
     /// </summary>
@@ -447,24 +447,24 @@ public static class FileStore
     {
         // A missing or null parameter becomes the empty string, which later checks treat as absent
         // or invalid.
-        string jm(string k) => (string?)p[k] ?? "";
-        var space = jm("space");
+        string Arg(string k) => (string?)p[k] ?? "";
+        var space = Arg("space");
 
         if (query == "file_put")
         {
-            var got = await call(new System.Text.Json.Nodes.JsonObject { ["action"] = "data_blob_get", ["id"] = jm("blob") });
+            var got = await call(new System.Text.Json.Nodes.JsonObject { ["action"] = "data_blob_get", ["id"] = Arg("blob") });
             if (!got.Ok || got.Data?["data_b64"] is not System.Text.Json.Nodes.JsonValue v)
                 return (false, null, got.Error ?? "The image did not arrive from the website.");
             byte[] bytes;
             try { bytes = Convert.FromBase64String((string)v!); }
             catch (FormatException) { return (false, null, "The image did not arrive intact."); }
-            var put = Put(settingsFolder, space, jm("label"), bytes, jm("tag"));
+            var put = Put(settingsFolder, space, Arg("label"), bytes, Arg("tag"));
             return (put.Ok, put.Data, put.Error);
         }
 
         if (query == "file_get")
         {
-            var got = Get(settingsFolder, space, jm("id"));
+            var got = Get(settingsFolder, space, Arg("id"));
             // On failure nothing is sent to the website.
             if (!got.Ok) return (false, got.Data, got.Error);
             var stored = await call(new System.Text.Json.Nodes.JsonObject
@@ -476,7 +476,7 @@ public static class FileStore
                 return (false, null, stored.Error ?? "The image could not be handed to the website.");
             return (true, new System.Text.Json.Nodes.JsonObject
             {
-                ["blob"] = (string?)u, ["type"] = got.Mime, ["size"] = got.Bytes!.Length, ["id"] = jm("id"),
+                ["blob"] = (string?)u, ["type"] = got.Mime, ["size"] = got.Bytes!.Length, ["id"] = Arg("id"),
             }, null);
         }
 
@@ -485,10 +485,10 @@ public static class FileStore
         var r = query switch
         {
             "file_list" => List(settingsFolder, space,
-                              long.TryParse(jm("after"), out var a) ? a : 0,
-                              int.TryParse(jm("limit"), out var l) ? l : 0,
-                              jm("tag")),
-            "file_delete" => Delete(settingsFolder, space, jm("id")),
+                              long.TryParse(Arg("after"), out var a) ? a : 0,
+                              int.TryParse(Arg("limit"), out var l) ? l : 0,
+                              Arg("tag")),
+            "file_delete" => Delete(settingsFolder, space, Arg("id")),
             "file_status" => Status(settingsFolder, space),
             _ => Fail("That query is not offered."),
         };

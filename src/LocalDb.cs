@@ -195,9 +195,9 @@ public static class LocalDb
         // "version" exists in both catalogs and takes no values, so this works for either kind.
         var (ok, answer, error) = await RunAsync(s, "version", new JsonObject());
         if (!ok) return (false, error ?? "Could not connect.");
-        var row = answer!["rows"] as JsonArray;
+        var rows = answer!["rows"] as JsonArray;
         // The message shows the first cell of the first row, or nothing if there are no rows.
-        return (true, "Connected. " + (row is { Count: > 0 } ? (string?)row[0]![0] : ""));
+        return (true, "Connected. " + (rows is { Count: > 0 } ? (string?)rows[0]![0] : ""));
     }
 
     public static Task<(bool Ok, string Text)> TestAsync(DbSettings s) => TestAsync(s.Primary);
@@ -259,10 +259,9 @@ public static class LocalDb
             if (!query.Params.Contains(key))
                 return (false, null, "\"" + key + "\" is not a value this query takes.");
 
-        (bool ok, JsonObject? answer, string? error) outcome = s.IsSqlite
+        return s.IsSqlite
             ? await RunSqliteAsync(s, sql, binds, query.Write)
             : await RunMySqlAsync(s, sql, binds, query.Write);
-        return outcome;
     }
 
     private static async Task<(bool ok, JsonObject? answer, string? error)> RunMySqlAsync(
@@ -280,8 +279,8 @@ public static class LocalDb
                 // Read queries run in a read-only session, so the server itself refuses a write
                 // even if one passes the word checks. This must happen before the command is
                 // created and run on the same connection.
-                await using var only = new MySqlCommand("SET SESSION TRANSACTION READ ONLY", conn);
-                await only.ExecuteNonQueryAsync(cts.Token);
+                await using var readOnly = new MySqlCommand("SET SESSION TRANSACTION READ ONLY", conn);
+                await readOnly.ExecuteNonQueryAsync(cts.Token);
             }
             await using var cmd = new MySqlCommand(sql, conn) { CommandTimeout = 10 };
             foreach (var (key, value) in binds)
