@@ -117,7 +117,7 @@ public static class Benchmark
     public static Func<Task<bool>> LocalQuestion(DbSettings s, string? source = null)
         => async () =>
         {
-            return (await LocalDb.RunAsync(s, source, "version", new JsonObject())).Item1;
+            return (await LocalDb.RunAsync(s, source, "version", new JsonObject())).ok;
         };
 
     /// <summary>
@@ -144,7 +144,7 @@ public static class Benchmark
         var first = r[0];                                   // one connection: the raw database
         var burst = r.Count > 1 ? r[1] : null;              // many connections: the raw database
         var request = r.Count > 2 ? r[2] : null;            // one at a time through the website
-        var burstU = r.Count > 3 ? r[3] : null;             // many at once through the website
+        var burstWeb = r.Count > 3 ? r[3] : null;             // many at once through the website
 
         int questionsFailed = r.Sum(x => x.Failed);
 
@@ -163,7 +163,7 @@ public static class Benchmark
                 : $"The trip to your website: about {Time(request.AvgMs)} for each answer, using the {connection}.");
             // If there is no many-at-once website result, the one-at-a-time result stands in for
             // it.
-            var crowd = burstU ?? request;
+            var crowd = burstWeb ?? request;
             rows.Add(crowd.Failed == 0
                 ? $"Many at once: {crowd.Connections} questions at the same time were all answered, in {Time(crowd.TotalMs)} altogether."
                 : $"Many at once: {crowd.Failed} of {crowd.Requests} questions at the same time got no answer.");

@@ -226,12 +226,10 @@ public static class PullService
                 long size = new FileInfo(path).Length;
                 if (size > MaxBytes) return Result(id, false, "file too large");
                 await using var body = File.OpenRead(path);
-                JsonObject r;
                 using (var resp = await Http.SendAsync(Req(src, HttpMethod.Put, url, new StreamContent(body)), ct))
-                    r = resp.IsSuccessStatusCode
+                    return resp.IsSuccessStatusCode
                         ? Result(id, true, size: size)
                         : Result(id, false, "the website answered " + (int)resp.StatusCode);
-                return r;
             }
 
             if (op == "save")

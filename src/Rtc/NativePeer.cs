@@ -109,14 +109,14 @@ public sealed class NativePeer : IDisposable
     {
         var servers = iceServers.ToList();
         var serversPtr = Marshal.AllocHGlobal(IntPtr.Size * Math.Max(1, servers.Count));
-        var pinned = new List<IntPtr>();  // unmanaged copies of the server strings, freed below
+        var copies = new List<IntPtr>();  // unmanaged copies of the server strings, freed below
         IntPtr bindPtr = IntPtr.Zero;
         try
         {
             for (int i = 0; i < servers.Count; i++)
             {
                 var p = Marshal.StringToCoTaskMemUTF8(servers[i]);
-                pinned.Add(p);
+                copies.Add(p);
                 Marshal.WriteIntPtr(serversPtr, i * IntPtr.Size, p);
             }
             if (bindAddress != null) bindPtr = Marshal.StringToCoTaskMemUTF8(bindAddress);
@@ -137,7 +137,7 @@ public sealed class NativePeer : IDisposable
         }
         finally
         {
-            foreach (var p in pinned) Marshal.FreeCoTaskMem(p);
+            foreach (var p in copies) Marshal.FreeCoTaskMem(p);
             if (bindPtr != IntPtr.Zero) Marshal.FreeCoTaskMem(bindPtr);
             Marshal.FreeHGlobal(serversPtr);
         }

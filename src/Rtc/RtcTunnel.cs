@@ -217,11 +217,10 @@ public sealed class RtcTunnel : IDisposable
         catch (Exception) when (ct.IsCancellationRequested)
         {
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // Cancellation of this stream or the session ends it silently above; any other error
             // reaches here.
-            _ = e;
             try
             {
                 if (!headSent)
