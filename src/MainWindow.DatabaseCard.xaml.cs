@@ -21,9 +21,9 @@ public sealed partial class MainWindow : Window
         // reads just "Working".
         var (dot, line) = name switch
         {
-            var _ when name == "online" => (Green, "Working" + (value.Length > 0 ? "  -  " + value : "")),
-            var _ when name == "error" => (Red, value),
-            _ when name == "off" => (Grey, "Switched off: the website cannot ask this database."),
+            "online" => (Green, "Working" + (value.Length > 0 ? "  -  " + value : "")),
+            "error" => (Red, value),
+            "off" => (Grey, "Switched off: the website cannot ask this database."),
             _ => (Amber, "Checking..."),
         };
         var toggle = new ToggleSwitch
@@ -132,9 +132,9 @@ public sealed partial class MainWindow : Window
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(190) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.Children.Add(new TextBlock { Text = q.Name + (q.Params.Length > 0 ? "(" + string.Join(", ", q.Params) + ")" : ""), FontFamily = new FontFamily("Consolas"), TextTrimming = TextTrimming.CharacterEllipsis });
-            var note2 = new TextBlock { Text = q.Description + (q.Write ? "  (changes data)" : ""), Opacity = 0.75, TextWrapping = TextWrapping.Wrap };
-            Grid.SetColumn(note2, 1);
-            row.Children.Add(note2);
+            var description = new TextBlock { Text = q.Description + (q.Write ? "  (changes data)" : ""), Opacity = 0.75, TextWrapping = TextWrapping.Wrap };
+            Grid.SetColumn(description, 1);
+            row.Children.Add(description);
             list.Children.Add(row);
         }
         var queries = new Expander { Header = $"What your website can ask  ({available.Count})", HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = list };
@@ -206,8 +206,8 @@ public sealed partial class MainWindow : Window
             // Uses the latest saved copy of this database. Falls back to the card's copy if the
             // entry is gone.
             var latest = settings.Databases.FirstOrDefault(x => x.Name == d.Name) ?? d;
-            var (ok, how0) = await LocalDb.TestAsync(latest);
-            if (!ok) failed = "Cannot test: " + how0;
+            var (ok, testMessage) = await LocalDb.TestAsync(latest);
+            if (!ok) failed = "Cannot test: " + testMessage;
             else
             {
                 // Waits at most 60 × 500 ms = 30 s for the connection check to leave "testing",
@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window
                     barText.Text = "Waiting for the connection check to finish...";
                     await Task.Delay(500);
                 }
-                var bar2 = new System.Progress<(double fraction, string message)>(p =>
+                var progress = new System.Progress<(double fraction, string message)>(p =>
                 {
                     bar.Value = p.fraction * 100;
                     // The fraction runs from 0 to 1. For example, 0.42 moves the bar to 42 and
@@ -228,16 +228,16 @@ public sealed partial class MainWindow : Window
                 if (_host is not null) _host.TestDb = d.Name;
                 // The trip through the website is only timed when the host reports this source
                 // online. Otherwise null is passed and that part is left out.
-                var through = _host is { } h && h.SourceStates.TryGetValue(d.Name, out var st) && st.Item1 == "online"
+                var through = _host is { } h && h.SourceStates.TryGetValue(d.Name, out var st) && st.State == "online"
                     ? new Func<Task<bool>>(h.AskViaWebsiteAsync) : null;
                 var direct = _host?.ConnState == "direct";
                 var how = direct ? "fast connection" : "standard connection";
-                var results = await Benchmark.RunAsync(Benchmark.LocalQuestion(settings, d.Name), through, how, bar2);
+                var results = await Benchmark.RunAsync(Benchmark.LocalQuestion(settings, d.Name), through, how, progress);
                 sum = Benchmark.Summarize(results, how, direct, _host?.LastAskError);
-                // Puts the direct connection check's message in front of the benchmark details.
+                // Puts the connection test's message in front of the benchmark details.
                 sum = sum with
                 {
-                    Details = d.Name + ": " + how0 + "\n" + sum.Details,
+                    Details = d.Name + ": " + testMessage + "\n" + sum.Details,
                 };
             }
         }

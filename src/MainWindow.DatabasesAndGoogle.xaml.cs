@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
 
 		Button add = new () { Content = "New SQLite database" };
 		Button addSqlite = new () { Content = "Use an SQLite file" };
-		Button addMy = new () { Content = "Add MySQL / MariaDB" };
+		Button addMySql = new () { Content = "Add MySQL / MariaDB" };
 		Button edit = new () { Content = "Edit" };
 		Button remove = new () { Content = "Remove" };
 		// The add buttons only record what to do and close this dialog, because WinUI shows one
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
 
 		add.Click += (_, _) => { action = () => AddNewSqlite(s); host?.Hide(); };
 		addSqlite.Click += (_, _) => { action = () => AddSqliteFile(s); host?.Hide(); };
-		addMy.Click += (_, _) => { action = () => AddMySql(s); host?.Hide(); };
+		addMySql.Click += (_, _) => { action = () => AddMySql(s); host?.Hide(); };
 
 		edit.Click += (_, _) =>
 		{
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
 			StackPanel row = new () { Orientation = Orientation.Horizontal, Spacing = 8 };
 			row.Children.Add(add);
 			row.Children.Add(addSqlite);
-			row.Children.Add(addMy);
+			row.Children.Add(addMySql);
 			StackPanel row2 = new () { Orientation = Orientation.Horizontal, Spacing = 8 };
 			row2.Children.Add(edit);
 			row2.Children.Add(remove);
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
 			now.Sources = s.Sources;
 			now.Save();
 			BridgeHost.DbChanged = true;
-			InitStatus2();
+			RebuildDatabaseCards();
 			// For example, three sources with two enabled give "2 databases appear".
 			int live = s.Sources.Count(d => d.Enabled);
 			Say(live == 0
@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
 			Opacity = 0.7,
 		};
 		TextBlock status = new () { Text = "", TextWrapping = TextWrapping.Wrap };
-		void Path()
+		void ShowPath()
 		{
 			// If the path cannot be built, the hint is blanked so typing in the name box keeps
 			// working.
@@ -176,8 +176,8 @@ public sealed partial class MainWindow : Window
 				where.Text = "";
 			}
 		}
-		name.TextChanged += (_, _) => Path();
-		Path();
+		name.TextChanged += (_, _) => ShowPath();
+		ShowPath();
 
 		ContentDialog dialog = new ()
 		{

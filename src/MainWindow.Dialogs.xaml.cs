@@ -134,7 +134,7 @@ public sealed partial class MainWindow : Window
         }
         saved.Save(null);
         BridgeHost.DbChanged = true;
-        InitStatus2();
+        RebuildDatabaseCards();
         Say("Saved. Your queries appear in the control panel under Databases in a few seconds.", false);
     }
 

@@ -36,8 +36,8 @@ public sealed partial class MainWindow
         _setLoading = true;
         _acctName = new TextBlock { Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["BodyStrongTextBlockStyle"] };
         _acctPlan = new TextBlock { Opacity = 0.75 };
-        var logout = new Button { Content = "Manage account" };
-        logout.Click += (_, _) => Open("https://service-portal.example/account.php");
+        var manageAccount = new Button { Content = "Manage account" };
+        manageAccount.Click += (_, _) => Open("https://service-portal.example/account.php");
         var plans = new Button { Content = "Plans" };
         plans.Click += (_, _) => Open("https://service-portal.example/plan.php");
         var signOut = new Button { Content = "Sign out" };
@@ -50,7 +50,7 @@ public sealed partial class MainWindow
             Child = new StackPanel { Spacing = 8, Children =
             {
                 TitleWithInfo("Account", "The WELVALIO-FileSync account this program is signed in with. Your plan decides how many names you can reserve. Manage it on the website."),
-                _acctName, _acctPlan, new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8, Children = { logout, plans, signOut } }
+                _acctName, _acctPlan, new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8, Children = { manageAccount, plans, signOut } }
             }}
         };
         RefreshAccount();
@@ -104,7 +104,7 @@ public sealed partial class MainWindow
                 new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8, Children = { _cmpButton, _setFirewall } }
             }}
         };
-        var supportBox = new Border
+        var modeBox = new Border
         {
             Background = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["AcrylicInAppFillColorDefaultBrush"],
             BorderBrush = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"],
@@ -114,7 +114,7 @@ public sealed partial class MainWindow
         _setAcctPage = new StackPanel { Spacing = 14, MaxWidth = 760, HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Left,
                                        Padding = new Microsoft.UI.Xaml.Thickness(0, 0, 12, 0), Children = { account } };
         _setConnPage = new StackPanel { Spacing = 14, MaxWidth = 760, HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Left,
-                                       Padding = new Microsoft.UI.Xaml.Thickness(0, 0, 12, 0), Children = { connection, supportBox } };
+                                       Padding = new Microsoft.UI.Xaml.Thickness(0, 0, 12, 0), Children = { connection, modeBox } };
         ShowSettingsPage(_setOnConn);
 
         _setRadios.SelectionChanged += (_, _) =>
@@ -162,11 +162,11 @@ public sealed partial class MainWindow
             // The match is an exact string compare after trimming. An address already listed in
             // another text form is added again, though Apply's Distinct may merge it.
             var current = _setAllow.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
-            foreach (string i in ips)
+            foreach (string ip in ips)
             {
-                if (!current.Contains(i))
+                if (!current.Contains(ip))
                 {
-                    current.Add(i);
+                    current.Add(ip);
                 }
             }
             // Only the text box changes here. Nothing is saved until Apply.
@@ -308,11 +308,11 @@ public sealed partial class MainWindow
                      : Brush(h.P2pVerdict == "Problem" ? Red : Grey);
             // Interlocked.Read gives a whole 64-bit value even while another thread updates the
             // counter.
-            long won = System.Threading.Interlocked.Read(ref DataRtc.Answered);
+            long answered = System.Threading.Interlocked.Read(ref DataRtc.Answered);
             // The answered count is appended only to a non-empty detail. An empty detail leaves
             // the row without one.
             string detail = string.IsNullOrEmpty(h.P2pDetail) ? null : h.P2pDetail
-                + (won > 0 ? $"\n\nQuestions answered this way since the program started: {won}." : "");
+                + (answered > 0 ? $"\n\nQuestions answered this way since the program started: {answered}." : "");
             _rows["p2p"].Set(dot,
                 h.P2pState == "ready" && DataRtc.Active > 0 ? $"In use ({DataRtc.Active} open)" : h.P2pVerdict,
                 detail);
@@ -326,7 +326,7 @@ public sealed partial class MainWindow
         // Keeps an "Applied" or "Added" message from being replaced by the refused list.
         if (refused.Length > 0 && _setRadios.SelectedIndex == 2 && !_setRefused.Text.StartsWith("Applied") && !_setRefused.Text.StartsWith("Added"))
         {
-            _setRefused.Text = "Refused lately: " + string.Join(", ", refused.Select(r => r.Item2 + " (" + r.Item1.ToString("HH:mm") + ")"))
+            _setRefused.Text = "Refused lately: " + string.Join(", ", refused.Select(r => r.Ip + " (" + r.At.ToString("HH:mm") + ")"))
                              + ". If one of these is the website, add it to the list.";
         }
     }

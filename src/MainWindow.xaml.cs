@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
     private string? _dbFocus;
     private bool _netStarted;
     private BelteZa.Remote.RemoteControlServer? _remote;
-    private int _remoteWatch;
+    private int _remoteMisses;
     private bool _restoring;
     private Microsoft.UI.Xaml.DispatcherTimer _statusTick = null!;
     private int _visTick;
