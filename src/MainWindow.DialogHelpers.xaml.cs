@@ -21,11 +21,11 @@ public sealed partial class MainWindow : Window
     private static bool SameCode(LinkRow x, string code) => x.Code == code;
 
     /// <summary>
-    /// A clash is either the reserved name given as files, or another source with the same name.
+    /// A clash is either the reserved name, or another source with the same name.
     /// ReferenceEquals skips the source being edited, so keeping its own name is allowed.
     /// </summary>
-    private static bool NameTaken(DbSettings s, DbSource except, string files, string n) =>
-        n == files || s.Sources.Any(d => !ReferenceEquals(d, except) && d.Name == n);
+    private static bool NameTaken(DbSettings s, DbSource except, string reserved, string name) =>
+        name == reserved || s.Sources.Any(d => !ReferenceEquals(d, except) && d.Name == name);
 
     /// <summary>
     /// The changes people made through a shared folder link: who, what and when.
@@ -297,8 +297,7 @@ public sealed partial class MainWindow : Window
             result.Text = "Connecting...";
             // This tests the values currently in the form, not the saved source. Only the message
             // is shown.
-            string message = (await LocalDb.TestAsync(Read())).Item2;
-            result.Text = message;
+            result.Text = (await LocalDb.TestAsync(Read())).Text;
         }
 
         public void OnPrimary(ContentDialog sender, ContentDialogButtonClickEventArgs args)
@@ -375,11 +374,11 @@ public sealed partial class MainWindow : Window
         public ProgressBar bar;
         public TextBlock barText;
 
-        public Task ApplyToggle(DbSettings s2)
+        public Task ApplyToggle(DbSettings settings)
         {
             // The match is by name in the given settings, not by reference. If no source has that
             // name, nothing changes.
-            DbSource source = s2.Sources.FirstOrDefault(z => z.Name == d.Name);
+            DbSource source = settings.Sources.FirstOrDefault(z => z.Name == d.Name);
             if (source != null)
             {
                 source.Enabled = toggle.IsOn;

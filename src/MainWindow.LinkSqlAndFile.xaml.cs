@@ -213,11 +213,11 @@ public sealed partial class MainWindow : Window
 
             var address = Address.SelectedItem as string;
             // Choosing the random entry, or no address, passes null instead of a fixed address.
-            var (api, state) = await _api.Start(fileServer.Port, address is null || address == RandomChoice ? null : address, "/");
-            if (!api.Ok || state is null) { Say(api.Error!, true); return; }
+            var (result, state) = await _api.Start(fileServer.Port, address is null || address == RandomChoice ? null : address, "/");
+            if (!result.Ok || state is null) { Say(result.Error!, true); return; }
 
             _shares[fileServer.Port] = fileServer;
-            var code = (string?)api.Data!["code"];
+            var code = (string?)result.Data!["code"];
             // A share is only saved when the response carries a code.
             if (code is not null)
                 SavedShares.Add(new SavedShare(code, "file", file.Path, baseName, false));

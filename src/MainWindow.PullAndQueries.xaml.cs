@@ -149,7 +149,7 @@ namespace BelteZa
             if (found != null) found.Enabled = !found.Enabled;
         });
 
-        async void EditPullOn(PullSource src)
+        async void EditPull(PullSource src)
         {
             var edited = await PushDialog(src);
             if (edited != null)
@@ -193,7 +193,7 @@ namespace BelteZa
         /// The custom queries of each database: pick the database, then add, edit or remove its queries.
         /// Changes are made in s; adding and editing run once this dialog has closed.
         /// </summary>
-        async System.Threading.Tasks.Task EditDatabases(DbSettings s)
+        async System.Threading.Tasks.Task EditCustomQueries(DbSettings s)
         {
             // WinUI allows only one ContentDialog open at a time, so the query editor cannot open
             // over this one. Add and Edit store their work here, hide the host, and it runs after
