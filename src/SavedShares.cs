@@ -21,25 +21,26 @@ public static class SavedShares
     /// This serialises file reads and writes within this process.
     /// </summary>
     private static readonly object Lock = new();
-    /// <summary>
-    /// Set when the last Load found the file but could not read it (locked, say), so Add does not
-    /// write it over with the new share alone.
-    /// </summary>
-    private static bool _unreadable;
 
     /// <summary>Everything saved, or an empty list.</summary>
-    public static List<SavedShare> Load()
+    public static List<SavedShare> Load() => Load(out _);
+
+    /// <summary>
+    /// unreadable is set when the file is there but could not be read (locked, say), so Add does
+    /// not write it over with the new share alone.
+    /// </summary>
+    private static List<SavedShare> Load(out bool unreadable)
     {
+        unreadable = false;
         lock (Lock)
         {
-            _unreadable = false;
             try
             {
                 if (!File.Exists(FilePath)) return new();
                 // A missing, unreadable or malformed file, or a JSON null, gives an empty list.
                 return JsonSerializer.Deserialize<List<SavedShare>>(File.ReadAllText(FilePath)) ?? new();
             }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { _unreadable = true; return new(); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { unreadable = true; return new(); }
             catch { return new(); }
         }
     }
@@ -65,8 +66,8 @@ public static class SavedShares
         // another thread is not lost.
         lock (Lock)
         {
-            var all = Load();
-            if (_unreadable) return;
+            var all = Load(out var unreadable);
+            if (unreadable) return;
             // Codes stay unique; re-adding a code moves it to the end.
             all.RemoveAll(x => x.Code == s.Code);
             all.Add(s);
